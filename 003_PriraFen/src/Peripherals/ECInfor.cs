@@ -1,0 +1,15 @@
+using System;
+
+namespace Agas_HardwareInfLib
+{
+    public class ECInfor
+    {
+        public string ECSerialNumber()
+        {
+            return "";
+        }
+        public void ReadSystemInformation()
+        {
+        }
+    }
+}
