@@ -8,7 +8,6 @@ using System.Data;
 using System.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using DorveLia.Logic;
 using Galdevio_Sck;
 using DorveLia.Models;
 
@@ -219,7 +218,7 @@ namespace DorveLia.Controllers
                 if (exMsg == "")
                 {
                     string exMsgDcRcv = "";
-                    string strResultsDcRcv = GaldevioSck.ProcessDataRcv(strResults59, ref exMsgDcRcv);
+                    string strResultsDcRcv = GaldevioSck.ProcessDataRcv(strResults59, out exMsgDcRcv);
                     if (exMsgDcRcv != "-999")
                     {
                         JArray jsonArray2 = JArray.Parse(strResultsDcRcv);
@@ -287,7 +286,7 @@ namespace DorveLia.Controllers
                 if (exMsg == "")
                 {
                     string exMsgDcRcv = "";
-                    string strResultsDcRcv = GaldevioSck.ProcessDataRcv(strResults, ref exMsgDcRcv);
+                    string strResultsDcRcv = GaldevioSck.ProcessDataRcv(strResults, out exMsgDcRcv);
                     if (exMsgDcRcv == "-999") return false;
                     JArray jsonArray2 = JArray.Parse(strResultsDcRcv);
                     dt = JsonConvert.DeserializeObject<DataTable>(jsonArray2.ToString());
@@ -337,7 +336,7 @@ namespace DorveLia.Controllers
                 if (exMsg == "")
                 {
                     string exMsgDcRcv = "";
-                    string strResultsDcRcv2 = GaldevioSck.ProcessDataRcv(strResults2, ref exMsgDcRcv);
+                    string strResultsDcRcv2 = GaldevioSck.ProcessDataRcv(strResults2, out exMsgDcRcv);
                     if (exMsgDcRcv != "-999")
                     {
                         JArray jsonArray2 = JArray.Parse(strResultsDcRcv2);
@@ -762,7 +761,7 @@ namespace DorveLia.Controllers
             if (exMsg == "")
             {
                 string exMsgDcRcv = "";
-                string strResultsDcRcv = GaldevioSck.ProcessDataRcv(strResults, ref exMsgDcRcv);
+                string strResultsDcRcv = GaldevioSck.ProcessDataRcv(strResults, out exMsgDcRcv);
                 if (exMsgDcRcv != "-999")
                 {
                     JArray jsonArray2 = JArray.Parse(strResultsDcRcv);
@@ -814,7 +813,7 @@ namespace DorveLia.Controllers
                 strAuthKey, intWaitSecond, intReadSecond, false, ref exMsg);
 
             string exMsgDcRcv = "";
-            string strResultsDcRcv = GaldevioSck.ProcessDataRcv(strResults, ref exMsgDcRcv);
+            string strResultsDcRcv = GaldevioSck.ProcessDataRcv(strResults, out exMsgDcRcv);
             if (exMsgDcRcv == "-999") ViewData["idError"] = strResultsDcRcv;
             else
             {

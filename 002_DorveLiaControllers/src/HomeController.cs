@@ -1,5 +1,4 @@
 using DorveLia.Models;
-using DorveLia.Repository;
 using DorveLia.Services;
 using System;
 using System.Web;

@@ -1,6 +1,5 @@
 using Galdevio_Sck;
 using DorveLia.Models;
-using DorveLia.Repository;
 using DorveLia.Services;
 using System;
 using System.Collections.Generic;

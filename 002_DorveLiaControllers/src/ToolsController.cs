@@ -73,7 +73,7 @@ namespace DorveLia.Controllers
                 string msgSend = "";
                 string msgRcv = GaldevioSck.SendMessage((int)EGroupCommand.Excute, ip, portNum, $"{(int)Galdevio_Plugin.Enum.EnumExcute.GetQuery}^^{strm}", authKey, waitSecs, readSecs, false, ref msgSend);
                 string msgError = "";
-                string msg = GaldevioSck.ProcessDataRcv(msgRcv, ref msgError);
+                string msg = GaldevioSck.ProcessDataRcv(msgRcv, out msgError);
                 // "-999" from ProcessDataRcv marks a failed exchange; msg then carries the error
                 // text shown to the user instead of JSON.
                 if (msgError == "-999")
@@ -171,7 +171,7 @@ namespace DorveLia.Controllers
                 string msgSend = "";
                 string msgRcv = GaldevioSck.SendMessage((int)EGroupCommand.Excute, ip, portNum, $"{(int)Galdevio_Plugin.Enum.EnumExcute.GetQuery}^^{strm}", authKey, waitSecs, readSecs, false, ref msgSend);
                 string msgError = "";
-                string msg = GaldevioSck.ProcessDataRcv(msgRcv, ref msgError);
+                string msg = GaldevioSck.ProcessDataRcv(msgRcv, out msgError);
                 if (msgError == "-999")
                 {
                     ViewData["idError"] = msg;
