@@ -1,4 +1,19 @@
+/*
+ * PosSvcClientCls: client of the POS service on Ip:Port (127.0.0.1:60003), JSON + EOT, one request per connection.
+ * Sent when the configuration differs from the one last accepted (at Start and after each LoadPosParam):
+ *   {"apiname":"posconfig","stationcode":"..","totalpos":N,"listpos":"P1|P2","totalpump":N,"listpump":"1|2",
+ *    "ktmsip":"..","ktmsport":N,"agasip":"..","agasport":N,"mar":N}
+ *   <- {"apiname":"posconfig","statuscode":"00"}          (any other statuscode: sent again on the next round)
+ * Sent while InbFlagPosControl is raised (licence apply); the flag is cleared once the service answers "00":
+ *   {"apiname":"poscontrol","type":"1"=start/"2"=stop}
+ *   <- {"apiname":"poscontrol","statuscode":"00"}
+ * One round a second on its own thread.
+ */
 using System;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Agas_Common.Log;
+using Agas_Common.Peripherals;
 
 namespace Agas_PosServiceLib
 {
@@ -22,8 +37,67 @@ namespace Agas_PosServiceLib
         public bool InHaveLogPosClientSvc;
         public bool InbFlagPosControl;
 
+        string strConfigAccepted = "";
+        bool bConnectError = false;
+        Thread thread;
+        ErrorTextLog errorTextLog = new ErrorTextLog();
+
         public void Start()
         {
+            if (thread != null)
+            {
+                return;
+            }
+            thread = new Thread(() =>
+            {
+                while (true)
+                {
+                    Process();
+                    Thread.Sleep(1000);
+                }
+            });
+            thread.IsBackground = true;
+            thread.Start();
+        }
+
+        void Process()
+        {
+            try
+            {
+                string strConfig = new JObject(new JProperty("apiname", "posconfig"), new JProperty("stationcode", InStationCode),
+                    new JProperty("totalpos", InTotalPos), new JProperty("listpos", InListPos), new JProperty("totalpump", InTotalPump),
+                    new JProperty("listpump", InListPump), new JProperty("ktmsip", InKtmsIp), new JProperty("ktmsport", InKtmsPort),
+                    new JProperty("agasip", InAgasIp), new JProperty("agasport", InAgasPort), new JProperty("mar", InlMar)).ToString(Newtonsoft.Json.Formatting.None);
+                if (strConfig != strConfigAccepted && Send(strConfig))
+                {
+                    strConfigAccepted = strConfig;
+                }
+                if (InbFlagPosControl)
+                {
+                    string strControl = new JObject(new JProperty("apiname", "poscontrol"), new JProperty("type", InTypeStartStop.ToString())).ToString(Newtonsoft.Json.Formatting.None);
+                    if (Send(strControl))
+                    {
+                        InbFlagPosControl = false;
+                    }
+                }
+                bConnectError = false;
+            }
+            catch (Exception ex)
+            {
+                // A lost POS service is logged once, not every round.
+                if (!bConnectError)
+                {
+                    errorTextLog.WriteToErrorLog("PosSvcClientCls.Process", ex.Message, ex.Source, ex.InnerException?.ToString());
+                }
+                bConnectError = true;
+            }
+        }
+
+        bool Send(string strMsg)
+        {
+            string strRep = EotSck.Request(Ip, Port, strMsg, 3000);
+            EotSck.TcpLog(InHaveLogPosClientSvc, "PosClient", "Gui: " + strMsg + " Nhan: " + strRep);
+            return EotSck.StatusOk(strRep);
         }
     }
 }

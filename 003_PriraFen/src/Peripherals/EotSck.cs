@@ -1,0 +1,155 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Agas_Common.Log;
+using Agas_DbSqlLib;
+
+namespace Agas_Common.Peripherals
+{
+    /// <summary>
+    /// Framing shared by the peripheral links, as the pump and tank services speak it: one JSON object
+    /// per message, UTF-8, ended by EOT (0x04); the peer answers on the same socket with JSON + EOT.
+    /// </summary>
+    public static class EotSck
+    {
+        public const char Eot = (char)4;
+        static ErrorTextLog errorTextLog = new ErrorTextLog();
+
+        /// <summary>Connects, sends one request, reads one reply up to EOT and closes. Throws on a socket error.</summary>
+        public static string Request(string strIp, int intPort, string strMsg, int intTimeOut)
+        {
+            using (TcpClient client = new TcpClient())
+            {
+                IAsyncResult ar = client.BeginConnect(strIp, intPort, null, null);
+                if (!ar.AsyncWaitHandle.WaitOne(intTimeOut))
+                {
+                    throw new TimeoutException("Khong ket noi duoc " + strIp + ":" + intPort);
+                }
+                client.EndConnect(ar);
+                NetworkStream ns = client.GetStream();
+                ns.ReadTimeout = intTimeOut;
+                Write(ns, strMsg);
+                return Read(ns);
+            }
+        }
+
+        public static void Write(Stream stream, string strMsg)
+        {
+            byte[] bData = Encoding.UTF8.GetBytes(strMsg + Eot);
+            stream.Write(bData, 0, bData.Length);
+        }
+
+        /// <summary>Reads up to EOT; null when the peer closed first.</summary>
+        public static string Read(Stream stream)
+        {
+            MemoryStream ms = new MemoryStream();
+            int intByte;
+            while ((intByte = stream.ReadByte()) >= 0)
+            {
+                if (intByte == Eot)
+                {
+                    return Encoding.UTF8.GetString(ms.ToArray());
+                }
+                ms.WriteByte((byte)intByte);
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Listens on every interface at intPort; each connection gets its own thread running fnSession
+        /// on the connection's stream. Throws when the port cannot be opened.
+        /// </summary>
+        public static TcpListener Listen(int intPort, string strWhere, Action<Stream> fnSession)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Any, intPort);
+            listener.Start();
+            Thread thread = new Thread(() =>
+            {
+                while (true)
+                {
+                    try
+                    {
+                        TcpClient client = listener.AcceptTcpClient();
+                        Thread session = new Thread(() =>
+                        {
+                            try
+                            {
+                                using (client)
+                                {
+                                    fnSession(client.GetStream());
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                errorTextLog.WriteToErrorLog(strWhere + ".Session", ex.Message, ex.Source, ex.InnerException?.ToString());
+                            }
+                        });
+                        session.IsBackground = true;
+                        session.Start();
+                    }
+                    catch (Exception ex)
+                    {
+                        errorTextLog.WriteToErrorLog(strWhere + ".Accept", ex.Message, ex.Source, ex.InnerException?.ToString());
+                        Thread.Sleep(1000);
+                    }
+                }
+            });
+            thread.IsBackground = true;
+            thread.Start();
+            return listener;
+        }
+
+        /// <summary>True when the reply is JSON with statuscode "00".</summary>
+        public static bool StatusOk(string strRep)
+        {
+            try
+            {
+                return strRep != null && (string)JObject.Parse(strRep)["statuscode"] == "00";
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>Writes one exchanged message to the component's text log when its HaveLog flag is set.</summary>
+        public static void TcpLog(bool bHaveLog, string strName, string strText)
+        {
+            if (bHaveLog)
+            {
+                TextLogWriter.AppendLog(strName, strText);
+            }
+        }
+
+        /// <summary>Rows of a parameterised SELECT (@p0, @p1, ...) on the schema's connection; throws on a database error.</summary>
+        public static DataTable Query(string strSchema, string strSql, params object[] para)
+        {
+            string strErr = "";
+            DataTable dt = DbSqlCls.ExecuteReader(strSchema, strSql, ref strErr, para);
+            if (dt == null)
+            {
+                throw new Exception(strErr);
+            }
+            return dt;
+        }
+
+        /// <summary>Request / reply loop of a listening session, until the peer closes; a null answer is not sent.</summary>
+        public static void Serve(Stream stream, Func<string, string> fnAnswer)
+        {
+            string strReq;
+            while ((strReq = Read(stream)) != null)
+            {
+                string strRep = fnAnswer(strReq);
+                if (strRep != null)
+                {
+                    Write(stream, strRep);
+                }
+            }
+        }
+    }
+}
