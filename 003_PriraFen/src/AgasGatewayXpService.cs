@@ -18,6 +18,7 @@ using Agas_PosServiceLib;
 using Agas_HardwareInfLib;
 using Agas_SyncLib;
 using Agas_PriceSign;
+using ZaldaNia;
 
 
 namespace PriraFen
@@ -381,11 +382,11 @@ namespace PriraFen
                 strUidCHXD = appConfig.strUidCHXD;
                 strUserNameCHXD = appConfig.strUserNameCHXD;
                 strDbNameCHXD = appConfig.strDbNameCHXD;
-                strSrvnameKTMS = appConfig.strSrvnameKTMS;
-                strPwdKTMS = appConfig.strPwdKTMS;
-                strUidKTMS = appConfig.strUidKTMS;
-                strUserNameKTMS = appConfig.strUserNameKTMS;
-                strDbNameKTMS = appConfig.strDbNameKTMS;
+                strSrvnameKTMS = appConfig.strSrvnameBRIRADEX;
+                strPwdKTMS = appConfig.strPwdBRIRADEX;
+                strUidKTMS = appConfig.strUidBRIRADEX;
+                strUserNameKTMS = appConfig.strUserNameBRIRADEX;
+                strDbNameKTMS = appConfig.strDbNameBRIRADEX;
                 GloValue.Station.strConnectMD = "Data Source = " + strSrvnameMD + " ;user id = " + strUidMD + " ;password = " + strPwdMD + " ;Initial Catalog = " + strDbNameMD;
                 GloValue.Station.strConnectCHXD = "Data Source = " + strSrvnameCHXD + " ;user id = " + strUidCHXD + " ;password = " + strPwdCHXD + " ;Initial Catalog = " + strDbNameCHXD;
                 GloValue.Station.strConnectKTMS = "Data Source = " + strSrvnameKTMS + " ;user id = " + strUidKTMS + " ;password = " + strPwdKTMS + " ;Initial Catalog = " + strDbNameKTMS;

@@ -9,7 +9,7 @@ namespace PriraFen
         /// </summary>
         static void Main()
         {
-            ServiceBase[] ServicesToRun = new ServiceBase[] { new GaldevioGatewayXpService() };
+            ServiceBase[] ServicesToRun = new ServiceBase[] { new AgasGatewayXpService() };
             // Blocks until the service control manager stops the service.
             ServiceBase.Run(ServicesToRun);
         }
