@@ -242,8 +242,8 @@ namespace Agas_PumpServiceLib
                     EventTextLog.WriteToEventlog("Trung log ban hang ", rec.ToString(Formatting.None), GloValue.CodeStatus.intAgas5009DuplicatePumpSaleLog, "", "", true);
                     continue;
                 }
-                int intRows = dt == null ? -999 : DbSqlCls.ExecuteNonQuery("CHXD", "INSERT INTO Unitlog(PumpId, AYDate, Volume, Amount, Price, TotalVolume, TotalAmount, TimeLog) VALUES(@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7)",
-                    ref strErr, lPumpId, lAydate, dbVolume, Dbl(rec["amount"]), Dbl(rec["price"]), dbTotalVolume, dbTotalAmount, (string)rec["timelog"]);
+                int intRows = dt == null ? -999 : DbSqlCls.ExecuteNonQuery("CHXD", "INSERT INTO Unitlog(PumpId, AYDate, Volume, Amount, Price, TotalVolume, TotalAmount) VALUES(@p0, @p1, @p2, @p3, @p4, @p5, @p6)",
+                    ref strErr, lPumpId, lAydate, dbVolume, Dbl(rec["amount"]), Dbl(rec["price"]), dbTotalVolume, dbTotalAmount);
                 if (intRows >= 0)
                     intRows = DbSqlCls.ExecuteNonQuery("CHXD", "INSERT INTO TotalLog(PumpId, AYDate, TotalVolume, TotalAmount) VALUES(@p0, @p1, @p2, @p3)", ref strErr, lPumpId, lAydate, dbTotalVolume, dbTotalAmount);
                 TextLogWriter textLogWriter = new TextLogWriter();

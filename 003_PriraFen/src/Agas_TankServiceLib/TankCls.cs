@@ -205,8 +205,8 @@ namespace Agas_TankServiceLib
             if (lNow - tank.lLastTankLogDate >= lTankLogSecond)
             {
                 string strErr = "";
-                if (DbSqlCls.ExecuteNonQuery("CHXD", "INSERT INTO TankLog(TankId, AYDate, Temperature, TotalLevel, WaterLevel, TotalVolume, WaterVolume) VALUES(@p0, @p1, @p2, @p3, @p4, @p5, @p6)",
-                    ref strErr, lTankId, lNow, tank.TempEvg, tank.TotalLevel, tank.WaterLevel, tank.TotalVolume, tank.WaterVolume) < 0)
+                if (DbSqlCls.ExecuteNonQuery("CHXD", "INSERT INTO TankLog(TankId, AYDate, Temperature, TotalLevel, WaterLevel, TotalVolume, WaterVolume, ProductVolume15) VALUES(@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7)",
+                    ref strErr, lTankId, lNow, tank.TempEvg, tank.TotalLevel, tank.WaterLevel, tank.TotalVolume, tank.WaterVolume, tank.ProductVolume15) < 0)
                 {
                     errorTextLog.WriteToErrorLog("TankCls.TankLog", strErr, "", "");
                 }
