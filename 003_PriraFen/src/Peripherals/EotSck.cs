@@ -12,31 +12,13 @@ using Agas_DbSqlLib;
 namespace Agas_Common.Peripherals
 {
     /// <summary>
-    /// Framing shared by the peripheral links, as the pump and tank services speak it: one JSON object
-    /// per message, UTF-8, ended by EOT (0x04); the peer answers on the same socket with JSON + EOT.
+    /// Listening side of the peripheral links (the client side is Agas_PumpServiceLib.SvcLink), framed as the pump
+    /// and tank services speak: one JSON object per message, UTF-8, ended by EOT (0x04), the answer on the same socket.
     /// </summary>
     public static class EotSck
     {
         public const char Eot = (char)4;
         static ErrorTextLog errorTextLog = new ErrorTextLog();
-
-        /// <summary>Connects, sends one request, reads one reply up to EOT and closes. Throws on a socket error.</summary>
-        public static string Request(string strIp, int intPort, string strMsg, int intTimeOut)
-        {
-            using (TcpClient client = new TcpClient())
-            {
-                IAsyncResult ar = client.BeginConnect(strIp, intPort, null, null);
-                if (!ar.AsyncWaitHandle.WaitOne(intTimeOut))
-                {
-                    throw new TimeoutException("Khong ket noi duoc " + strIp + ":" + intPort);
-                }
-                client.EndConnect(ar);
-                NetworkStream ns = client.GetStream();
-                ns.ReadTimeout = intTimeOut;
-                Write(ns, strMsg);
-                return Read(ns);
-            }
-        }
 
         public static void Write(Stream stream, string strMsg)
         {

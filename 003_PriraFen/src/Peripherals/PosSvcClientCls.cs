@@ -1,5 +1,5 @@
 /*
- * PosSvcClientCls: client of the POS service on Ip:Port (127.0.0.1:60003), JSON + EOT, one request per connection.
+ * PosSvcClientCls: client of the POS service on Ip:Port (127.0.0.1:60003), JSON + EOT over one kept connection.
  * Sent when the configuration differs from the one last accepted (at Start and after each LoadPosParam):
  *   {"apiname":"posconfig","stationcode":"..","totalpos":N,"listpos":"P1|P2","totalpump":N,"listpump":"1|2",
  *    "ktmsip":"..","ktmsport":N,"agasip":"..","agasport":N,"mar":N}
@@ -14,6 +14,7 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using Agas_Common.Log;
 using Agas_Common.Peripherals;
+using Agas_PumpServiceLib;
 
 namespace Agas_PosServiceLib
 {
@@ -40,6 +41,7 @@ namespace Agas_PosServiceLib
         string strConfigAccepted = "";
         bool bConnectError = false;
         Thread thread;
+        SvcLink link;
         ErrorTextLog errorTextLog = new ErrorTextLog();
 
         public void Start()
@@ -48,6 +50,7 @@ namespace Agas_PosServiceLib
             {
                 return;
             }
+            link = new SvcLink(Ip, Port);
             thread = new Thread(() =>
             {
                 while (true)
@@ -95,7 +98,7 @@ namespace Agas_PosServiceLib
 
         bool Send(string strMsg)
         {
-            string strRep = EotSck.Request(Ip, Port, strMsg, 3000);
+            string strRep = link.Request(strMsg, 3000);
             EotSck.TcpLog(InHaveLogPosClientSvc, "PosClient", "Gui: " + strMsg + " Nhan: " + strRep);
             return EotSck.StatusOk(strRep);
         }

@@ -16,6 +16,7 @@ using Newtonsoft.Json.Linq;
 using Agas_Common.Log;
 using Agas_Common.Shares;
 using Agas_Common.Peripherals;
+using Agas_PumpServiceLib;
 
 namespace Agas_SyncLib
 {
@@ -78,9 +79,17 @@ namespace Agas_SyncLib
             {
                 string strMsg = new JObject(new JProperty("apiname", "synclog"), new JProperty("logtype", strType), new JProperty("stationcode", GloValue.Station.strStationCode),
                     new JProperty("data", new JArray(strLines.Select(Line)))).ToString(Newtonsoft.Json.Formatting.None);
-                if (!EotSck.StatusOk(EotSck.Request(Ip, Port, strMsg, 5000)))
+                SvcLink link = new SvcLink(Ip, Port);
+                try
                 {
-                    return;
+                    if (!EotSck.StatusOk(link.Request(strMsg, 5000)))
+                    {
+                        return;
+                    }
+                }
+                finally
+                {
+                    link.Close();
                 }
             }
             File.Delete(strSending);

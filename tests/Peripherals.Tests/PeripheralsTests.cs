@@ -1,0 +1,174 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Agas_Common.Shares;
+using PriraFen;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Peripherals.Tests
+{
+    /// <summary>
+    /// Each peripheral job through the gateway's own code: the service object built as the program builds it
+    /// (Init, the code tables, the Load*Param methods), its component started the way Start starts it, and the
+    /// outside peer played by stubs/PeripheralStandIn, started here; what the peer records is the result.
+    /// </summary>
+    public class PeripheralsTests : IDisposable
+    {
+        static readonly string strStandIn = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PeripheralStandIn.exe");
+        readonly string strDir = Path.Combine(Path.GetTempPath(), "periph" + Guid.NewGuid().ToString("N"));
+        readonly AgasGatewayXpService svc = new AgasGatewayXpService();
+        Process standIn;
+
+        public PeripheralsTests()
+        {
+            Directory.CreateDirectory(strDir);
+            Invoke("DefineCodeStatus");
+            Invoke("DefinePosCode");
+            GloValue.Station.PumpId = new long[] { 1, 2 };
+            GloValue.Station.strListPumpId = "1;2";
+            GloValue.Station.TotalPump = 2;
+            GloValue.Station.strStationCode = "CH01";
+            GloValue.Station.strStationName = "Cua hang 1";
+            GloValue.Pumps = new System.Collections.Generic.Dictionary<long, PumpParam>
+            {
+                { 1, new PumpParam { PumpName = "Voi 1", Price = 21000 } }, { 2, new PumpParam { PumpName = "Voi 2", Price = 19500 } }
+            };
+        }
+
+        [Fact]
+        public void PosLink_PushesConfigAndControl_AndAnswersThePosRequests()
+        {
+            int intPosPort = FreePort(), intServerPort = FreePort();
+            GloValue.Station.strPosId = new[] { "P1", "P2" };
+            GloValue.Station.strListPosId = "P1;P2";
+            GloValue.Station.TotalPos = 2;
+            GloValue.Station.strAgasIp = "127.0.0.1";
+            GloValue.Station.strAgasPortForPosSvc = intServerPort.ToString();
+            GloValue.Station.typeStartStopPosSvc = 2;
+            string strRecord = StartStandIn("mono", strStandIn + " pos " + intPosPort + " RECORD");
+            svc.LoadPosParam();
+            svc.LoadPosServerParam();
+            var server = Component<Agas_PosServiceLib.PosSvcServerCls>("posSvcServerCls");
+            server.Port = intServerPort;
+            server.StartListen();
+            var client = Component<Agas_PosServiceLib.PosSvcClientCls>("posSvcClientCls");
+            client.Ip = "127.0.0.1";
+            client.Port = intPosPort;
+            client.InTypeStartStop = GloValue.Station.typeStartStopPosSvc;
+            client.InbFlagPosControl = true;
+            client.Start();
+
+            string strText = WaitRecord(strRecord, "\"poscontrol\"", "reply 5:");
+            Assert.Contains("\"apiname\":\"posconfig\",\"stationcode\":\"CH01\",\"totalpos\":2,\"listpos\":\"P1|P2\",\"totalpump\":2,\"listpump\":\"1|2\"", strText);
+            Assert.Contains("{\"apiname\":\"poscontrol\",\"type\":\"2\"}", strText);
+            Assert.Contains("reply 1: {\"poscode\":1,\"statuscode\":\"00\",\"stationcode\":\"CH01\"", strText);
+            Assert.Contains("\"pumpname\":\"Voi 2\",\"tankid\":0,\"price\":19500.0", strText);
+            Assert.False(client.InbFlagPosControl);
+        }
+
+        [Fact]
+        public void PriceSign_GivesTheBoardThePrices_AndAgainWhenOneChanges()
+        {
+            int intPort = FreePort();
+            var priceSign = Component<Agas_PriceSign.PriceSignCls>("priceSignCls");
+            priceSign.Port = intPort;
+            priceSign.StartListen();
+            string strRecord = StartStandIn("mono", strStandIn + " board 127.0.0.1 " + intPort + " RECORD");
+
+            Assert.Contains("{\"pumpid\":1,\"pumpname\":\"Voi 1\",\"price\":21000.0}", WaitRecord(strRecord, "21000"));
+            GloValue.Pumps[1].Price = 21500;
+            Assert.Contains("{\"pumpid\":1,\"pumpname\":\"Voi 1\",\"price\":21500.0}", WaitRecord(strRecord, "21500"));
+        }
+
+        [Fact]
+        public void SyncLog_SendsTheSyncFilesToTheCloud_AndClearsWhatWasAccepted()
+        {
+            int intPort = FreePort();
+            string strFile = GloFunction.LocalPath(GloValue.Station.strPathSyncLogUnitlogFile);
+            Directory.CreateDirectory(Path.GetDirectoryName(strFile));
+            File.WriteAllText(strFile, "{\"pumpid\":1,\"volume\":12.5}" + Environment.NewLine + "2|7.25" + Environment.NewLine);
+            string strRecord = StartStandIn("mono", strStandIn + " tcp " + intPort + " RECORD");
+            GloValue.Station.strAgasApiCloudIp = "127.0.0.1";
+            var sync = Component<Agas_SyncLib.SyncLogSvcCls>("syncLogSvcCls");
+            sync.Ip = GloValue.Station.strAgasApiCloudIp;
+            sync.Port = intPort;
+            sync.TimeSync = 1;
+            sync.Start();
+
+            Assert.Contains("{\"apiname\":\"synclog\",\"logtype\":\"unitlog\",\"stationcode\":\"CH01\",\"data\":[{\"pumpid\":1,\"volume\":12.5},\"2|7.25\"]}", WaitRecord(strRecord, "unitlog"));
+            for (int i = 0; i < 50 && (File.Exists(strFile) || File.Exists(strFile + ".sending")); i++) Thread.Sleep(100);
+            Assert.False(File.Exists(strFile) || File.Exists(strFile + ".sending"));
+        }
+
+        [Fact]
+        public void ECInfor_WritesSerialAndSystemFiguresToTheEventLog()
+        {
+            string strLog = Path.Combine(Application.StartupPath, "TankPumpInventory", "Log", "EventLog_" + DateTime.Now.ToString("yyyyMMdd") + ".txt");
+            var ecInfor = Component<Agas_HardwareInfLib.ECInfor>("ecInfor");
+            ecInfor.ECSerialNumber();
+            ecInfor.ReadSystemInformation();
+
+            string strText = File.ReadAllText(strLog);
+            foreach (int intCode in new[] { 6001, 6002, 6007, 6008, 6009 })
+            {
+                Assert.Matches(" " + intCode + "\\|[^|]+\\|[0-9.,]+\\|", strText);
+            }
+            Assert.Contains(" 3|So serial may tinh|", strText);
+        }
+
+        public void Dispose()
+        {
+            try { standIn?.Kill(); } catch (Exception) { }
+            try { Directory.Delete(strDir, true); } catch (Exception) { }
+        }
+
+        void Invoke(string strMethod)
+        {
+            typeof(AgasGatewayXpService).GetMethod(strMethod, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(svc, null);
+        }
+
+        T Component<T>(string strField)
+        {
+            return (T)typeof(AgasGatewayXpService).GetField(strField, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(svc);
+        }
+
+        static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int intPort = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return intPort;
+        }
+
+        string StartStandIn(string strFile, string strArgs)
+        {
+            string strRecord = Path.Combine(strDir, "record.txt");
+            ProcessStartInfo start = new ProcessStartInfo(strFile, strArgs.Replace("RECORD", strRecord)) { UseShellExecute = false };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.WorkingDirectory = strDir;
+            standIn = Process.Start(start);
+            return strRecord;
+        }
+
+        /// <summary>The record once it holds every text, or what it holds after 20 s.</summary>
+        static string WaitRecord(string strRecord, params string[] strTexts)
+        {
+            string strText = "";
+            for (int i = 0; i < 200 && !strTexts.All(strText.Contains); i++)
+            {
+                Thread.Sleep(100);
+                try { strText = File.Exists(strRecord) ? File.ReadAllText(strRecord) : ""; } catch (IOException) { }
+            }
+            return strText;
+        }
+    }
+}
