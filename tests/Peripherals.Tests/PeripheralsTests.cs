@@ -89,6 +89,38 @@ namespace Peripherals.Tests
         }
 
         [Fact]
+        public void Warning_DrivesTheWarningAndAlarmDeviceOnItsComPort()
+        {
+            // Mono opens "COM7" in the current folder, where socat puts the pty whose other end is the device.
+            string strRecord = StartStandIn("socat", "pty,link=COM7,raw,echo=0 \"EXEC:mono " + strStandIn + " stdio RECORD\"");
+            for (int i = 0; i < 50 && !File.Exists(Path.Combine(strDir, "COM7")); i++) Thread.Sleep(100);
+            string strCwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = strDir;
+            try
+            {
+                GloValue.Station.WarningComport = 7;
+                GloValue.Station.WarningType = 1;
+                GloValue.Station.AlarmComport = 7;
+                GloValue.Station.AlarmType = 1;
+                svc.LoadWarningParam();
+                var fnWarning = Component<Agas_WarningLib.FnWarning>("fnWarning");
+                fnWarning.Warning(1);
+                fnWarning.Warning(1);
+                fnWarning.Warning(2);
+                fnWarning.Alarm(0);
+                fnWarning.Alarm(1);
+
+                string strText = WaitRecord(strRecord, "\"alarm\",\"status\":\"1\"");
+                Assert.Equal(new[] { "{\"apiname\":\"warning\",\"status\":\"1\"}", "{\"apiname\":\"warning\",\"status\":\"2\"}",
+                    "{\"apiname\":\"alarm\",\"status\":\"0\"}", "{\"apiname\":\"alarm\",\"status\":\"1\"}" }, strText.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = strCwd;
+            }
+        }
+
+        [Fact]
         public void SyncLog_SendsTheSyncFilesToTheCloud_AndClearsWhatWasAccepted()
         {
             int intPort = FreePort();
