@@ -120,6 +120,38 @@ namespace Agas_Common.Peripherals
             return dt;
         }
 
+        /// <summary>
+        /// Runs fnRound on a background thread now and then every fnInterval() ms. A failing round is logged once,
+        /// not again until a round has gone through (a lost peer does not fill the error log).
+        /// </summary>
+        public static Thread Every(string strWhere, Func<int> fnInterval, Action fnRound)
+        {
+            Thread thread = new Thread(() =>
+            {
+                bool bError = false;
+                while (true)
+                {
+                    try
+                    {
+                        fnRound();
+                        bError = false;
+                    }
+                    catch (Exception ex)
+                    {
+                        if (!bError)
+                        {
+                            errorTextLog.WriteToErrorLog(strWhere, ex.Message, ex.Source, ex.InnerException?.ToString());
+                        }
+                        bError = true;
+                    }
+                    Thread.Sleep(fnInterval());
+                }
+            });
+            thread.IsBackground = true;
+            thread.Start();
+            return thread;
+        }
+
         /// <summary>Request / reply loop of a listening session, until the peer closes; a null answer is not sent.</summary>
         public static void Serve(Stream stream, Func<string, string> fnAnswer)
         {

@@ -12,7 +12,6 @@
 using System;
 using System.Threading;
 using Newtonsoft.Json.Linq;
-using Agas_Common.Log;
 using Agas_Common.Peripherals;
 using Agas_PumpServiceLib;
 
@@ -39,60 +38,35 @@ namespace Agas_PosServiceLib
         public bool InbFlagPosControl;
 
         string strConfigAccepted = "";
-        bool bConnectError = false;
         Thread thread;
         SvcLink link;
-        ErrorTextLog errorTextLog = new ErrorTextLog();
 
         public void Start()
         {
-            if (thread != null)
+            if (thread == null)
             {
-                return;
+                link = new SvcLink(Ip, Port);
+                thread = EotSck.Every("PosSvcClientCls.Process", () => 1000, Process);
             }
-            link = new SvcLink(Ip, Port);
-            thread = new Thread(() =>
-            {
-                while (true)
-                {
-                    Process();
-                    Thread.Sleep(1000);
-                }
-            });
-            thread.IsBackground = true;
-            thread.Start();
         }
 
         void Process()
         {
-            try
+            string strConfig = new JObject(new JProperty("apiname", "posconfig"), new JProperty("stationcode", InStationCode),
+                new JProperty("totalpos", InTotalPos), new JProperty("listpos", InListPos), new JProperty("totalpump", InTotalPump),
+                new JProperty("listpump", InListPump), new JProperty("ktmsip", InKtmsIp), new JProperty("ktmsport", InKtmsPort),
+                new JProperty("agasip", InAgasIp), new JProperty("agasport", InAgasPort), new JProperty("mar", InlMar)).ToString(Newtonsoft.Json.Formatting.None);
+            if (strConfig != strConfigAccepted && Send(strConfig))
             {
-                string strConfig = new JObject(new JProperty("apiname", "posconfig"), new JProperty("stationcode", InStationCode),
-                    new JProperty("totalpos", InTotalPos), new JProperty("listpos", InListPos), new JProperty("totalpump", InTotalPump),
-                    new JProperty("listpump", InListPump), new JProperty("ktmsip", InKtmsIp), new JProperty("ktmsport", InKtmsPort),
-                    new JProperty("agasip", InAgasIp), new JProperty("agasport", InAgasPort), new JProperty("mar", InlMar)).ToString(Newtonsoft.Json.Formatting.None);
-                if (strConfig != strConfigAccepted && Send(strConfig))
-                {
-                    strConfigAccepted = strConfig;
-                }
-                if (InbFlagPosControl)
-                {
-                    string strControl = new JObject(new JProperty("apiname", "poscontrol"), new JProperty("type", InTypeStartStop.ToString())).ToString(Newtonsoft.Json.Formatting.None);
-                    if (Send(strControl))
-                    {
-                        InbFlagPosControl = false;
-                    }
-                }
-                bConnectError = false;
+                strConfigAccepted = strConfig;
             }
-            catch (Exception ex)
+            if (InbFlagPosControl)
             {
-                // A lost POS service is logged once, not every round.
-                if (!bConnectError)
+                string strControl = new JObject(new JProperty("apiname", "poscontrol"), new JProperty("type", InTypeStartStop.ToString())).ToString(Newtonsoft.Json.Formatting.None);
+                if (Send(strControl))
                 {
-                    errorTextLog.WriteToErrorLog("PosSvcClientCls.Process", ex.Message, ex.Source, ex.InnerException?.ToString());
+                    InbFlagPosControl = false;
                 }
-                bConnectError = true;
             }
         }
 

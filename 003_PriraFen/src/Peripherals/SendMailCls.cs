@@ -14,7 +14,6 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
-using Agas_Common.Log;
 using Agas_Common.Shares;
 using Agas_Common.Peripherals;
 
@@ -28,71 +27,47 @@ namespace Agas_SendMailLib
         public string InstrLinkEmailServer;
 
         long lLastEventId = -1;
-        bool bError = false;
         Thread thread;
-        ErrorTextLog errorTextLog = new ErrorTextLog();
 
         public void Start()
         {
-            if (thread != null)
+            if (thread == null)
             {
-                return;
+                thread = EotSck.Every("SendMailCls.Process", () => 10000, Process);
             }
-            thread = new Thread(() =>
-            {
-                while (true)
-                {
-                    Process();
-                    Thread.Sleep(10000);
-                }
-            });
-            thread.IsBackground = true;
-            thread.Start();
         }
 
         void Process()
         {
-            try
+            if (lLastEventId < 0)
             {
-                if (lLastEventId < 0)
+                DataTable dtMax = EotSck.Query("CHXD", "SELECT TOP 1 I FROM EventLog ORDER BY I DESC");
+                lLastEventId = dtMax.Rows.Count > 0 ? Convert.ToInt64(dtMax.Rows[0]["I"]) : 0;
+            }
+            string[] strCodes = (GloValue.Station.strEmailCode ?? "").Split(new char[] { ';', ',', '|' }, StringSplitOptions.RemoveEmptyEntries).Select(c => c.Trim()).ToArray();
+            if (strCodes.Length == 0 || string.IsNullOrEmpty(InstrLinkEmailServer))
+            {
+                return;
+            }
+            DataTable dt = EotSck.Query("CHXD", "SELECT I, EventCodeID, AYDate, Title, Detail FROM EventLog WHERE I > @p0 ORDER BY I", lLastEventId);
+            DataRow[] rows = dt.Rows.Cast<DataRow>().Where(r => strCodes.Contains(Convert.ToString(r["EventCodeID"]))).ToArray();
+            long lMax = dt.Rows.Count > 0 ? Convert.ToInt64(dt.Rows[dt.Rows.Count - 1]["I"]) : lLastEventId;
+            if (rows.Length > 0)
+            {
+                string strBody = new JObject(new JProperty("station", InstrStation), new JProperty("stationcode", InstrStationCode), new JProperty("stationname", InstrStationName),
+                    new JProperty("data", new JArray(rows.Select(r => new JObject(new JProperty("i", r["I"]), new JProperty("eventcode", r["EventCodeID"]),
+                    new JProperty("aydate", r["AYDate"]), new JProperty("title", r["Title"]), new JProperty("detail", r["Detail"])))))).ToString(Newtonsoft.Json.Formatting.None);
+                using (WebClient client = new WebClient())
                 {
-                    DataTable dtMax = EotSck.Query("CHXD", "SELECT TOP 1 I FROM EventLog ORDER BY I DESC");
-                    lLastEventId = dtMax.Rows.Count > 0 ? Convert.ToInt64(dtMax.Rows[0]["I"]) : 0;
-                }
-                string[] strCodes = (GloValue.Station.strEmailCode ?? "").Split(new char[] { ';', ',', '|' }, StringSplitOptions.RemoveEmptyEntries).Select(c => c.Trim()).ToArray();
-                if (strCodes.Length == 0 || string.IsNullOrEmpty(InstrLinkEmailServer))
-                {
-                    return;
-                }
-                DataTable dt = EotSck.Query("CHXD", "SELECT I, EventCodeID, AYDate, Title, Detail FROM EventLog WHERE I > @p0 ORDER BY I", lLastEventId);
-                DataRow[] rows = dt.Rows.Cast<DataRow>().Where(r => strCodes.Contains(Convert.ToString(r["EventCodeID"]))).ToArray();
-                long lMax = dt.Rows.Count > 0 ? Convert.ToInt64(dt.Rows[dt.Rows.Count - 1]["I"]) : lLastEventId;
-                if (rows.Length > 0)
-                {
-                    string strBody = new JObject(new JProperty("station", InstrStation), new JProperty("stationcode", InstrStationCode), new JProperty("stationname", InstrStationName),
-                        new JProperty("data", new JArray(rows.Select(r => new JObject(new JProperty("i", r["I"]), new JProperty("eventcode", r["EventCodeID"]),
-                        new JProperty("aydate", r["AYDate"]), new JProperty("title", r["Title"]), new JProperty("detail", r["Detail"])))))).ToString(Newtonsoft.Json.Formatting.None);
-                    using (WebClient client = new WebClient())
+                    client.Encoding = Encoding.UTF8;
+                    client.Headers[HttpRequestHeader.ContentType] = "application/json";
+                    if (!EotSck.StatusOk(client.UploadString(InstrLinkEmailServer, strBody)))
                     {
-                        client.Encoding = Encoding.UTF8;
-                        client.Headers[HttpRequestHeader.ContentType] = "application/json";
-                        if (!EotSck.StatusOk(client.UploadString(InstrLinkEmailServer, strBody)))
-                        {
-                            return;
-                        }
+                        return;
                     }
                 }
-                lLastEventId = lMax;
-                bError = false;
             }
-            catch (Exception ex)
-            {
-                if (!bError)
-                {
-                    errorTextLog.WriteToErrorLog("SendMailCls.Process", ex.Message, ex.Source, ex.InnerException?.ToString());
-                }
-                bError = true;
-            }
+            lLastEventId = lMax;
         }
     }
 }

@@ -1,5 +1,5 @@
 /*
- * SyncLogSvcCls: every TimeSync seconds (at least 1) hands the sync logs to the cloud API at Ip:Port; JSON + EOT,
+ * SyncLogSvcCls: at Start and then every TimeSync seconds (at least 1) hands the sync logs to the cloud API at Ip:Port; JSON + EOT,
  * one request per log per round. The pump and tank clients append one line a record to DataLog\SyncUnitlogTxt.dat,
  * SyncTotallogTxt.dat and SyncTanklogTxt.dat (GloValue.Station.strPathSyncLog*File). A round moves each file aside
  * (<file>.sending, so new lines go to a fresh file), sends its lines, and deletes it once accepted; a batch that
@@ -13,7 +13,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
-using Agas_Common.Log;
 using Agas_Common.Shares;
 using Agas_Common.Peripherals;
 using Agas_PumpServiceLib;
@@ -26,40 +25,19 @@ namespace Agas_SyncLib
         public int Port;
         public int TimeSync;
 
-        bool bError = false;
         Thread thread;
-        ErrorTextLog errorTextLog = new ErrorTextLog();
 
         public void Start()
         {
-            if (thread != null)
+            if (thread == null)
             {
-                return;
-            }
-            thread = new Thread(() =>
-            {
-                while (true)
+                thread = EotSck.Every("SyncLogSvcCls.Send", () => Math.Max(TimeSync, 1) * 1000, () =>
                 {
-                    Thread.Sleep(Math.Max(TimeSync, 1) * 1000);
-                    try
-                    {
-                        Send("unitlog", GloValue.Station.strPathSyncLogUnitlogFile);
-                        Send("totallog", GloValue.Station.strPathSyncLogTotallogFile);
-                        Send("tanklog", GloValue.Station.strPathSyncLogTanklogFile);
-                        bError = false;
-                    }
-                    catch (Exception ex)
-                    {
-                        if (!bError)
-                        {
-                            errorTextLog.WriteToErrorLog("SyncLogSvcCls.Send", ex.Message, ex.Source, ex.InnerException?.ToString());
-                        }
-                        bError = true;
-                    }
-                }
-            });
-            thread.IsBackground = true;
-            thread.Start();
+                    Send("unitlog", GloValue.Station.strPathSyncLogUnitlogFile);
+                    Send("totallog", GloValue.Station.strPathSyncLogTotallogFile);
+                    Send("tanklog", GloValue.Station.strPathSyncLogTanklogFile);
+                });
+            }
         }
 
         void Send(string strType, string strPath)
