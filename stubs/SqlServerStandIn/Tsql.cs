@@ -73,7 +73,7 @@ partial class Session
     void Reset(bool tx)
     {
         if (tx && InTx) TxEnd(false, false);
-        Db = LoginDb; UseDb(LoginDb);
+        UseDb(LoginDb);
     }
 
     void Exec(Action a)
@@ -268,7 +268,7 @@ partial class Session
                 }
                 else if (!(t.Count > 1 && Is(t[1], "sp_addrolemember"))) throw new Ex(2812, "Could not find stored procedure '" + (t.Count > 1 ? t[1].S : "") + "'.");
                 return;
-            case "USE": UseDb(t[1].S); Done(0, 0, 0); return;
+            case "USE": UseDb(t[1].S, true); Done(0, 0, 0); return;
             case "CREATE": Create(t); Done(0, 0, 0); return;
             case "DROP":
                 if (t.Count > 2 && Is(t[1], "TABLE")) { NQ("DROP TABLE " + (Is(t[2], "IF") ? "IF EXISTS" + Plain(t, 4, t.Count) : Plain(t, 2, t.Count))); Done(0, 0, 0); return; }
@@ -330,12 +330,12 @@ partial class Session
     }
     static string DQ(string db) => db == "master" ? "main" : Q(db);
 
-    void UseDb(string n)
+    void UseDb(string n, bool env = false)
     {
         string a = DbName(n), old = Db;
         Sch = LoginName.Equals("sa", StringComparison.OrdinalIgnoreCase) ? "dbo" : Str(Q1("SELECT defschema FROM " + DQ(a) + ".sys_users WHERE login=$a", LoginName)) ?? "dbo";
         Db = a;
-        if (O != null && Last >= 0) Env(1, a, old);
+        if (env) Env(1, a, old);
     }
 
     bool Has(string dq, string name) => Convert.ToInt64(Q1("SELECT count(*) FROM " + dq + ".sqlite_master WHERE type IN ('table','view') AND name=$a COLLATE NOCASE", name)) > 0;
@@ -534,7 +534,7 @@ partial class Session
                 {
                     from |= u == "FROM";
                     sb.Append(' ').Append(u == "DELETE" ? "DELETE FROM" : u == "INSERT" ? "INSERT INTO" : x.S);
-                    i = Tab(t, i + 1, e, sb, u is "FROM" or "JOIN" or "UPDATE") - 1; continue;
+                    i = Tab(t, i + 1, e, sb, u is "FROM" or "JOIN" or "UPDATE", u is "INTO" or "INSERT") - 1; continue;
                 }
                 if (u == "ISNULL" && i + 1 < e && IsO(t[i + 1], "(")) { sb.Append(" ifnull"); continue; }
                 if (u == "SCOPE_IDENTITY") { sb.Append(" last_insert_rowid"); continue; }
@@ -543,7 +543,13 @@ partial class Session
                     int m = Match(t, i + 1), c = i + 2, d = 0;
                     for (; c < m && !(d == 0 && IsO(t[c], ",")); c++) d += IsO(t[c], "(") ? 1 : IsO(t[c], ")") ? -1 : 0;
                     int c2 = c + 1; for (d = 0; c2 < m && !(d == 0 && IsO(t[c2], ",")); c2++) d += IsO(t[c2], "(") ? 1 : IsO(t[c2], ")") ? -1 : 0;
-                    sb.Append(" CAST(").Append(Tr(t, c + 1, c2)).Append(" AS ").Append(TypeText(t, i + 2, c)).Append(')'); i = m; continue;
+                    sb.Append(Cast(Tr(t, c + 1, c2), TypeText(t, i + 2, c))); i = m; continue;
+                }
+                if (u == "CAST" && i + 1 < e && IsO(t[i + 1], "("))
+                {
+                    int m = Match(t, i + 1), c = i + 2, d = 0;
+                    for (; c < m && !(d == 0 && Is(t[c], "AS")); c++) d += IsO(t[c], "(") ? 1 : IsO(t[c], ")") ? -1 : 0;
+                    sb.Append(Cast(Tr(t, i + 2, c), TypeText(t, c + 1, m))); i = m; continue;
                 }
             }
             sb.Append(' ').Append(E(x));
@@ -551,11 +557,24 @@ partial class Session
         return sb.ToString();
     }
 
-    // a table name at t[i]: resolved, table hints dropped, alias added so that name.column keeps working
-    int Tab(List<T> t, int i, int e, StringBuilder sb, bool alias)
+    // dates are kept as text 'yyyy-MM-dd HH:mm:ss.fff', so a cast to a date type leaves the value as it is
+    static string Cast(string x, string ty) => ty.StartsWith("date", StringComparison.OrdinalIgnoreCase) || ty.Equals("smalldatetime", StringComparison.OrdinalIgnoreCase)
+        ? " (" + x + ")" : " CAST(" + x + " AS " + ty + ")";
+
+    // a table name at t[i]: resolved, table hints dropped, alias added so that name.column keeps working; INSERT without
+    // a column list into a table with an IDENTITY column names the other columns, as SQL Server skips it
+    int Tab(List<T> t, int i, int e, StringBuilder sb, bool alias, bool into = false)
     {
         i = Name(t, i, out var p);
-        sb.Append(' ').Append(Res(p, false, out _, out _));
+        string r = Res(p, false, out string dq, out string sc);
+        sb.Append(' ').Append(r);
+        if (into && i < e && (Is(t[i], "VALUES") || Is(t[i], "SELECT")))
+        {
+            using var c = Cmd("SELECT name, type, pk FROM pragma_table_info($a, $b)", new object[] { sc + "." + p[^1], dq == "main" ? "main" : dq[1..^1].Replace("\"\"", "\"") });
+            using var rd = c.ExecuteReader(); var cols = new List<string>(); bool id = false;
+            while (rd.Read()) if (rd.GetString(1) == "INTEGER" && rd.GetInt64(2) == 1) id = true; else cols.Add(Q(rd.GetString(0)));
+            if (id) sb.Append(" (").Append(string.Join(", ", cols)).Append(')');
+        }
         if (i < e && Is(t[i], "WITH") && i + 1 < e && IsO(t[i + 1], "(")) i = Match(t, i + 1) + 1;
         if (alias && !(i < e && (Is(t[i], "AS") || IsName(t[i])))) sb.Append(" AS ").Append(Q(p[^1]));
         return i;
@@ -586,7 +605,7 @@ partial class Session
         int n = r.FieldCount;
         if (n == 0) { Done(0, 0, 0); return; }
         var names = new string[n]; var dt = new string[n];
-        for (int i = 0; i < n; i++) { names[i] = r.GetName(i); try { dt[i] = r.GetDataTypeName(i); } catch (Exception) { dt[i] = "BLOB"; } }
+        for (int i = 0; i < n; i++) { names[i] = r.GetName(i).IndexOfAny("()'*+-/%|, ".ToCharArray()) >= 0 || char.IsDigit(r.GetName(i)[0]) ? "" : r.GetName(i); try { dt[i] = r.GetDataTypeName(i); } catch (Exception) { dt[i] = "BLOB"; } }
         var rows = new List<object[]>();
         while (r.Read()) { var o = new object[n]; r.GetValues(o); rows.Add(o); }
         var k = new char[n]; var sc = new int[n];
@@ -626,7 +645,8 @@ partial class Session
             foreach (var r in rows)
                 if (r[i] is long l) { any = true; big |= l < int.MinValue || l > int.MaxValue; }
                 else if (r[i] is double) f = true; else if (!(r[i] is DBNull)) s = true;
-            d = s ? "nvarchar" : f ? "float" : big ? "bigint" : any ? "int" : "nvarchar";
+            d = s && rows.All(r => r[i] is DBNull || r[i] is string x && x.Length == 23 && DateTime.TryParseExact(x, DtF, Inv, DateTimeStyles.None, out _)) ? "datetime"
+                : s ? "nvarchar" : f ? "float" : big ? "bigint" : any ? "int" : "nvarchar";
         }
         if (d == "int") return 'i';
         if (d == "bigint") return 'b';
