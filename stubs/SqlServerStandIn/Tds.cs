@@ -114,7 +114,8 @@ class R
 partial class Session
 {
     readonly TcpClient C; readonly NetworkStream S;
-    W O; int Last = -1, Pkt = 4096; bool Rpc, Failed;
+    W O; int Last = -1, Pkt = 4096; bool Rpc, Failed, Busy, Attn;
+    readonly System.Collections.Concurrent.BlockingCollection<(int, int, byte[])> Inbox = new();
     static readonly byte[] Coll = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
     public Session(TcpClient c) { C = c; S = c.GetStream(); }
 
@@ -163,15 +164,34 @@ partial class Session
         O.M.GetBuffer()[Last + 1] &= 0xFE;
     }
 
-    public void Run()
+    // reads requests; an ATTENTION that comes while a request runs interrupts SQLite and is answered in its place
+    void Reader()
     {
         try
         {
             while (true)
             {
-                var (ty, st, d) = ReadMsg();
+                var m = ReadMsg();
+                lock (Inbox)
+                    if (m.Item1 == 6 && Busy) { Attn = true; SQLitePCL.raw.sqlite3_interrupt(Cn.Handle); }
+                    else Inbox.Add(m);
+                if (m.Item3 == null) return;
+            }
+        }
+        catch (Exception) { Inbox.Add((0, 0, null)); }
+    }
+
+    public void Run()
+    {
+        try
+        {
+            new Thread(Reader) { IsBackground = true }.Start();
+            while (true)
+            {
+                var (ty, st, d) = Inbox.Take();
                 if (d == null) break;
                 O = new W(); Last = -1; Rpc = false; Failed = false;
+                lock (Inbox) Busy = Cn != null;
                 if ((st & 0x18) != 0 && Cn != null) Reset((st & 0x10) == 0);
                 switch (ty)
                 {
@@ -183,7 +203,9 @@ partial class Session
                     case 0x06: O.B(0xFD).U16(0x20).U16(0).I64(0); Send(); continue;
                     default: Err(50000, "The stand-in does not take TDS packets of type " + ty + "."); break;
                 }
-                Final(); Send();
+                Final();
+                lock (Inbox) { Busy = false; if (Attn) { O = new W(); O.B(0xFD).U16(0x20).U16(0).I64(0); Attn = false; } }
+                Send();
             }
         }
         catch (Exception e) when (e is IOException || e is SocketException) { }

@@ -284,7 +284,9 @@ partial class Session
             case "GRANT": case "DENY": case "REVOKE": case "PRINT": return;
             case "BEGIN": TxBegin(); return;
             case "COMMIT": TxEnd(true); return;
-            case "ROLLBACK": TxEnd(false); return;
+            case "ROLLBACK":
+                if (!InTx) throw new Ex(3903, "The ROLLBACK TRANSACTION request has no corresponding BEGIN TRANSACTION.");
+                TxEnd(false); return;
             case "TRUNCATE": NQ("DELETE FROM" + Plain(t, 2, t.Count)); Done(0, 0, 0); return;
         }
         throw new Ex(102, "Incorrect syntax near '" + t[0].S + "' (not taken by the stand-in).");
@@ -593,7 +595,8 @@ partial class Session
         else
         {
             InTx = false;
-            try { NQ(commit ? "COMMIT" : "ROLLBACK"); } catch (SqliteException) when (!commit) { }
+            if (SQLitePCL.raw.sqlite3_get_autocommit(Cn.Handle) == 0) NQ(commit ? "COMMIT" : "ROLLBACK");
+            else if (commit) throw new Ex(3998, "The transaction was rolled back (interrupted).");
         }
         if (env) TxEnvEnd(commit);
         Sync();
