@@ -1,5 +1,6 @@
 using System;
-using System.Data.SqlClient;
+using System.Data;
+using System.Linq;
 using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
@@ -8,6 +9,7 @@ using System.Threading;
 using Agas_Common.Log;
 using Agas_Common.Peripherals;
 using Agas_Common.Shares;
+using Agas_DbSqlLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -74,13 +76,10 @@ namespace Agas_ApiInOutLib
                     case "60": return "00^^" + Batch(strPayload);
                     case "61":
                         string[] arrLog = strPayload.Split('|');
-                        return "00^^" + Read(GloValue.Station.strConnectCHXD,
-                            "SELECT TOP 2000 * FROM TankLog WHERE TankId = @TankId AND AYDate BETWEEN @Start AND @End ORDER BY AYDate DESC",
-                            new SqlParameter("@Start", long.Parse(arrLog[0])), new SqlParameter("@End", long.Parse(arrLog[1])),
-                            new SqlParameter("@TankId", long.Parse(arrLog[2])));
+                        return "00^^" + Read("CHXD", "SELECT TOP 2000 * FROM TankLog WHERE TankId = @p2 AND AYDate BETWEEN @p0 AND @p1 ORDER BY AYDate DESC",
+                            long.Parse(arrLog[0]), long.Parse(arrLog[1]), long.Parse(arrLog[2]));
                     case "62":
-                        return "00^^" + Read(GloValue.Station.strConnectMD, "SELECT * FROM CalBarem WHERE TankId = @TankId ORDER BY High",
-                            new SqlParameter("@TankId", long.Parse(strPayload)));
+                        return "00^^" + Read("MD", "SELECT * FROM CalBarem WHERE TankId = @p0 ORDER BY High", long.Parse(strPayload));
                 }
                 return GloValue.CodeStatus.intErrData + "^^Khong ho tro chuc nang " + arrReq[2];
             }
@@ -140,17 +139,6 @@ namespace Agas_ApiInOutLib
             return sb.Append('|').Append(GloValue.Station.strListPumpId).Append('|').Append(GloValue.Station.strListTankId).ToString();
         }
 
-        static string Connect(string strSchema)
-        {
-            switch (strSchema.Trim().ToUpper())
-            {
-                case "MD": return GloValue.Station.strConnectMD;
-                case "CHXD": return GloValue.Station.strConnectCHXD;
-                case "KTMS": return GloValue.Station.strConnectKTMS;
-            }
-            throw new ArgumentException("Schema khong hop le: " + strSchema);
-        }
-
         // GasStation|sql|schema, split at the first and the last '|' (the SQL may hold '|').
         static void SplitCommand(string strPayload, out string strSql, out string strSchema)
         {
@@ -165,31 +153,25 @@ namespace Agas_ApiInOutLib
         {
             string strSql, strSchema;
             SplitCommand(strPayload, out strSql, out strSchema);
-            return Read(Connect(strSchema), strSql);
+            return Read(strSchema, strSql);
         }
 
-        // The first result set with columns, as a JSON array of objects.
-        static string Read(string strConnect, string strSql, params SqlParameter[] pars)
+        // The rows as a JSON array of objects (column -> value, SQL NULL as "Null").
+        static string Read(string strSchema, string strSql, params object[] para)
         {
-            using (SqlConnection conn = new SqlConnection(strConnect))
-            using (SqlCommand cmd = new SqlCommand(strSql, conn))
+            string strErr = "";
+            DataTable dt = DbSqlCls.ExecuteReader(strSchema, strSql, ref strErr, para);
+            if (dt == null)
+                throw new Exception(strErr);
+            JArray jArray = new JArray();
+            foreach (DataRow row in dt.Rows)
             {
-                cmd.Parameters.AddRange(pars);
-                conn.Open();
-                JArray jArray = new JArray();
-                using (SqlDataReader rd = cmd.ExecuteReader())
-                {
-                    while (rd.FieldCount == 0 && rd.NextResult()) { }
-                    while (rd.FieldCount > 0 && rd.Read())
-                    {
-                        JObject jRow = new JObject();
-                        for (int i = 0; i < rd.FieldCount; i++)
-                            jRow[rd.GetName(i)] = rd.IsDBNull(i) ? new JValue("Null") : JToken.FromObject(rd.GetValue(i));
-                        jArray.Add(jRow);
-                    }
-                }
-                return jArray.ToString(Formatting.None);
+                JObject jRow = new JObject();
+                foreach (DataColumn col in dt.Columns)
+                    jRow[col.ColumnName] = row.IsNull(col) ? new JValue("Null") : JToken.FromObject(row[col]);
+                jArray.Add(jRow);
             }
+            return jArray.ToString(Formatting.None);
         }
 
         // Items "index#;statement" separated by ",;", run in one transaction; answers how many ran.
@@ -197,22 +179,12 @@ namespace Agas_ApiInOutLib
         {
             string strItems, strSchema;
             SplitCommand(strPayload, out strItems, out strSchema);
-            int intCount = 0;
-            using (SqlConnection conn = new SqlConnection(Connect(strSchema)))
-            {
-                conn.Open();
-                using (SqlTransaction tran = conn.BeginTransaction())
-                {
-                    foreach (string strItem in strItems.Split(new[] { ",;" }, StringSplitOptions.RemoveEmptyEntries))
-                    {
-                        int i = strItem.IndexOf("#;", StringComparison.Ordinal);
-                        using (SqlCommand cmd = new SqlCommand(i < 0 ? strItem : strItem.Substring(i + 2), conn, tran))
-                            cmd.ExecuteNonQuery();
-                        intCount++;
-                    }
-                    tran.Commit();
-                }
-            }
+            string[] arrSql = strItems.Split(new[] { ",;" }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(s => s.Substring(s.IndexOf("#;", StringComparison.Ordinal) + 2)).ToArray();
+            string strErr = "";
+            int intCount = DbSqlCls.ExecuteNonQueryTrans(strSchema, arrSql, ref strErr);
+            if (intCount < 0)
+                throw new Exception(strErr);
             return intCount.ToString();
         }
     }
