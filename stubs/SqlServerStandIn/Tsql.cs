@@ -608,7 +608,7 @@ partial class Session
         int n = r.FieldCount;
         if (n == 0) { Done(0, 0, 0); return; }
         var names = new string[n]; var dt = new string[n];
-        for (int i = 0; i < n; i++) { names[i] = r.GetName(i).IndexOfAny("()'*+-/%|, ".ToCharArray()) >= 0 || char.IsDigit(r.GetName(i)[0]) ? "" : r.GetName(i); try { dt[i] = r.GetDataTypeName(i); } catch (Exception) { dt[i] = "BLOB"; } }
+        for (int i = 0; i < n; i++) { names[i] = r.GetName(i); if (names[i].IndexOfAny("()'*+-/%|, ".ToCharArray()) >= 0 || names[i].Length > 0 && char.IsDigit(names[i][0])) names[i] = ""; try { dt[i] = r.GetDataTypeName(i); } catch (Exception) { dt[i] = "BLOB"; } }
         var rows = new List<object[]>();
         while (r.Read()) { var o = new object[n]; r.GetValues(o); rows.Add(o); }
         var k = new char[n]; var sc = new int[n];
