@@ -58,7 +58,7 @@ namespace PumpService
             string strInitpump = ReadTxt(AppDomain.CurrentDomain.BaseDirectory + "\\updatedprogress.txt");
             if(!string.IsNullOrEmpty(strInitpump)){
                 if(strInitpump=="7"){
-                    string strPumpConfig = ReadTxt(AppDomain.CurrentDomain.BaseDirectory + "\\PumpConfig.txt");
+                    string strPumpConfig = ReadTxt(AppDomain.CurrentDomain.BaseDirectory + "\\pumpconfig.txt");
                     string strPumpPrice = ReadTxt(AppDomain.CurrentDomain.BaseDirectory + "\\pumpprice.txt");
                     if (!string.IsNullOrEmpty(strPumpConfig) & !string.IsNullOrEmpty(strPumpPrice))
                     {
