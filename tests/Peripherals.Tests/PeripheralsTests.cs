@@ -25,13 +25,15 @@ namespace Peripherals.Tests
         static readonly string strStandIn = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PeripheralStandIn.exe");
         readonly string strDir = Path.Combine(Path.GetTempPath(), "periph" + Guid.NewGuid().ToString("N"));
         readonly AgasGatewayXpService svc = new AgasGatewayXpService();
-        Process standIn;
+        readonly System.Collections.Generic.List<Process> standIns = new System.Collections.Generic.List<Process>();
 
         public PeripheralsTests()
         {
             Directory.CreateDirectory(strDir);
             Invoke("DefineCodeStatus");
             Invoke("DefinePosCode");
+            // No database unless a test starts one (one test's stand-in must not be waited for by the next).
+            Agas_DbSqlLib.DbSqlCls.DbSqlClsParam("", "", "");
             GloValue.Station.PumpId = new long[] { 1, 2 };
             GloValue.Station.strListPumpId = "1;2";
             GloValue.Station.TotalPump = 2;
@@ -141,6 +143,45 @@ namespace Peripherals.Tests
         }
 
         [Fact]
+        public void SendMail_MailsTheNewEventsWithEmailCodes_ToTheMailLink()
+        {
+            int intSqlPort = FreePort(), intMailPort = FreePort();
+            string strRoot = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(strRoot, "GasStation.sln"))) strRoot = Path.GetDirectoryName(strRoot);
+            StartStandIn("dotnet", "\"" + Path.Combine(strRoot, "stubs", "SqlServerStandIn", "bin", "Debug", "net10.0", "SqlServerStandIn.dll") + "\" 127.0.0.1 " + intSqlPort + " sql");
+            string strServer = "Data Source=127.0.0.1," + intSqlPort + ";";
+            for (int i = 0; ; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", intSqlPort)) break; }
+                catch (SocketException) { if (i > 100) throw; Thread.Sleep(200); }
+            }
+            // The installer's scripts, run as 006 runs them: statements split on ';', lines joined with spaces.
+            using (var conn = new System.Data.SqlClient.SqlConnection(strServer + "user id=sa;password=sa;"))
+            {
+                conn.Open();
+                foreach (string strScript in new[] { "SQLSystem", "MD_DbAgas", "CHXD_DbAgas", "SQLUser" })
+                {
+                    string strText = string.Join(" ", File.ReadAllLines(Path.Combine(strRoot, "006_SetUpAgas2", "FileSystems", strScript + ".txt")));
+                    foreach (string strSql in strText.Split(';').Where(q => q.Trim() != "")) new System.Data.SqlClient.SqlCommand(strSql, conn).ExecuteNonQuery();
+                }
+            }
+            Agas_DbSqlLib.DbSqlCls.DbSqlClsParam(strServer + "user id=MD;password=Agas@123;Initial Catalog=GasStation", strServer + "user id=CHXD;password=Agas@123;Initial Catalog=GasStation", "");
+            GloValue.Station.strEmailCode = "5000;5003";
+            GloValue.Station.strLinkEmailServer = "http://127.0.0.1:" + intMailPort + "/";
+            string strRecord = StartStandIn("mono", strStandIn + " http " + intMailPort + " RECORD");
+            svc.LoadSendMailParam();
+            Component<Agas_SendMailLib.SendMailCls>("sendMailCls").Start();
+            Thread.Sleep(3000);
+            Agas_Common.Log.EventTextLog.WriteToEventlog("Ro ri be ", "1: 120", GloValue.CodeStatus.intAgas5003TankLeak, "", "", true);
+            Agas_Common.Log.EventTextLog.WriteToEventlog("CPU su dung (%)", "40", GloValue.CodeStatus.intAgas6007CPUusage, "", "", true);
+
+            string strMail = WaitRecord(strRecord, "Ro ri be");
+            Assert.Contains("{\"station\":\"CH01|Cua hang 1\",\"stationcode\":\"CH01\",\"stationname\":\"Cua hang 1\",\"data\":[{\"i\":", strMail);
+            Assert.Contains("\"eventcode\":5003,", strMail);
+            Assert.Contains("\"title\":\"Ro ri be \",\"detail\":\"1: 120\"}]}", strMail);
+        }
+
+        [Fact]
         public void ECInfor_WritesSerialAndSystemFiguresToTheEventLog()
         {
             string strLog = Path.Combine(Application.StartupPath, "TankPumpInventory", "Log", "EventLog_" + DateTime.Now.ToString("yyyyMMdd") + ".txt");
@@ -158,7 +199,10 @@ namespace Peripherals.Tests
 
         public void Dispose()
         {
-            try { standIn?.Kill(); } catch (Exception) { }
+            foreach (Process standIn in standIns)
+            {
+                try { standIn.Kill(); standIn.WaitForExit(5000); } catch (Exception) { }
+            }
             try { Directory.Delete(strDir, true); } catch (Exception) { }
         }
 
@@ -187,7 +231,7 @@ namespace Peripherals.Tests
             ProcessStartInfo start = new ProcessStartInfo(strFile, strArgs.Replace("RECORD", strRecord)) { UseShellExecute = false };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.WorkingDirectory = strDir;
-            standIn = Process.Start(start);
+            standIns.Add(Process.Start(start));
             return strRecord;
         }
 
