@@ -68,7 +68,7 @@ namespace Agas_Common.Peripherals
                             }
                             catch (Exception ex)
                             {
-                                errorTextLog.WriteToErrorLog(strWhere + ".Session", ex.Message, ex.Source, ex.InnerException?.ToString());
+                                LogError(strWhere + ".Session", ex);
                             }
                         });
                         session.IsBackground = true;
@@ -76,7 +76,7 @@ namespace Agas_Common.Peripherals
                     }
                     catch (Exception ex)
                     {
-                        errorTextLog.WriteToErrorLog(strWhere + ".Accept", ex.Message, ex.Source, ex.InnerException?.ToString());
+                        LogError(strWhere + ".Accept", ex);
                         Thread.Sleep(1000);
                     }
                 }
@@ -84,6 +84,15 @@ namespace Agas_Common.Peripherals
             thread.IsBackground = true;
             thread.Start();
             return listener;
+        }
+
+        /// <summary>Error log line; not for the abort that ends the threads when the service stops.</summary>
+        static void LogError(string strWhere, Exception ex)
+        {
+            if (!(ex is ThreadAbortException))
+            {
+                errorTextLog.WriteToErrorLog(strWhere, ex.Message, ex.Source, ex.InnerException?.ToString());
+            }
         }
 
         /// <summary>True when the reply is JSON with statuscode "00".</summary>
@@ -140,7 +149,7 @@ namespace Agas_Common.Peripherals
                     {
                         if (!bError)
                         {
-                            errorTextLog.WriteToErrorLog(strWhere, ex.Message, ex.Source, ex.InnerException?.ToString());
+                            LogError(strWhere, ex);
                         }
                         bError = true;
                     }

@@ -1,7 +1,7 @@
 /*
- * PriceSignCls: listens on Port (200) for the LED price board; JSON + EOT. When a board connects, and again each
- * time a price changes (checked every second), the gateway sends the current prices of GloValue.Pumps (ReadPumpPrice /
- * CheckPrice):
+ * PriceSignCls: listens on Port (200) for the LED price board; JSON + EOT. When a board connects, again each time
+ * a price changes (checked every second) and at least once a minute (so a board that left is noticed), the gateway
+ * sends the current prices of GloValue.Pumps (ReadPumpPrice / CheckPrice):
  *   {"apiname":"pricesign","stationcode":"..","data":[{"pumpid":1,"pumpname":"..","price":21000}]}
  *   <- {"apiname":"pricesign","statuscode":"00"}      (the board's answer; anything else: sent again next second)
  * The connection stays open; the board closing it ends the session.
@@ -33,12 +33,13 @@ namespace Agas_PriceSign
         void Session(Stream stream)
         {
             string strSent = "";
+            DateTime dtSent = DateTime.MinValue;
             while (true)
             {
                 string strPrice = new JObject(new JProperty("apiname", "pricesign"), new JProperty("stationcode", GloValue.Station.strStationCode),
                     new JProperty("data", new JArray(GloValue.Pumps.ToList().Select(p => new JObject(new JProperty("pumpid", p.Key),
                     new JProperty("pumpname", p.Value.PumpName), new JProperty("price", p.Value.Price)))))).ToString(Newtonsoft.Json.Formatting.None);
-                if (strPrice != strSent)
+                if (strPrice != strSent || (DateTime.Now - dtSent).TotalSeconds >= 60)
                 {
                     EotSck.Write(stream, strPrice);
                     string strRep = EotSck.Read(stream);
@@ -49,6 +50,7 @@ namespace Agas_PriceSign
                     if (EotSck.StatusOk(strRep))
                     {
                         strSent = strPrice;
+                        dtSent = DateTime.Now;
                     }
                 }
                 Thread.Sleep(1000);
