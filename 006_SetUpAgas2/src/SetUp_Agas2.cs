@@ -691,7 +691,7 @@ namespace SetUp_Agas2
             bool result = false;
             try
             {
-                string ServicePath = @strAgasDir + "\\TankService\\TankService.exe";
+                string ServicePath = @strAgasDir + "\\TankService\\Tankservice.exe";
                 if (File.Exists(ServicePath))
                 {
                     string strArguments = @"/c sc create" + " TankService" + " binPath= " + ServicePath + " start=" + " auto";
