@@ -753,6 +753,7 @@ namespace Tankservice
             config.AppSettings.Settings[key].Value = value;
             config.Save(ConfigurationSaveMode.Modified);
             ConfigurationManager.RefreshSection("appSettings");
+            MonoHost.RefreshAppSettings();
         }
         private bool Checktankdata(int total, List<tcfg_rq_data> datalist)
         {

@@ -101,6 +101,7 @@ namespace Tankservice
                     serialPort.StopBits = System.IO.Ports.StopBits.One;
                     serialPort.Handshake = System.IO.Ports.Handshake.None;
                     serialPort.Open();
+                    MonoHost.StartDataPump(serialPort);
                     bopen_comport = true;
                 }
                 catch (Exception ex7)
@@ -181,6 +182,7 @@ namespace Tankservice
                 serialPort.StopBits = System.IO.Ports.StopBits.One;
                 serialPort.Handshake = System.IO.Ports.Handshake.None;
                 serialPort.Open();
+                MonoHost.StartDataPump(serialPort);
                 bopen_comport = true;
                 NoOfTankVeederRoot = Int32.Parse(ConfigurationManager.AppSettings["NoOfTankVeederRoot"].ToString());
                 // Resets every slot up to 12, not just configured ones, so all tanks start again
