@@ -1,7 +1,7 @@
 using System;
 using System.Data;
-using System.Linq;
 using System.Globalization;
+using System.Linq;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
@@ -57,7 +57,7 @@ namespace Agas_ApiInOutLib
             }
         }
 
-        public string Answer(string strRequest)
+        string Answer(string strRequest)
         {
             string[] arrReq = strRequest.Split(new[] { "^^" }, 4, StringSplitOptions.None);
             if (arrReq.Length < 3)

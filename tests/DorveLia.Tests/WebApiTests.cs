@@ -224,7 +224,7 @@ public class WebApiTests : IClassFixture<Gateway>
             var barem = new BaremController();
             barem.ViewBarem(new TankBaremModel { tankId = 1 });
             Assert.Equal("Sai AuthKey", barem.ViewData["idError"]);
-            Assert.Equal("310^^Sai AuthKey", gateway.Api.Answer("1^^AGAS-DEMO-KEY^^37^^"));
+            Assert.Equal("310^^Sai AuthKey", Send(1, "37^^"));
         }
         finally
         {
@@ -252,19 +252,27 @@ public class WebApiTests : IClassFixture<Gateway>
         }
     }
 
+    // One request through the web's own client, the raw reply.
+    static string Send(int intGroup, string strMessage)
+    {
+        string strErr = "";
+        string strReply = Galdevio_Sck.GaldevioSck.SendMessage(intGroup, "127.0.0.1", int.Parse(ConfigurationManager.AppSettings["GaldevioPort"]), strMessage, "AGAS-DEMO-KEY", 5, 30, true, ref strErr);
+        Assert.Equal("", strErr);
+        return strReply;
+    }
+
     [Fact]
     public void RecordsAndErrorRepliesOfTheApi()
     {
-        ApiInOutCls api = gateway.Api;
-        Assert.Equal("00^^Pump 1|3|12.5|293750|23500|1|410,;,;", api.Answer("2^^AGAS-DEMO-KEY^^36^^1|7"));
-        Assert.Equal("00^^Tank 2|1200|15.5|29.25|7872.5|0|0|420|2,;", api.Answer("3^^AGAS-DEMO-KEY^^35^^2"));
-        Assert.Equal("00^^2|2|1|1|2|2|1;2|1;2", api.Answer("1^^AGAS-DEMO-KEY^^37^^"));
+        Assert.Equal("00^^Pump 1|3|12.5|293750|23500|1|410,;,;", Send(2, "36^^1|7"));
+        Assert.Equal("00^^Tank 2|1200|15.5|29.25|7872.5|0|0|420|2,;", Send(3, "35^^2"));
+        Assert.Equal("00^^2|2|1|1|2|2|1;2|1;2", Send(1, "37^^"));
         Assert.Equal("00^^[{\"C\":\"ListTankId\",\"SysValue\":\"1;2\",\"ParamClass\":1}]",
-            api.Answer("1^^AGAS-DEMO-KEY^^59^^GasStation|SELECT C, SysValue, ParamClass FROM Sysparams WHERE C = 'ListTankId'|MD"));
-        Assert.StartsWith("312^^", api.Answer("1^^AGAS-DEMO-KEY^^59^^GasStation|SELECT * FROM NoSuchTable|MD"));
-        Assert.StartsWith("312^^", api.Answer("1^^AGAS-DEMO-KEY^^58^^"));
+            Send(1, "59^^GasStation|SELECT C, SysValue, ParamClass FROM Sysparams WHERE C = 'ListTankId'|MD"));
+        Assert.StartsWith("312^^", Send(1, "59^^GasStation|SELECT * FROM NoSuchTable|MD"));
+        Assert.StartsWith("312^^", Send(1, "58^^"));
         // A failing statement rolls the whole batch back.
-        Assert.StartsWith("312^^", api.Answer("1^^AGAS-DEMO-KEY^^60^^GasStation|1#;UPDATE Sysparams SET SysValue = 'x' WHERE C = 'StationCode',;2#;UPDATE NoSuchTable SET A = 1|MD"));
-        Assert.Equal("00^^[{\"SysValue\":\"CHXD01\"}]", api.Answer("1^^AGAS-DEMO-KEY^^59^^GasStation|SELECT SysValue FROM Sysparams WHERE C = 'StationCode'|MD"));
+        Assert.StartsWith("312^^", Send(1, "60^^GasStation|1#;UPDATE Sysparams SET SysValue = 'x' WHERE C = 'StationCode',;2#;UPDATE NoSuchTable SET A = 1|MD"));
+        Assert.Equal("00^^[{\"SysValue\":\"CHXD01\"}]", Send(1, "59^^GasStation|SELECT SysValue FROM Sysparams WHERE C = 'StationCode'|MD"));
     }
 }
