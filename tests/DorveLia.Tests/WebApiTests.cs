@@ -183,7 +183,8 @@ public class WebApiTests : IClassFixture<Gateway>
         Assert.Contains(measured.Rows.Cast<DataRow>(), r => Convert.ToInt32(r["High"]) == 1500 && r["strTotal"].ToString().StartsWith("1|1|1000000"));
 
         string strCsv = @"C:\CHXDTCTY\CalBarem\CalbaremBe1.csv";
-        Directory.CreateDirectory(Path.GetDirectoryName(strCsv));
+        // With MONO_IOMAP the backslashes are folders (C:/CHXDTCTY/CalBarem under the current folder), else one file name.
+        if (Path.GetDirectoryName(strCsv) != "") Directory.CreateDirectory(Path.GetDirectoryName(strCsv));
         File.Delete(strCsv);
         var barem = new BaremController();
         var model = new TankBaremModel { tankId = 1 };
