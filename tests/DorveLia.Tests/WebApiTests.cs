@@ -50,9 +50,9 @@ public class Gateway : IDisposable
                 foreach (string strSql in File.ReadAllText(Path.Combine(strRoot, "006_SetUpAgas2", "FileSystems", strFile + ".txt"))
                     .Replace("\r", " ").Replace("\n", " ").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Where(s => s.Trim() != ""))
                     new SqlCommand(strSql, conn).ExecuteNonQuery();
-            // Test data: the gateway's API port, and a tank 1 table that starts at 10 (VerifyCalbarem reads slot i-1).
+            // Test data: the gateway's API port.
             new SqlCommand("UPDATE GasStation.MD.Sysparams SET SysValue = '" + ConfigurationManager.AppSettings["GaldevioPort"]
-                + "' WHERE C = 'TcpIpPort'; DELETE FROM GasStation.MD.Barem WHERE TankId = 1 AND High = 0", conn).ExecuteNonQuery();
+                + "' WHERE C = 'TcpIpPort'", conn).ExecuteNonQuery();
         }
         string strConn = "Data Source = 127.0.0.1," + intPort + " ;user id = {0} ;password = Agas@123 ;Initial Catalog = GasStation";
         DbSqlCls.DbSqlClsParam(string.Format(strConn, "MD"), string.Format(strConn, "CHXD"), string.Format(strConn, "MD"));
