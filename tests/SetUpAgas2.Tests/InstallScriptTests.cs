@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
+using System.Threading;
 using System.Reflection;
 using System.Windows.Forms;
 using AddOnCommon;
@@ -10,19 +13,20 @@ using Xunit;
 public class InstallScriptTests : IClassFixture<SqlStandIn>
 {
     const BindingFlags NonPublic = BindingFlags.NonPublic | BindingFlags.Instance;
-    static readonly string strScripts = Path.Combine(SqlStandIn.strRoot, "006_SetUpAgas2", "FileSystems");
     readonly SqlStandIn db;
 
     public InstallScriptTests(SqlStandIn db) { this.db = db; }
 
-    /// <summary>Install's worker as the button starts it (after Load), on the shipped scripts; returns the log.</summary>
+    /// <summary>Install's worker as the button starts it (after Load), from SetUp_Agas2's build output; returns the log.</summary>
     static string Install(string strConn, out bool bInstallResult)
     {
         using (var form = new SetUp_Agas2.SetUp_Agas2())
         {
             Type t = form.GetType();
+            string strSetUpDir = Path.Combine(SqlStandIn.strRoot, "006_SetUpAgas2", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48");
             t.GetMethod("SetUp_Agas2_Load", NonPublic).Invoke(form, new object[] { null, EventArgs.Empty });
-            t.GetField("strFileSystemsDir", NonPublic).SetValue(form, strScripts);
+            t.GetField("strSetUpDir", NonPublic).SetValue(form, strSetUpDir);
+            t.GetField("strFileSystemsDir", NonPublic).SetValue(form, Path.Combine(strSetUpDir, "FileSystems"));
             t.GetField("strConn", NonPublic).SetValue(form, strConn);
             t.GetMethod("BackgroundWorkerSetUp_DoWork", NonPublic).Invoke(form, new object[] { null, null });
             bInstallResult = (bool)t.GetField("bInstallResult", NonPublic).GetValue(form);
@@ -30,26 +34,50 @@ public class InstallScriptTests : IClassFixture<SqlStandIn>
         }
     }
 
-    [Fact]
-    public void InstallRunsTheFiveScriptsAndASecondInstallStopsAtTheFirst()
+    static bool Answers(int intPort)
     {
-        string strLog = Install(db.Conn(), out bool bResult);
-        int intPos = 0;
-        foreach (string strStep in new[] { "SQLSystem", "MDDbAgas", "CHXDDbAgas", "SQLUser", "DataInit" })
-        {
-            int intNext = strLog.IndexOf(" " + strStep + " Successful", intPos);
-            Assert.True(intNext >= intPos, strStep + " missing in: " + strLog);
-            intPos = intNext;
-        }
-        Assert.Equal(2, Convert.ToInt32(db.Scalar("select count(*) from GasStation.MD.Pump")));
-        Assert.Equal(3, Convert.ToInt32(db.Scalar("select count(*) from GasStation.CHXD.Unitlog")));
-        Assert.Contains(" Not Exists : ", strLog);
-        Assert.False(bResult);
+        for (int i = 0; i < 50; i++, Thread.Sleep(200))
+            try { using (new TcpClient("127.0.0.1", intPort)) return true; } catch (SocketException) { }
+        return false;
+    }
 
-        strLog = Install(db.Conn(), out bResult);
-        Assert.Contains(" Runscript: ", strLog);
-        Assert.DoesNotContain("Successful", strLog);
-        Assert.False(bResult);
+    [Fact]
+    public void InstallSetsUpTheStationAndASecondInstallStopsAtTheFirstStep()
+    {
+        // The install lands in C:/CHXDTCTY under the current folder (prepared by installdir.sh); stubs/ScStandIn/cmd.exe stands in for sc.
+        string strHome = Path.Combine(Path.GetTempPath(), "setup-" + Guid.NewGuid().ToString("N")), strCwd = Environment.CurrentDirectory;
+        Directory.CreateDirectory(strHome);
+        Environment.CurrentDirectory = strHome;
+        Process.Start(new ProcessStartInfo("bash", Path.Combine(SqlStandIn.strRoot, "stubs", "ScStandIn", "installdir.sh")) { UseShellExecute = false }).WaitForExit();
+        Environment.SetEnvironmentVariable("SC_STANDIN_DIR", Path.Combine(strHome, "sc"));
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(SqlStandIn.strRoot, "stubs", "ScStandIn") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        try
+        {
+            string strLog = Install(db.Conn(), out bool bResult);
+            int intPos = 0;
+            foreach (string strStep in new[] { "SQLSystem", "MDDbAgas", "CHXDDbAgas", "SQLUser", "DataInit", "Copy File Applications",
+                "CreatService PumpService", "CreatService TankService", "CreatService AgasGatewaySvc", "Start PumpService", "Start TankService", "Start AgasGatewaySvc" })
+            {
+                int intNext = strLog.IndexOf(" " + strStep + " Successful", intPos);
+                Assert.True(intNext >= intPos, strStep + " missing in: " + strLog);
+                intPos = intNext;
+            }
+            Assert.True(bResult);
+            Assert.Equal(2, Convert.ToInt32(db.Scalar("select count(*) from GasStation.MD.Pump")));
+            Assert.True(Answers(60001) && Answers(60002) && Answers(60005));
+
+            strLog = Install(db.Conn(), out bResult);
+            Assert.Contains(" Runscript: ", strLog);
+            Assert.DoesNotContain("Successful", strLog);
+            Assert.False(bResult);
+        }
+        finally
+        {
+            foreach (string strLock in Directory.GetFiles(strHome, "*.lock", SearchOption.AllDirectories))
+                try { Process.Start("kill", File.ReadAllText(strLock).Trim()).WaitForExit(); } catch (IOException) { }
+            Environment.CurrentDirectory = strCwd;
+            try { Directory.Delete(strHome, true); } catch (IOException) { }
+        }
     }
 
     [Fact]

@@ -16,7 +16,8 @@ public class SqlStandIn : IDisposable
     readonly string strDataDir = Path.Combine(Path.GetTempPath(), "sqlstandin-" + Guid.NewGuid().ToString("N"));
     public int intPort;
 
-    public SqlStandIn() : this(14391) { }
+    /// <summary>On the port the gateway's Config.xml names (the installed gateway reads its settings there).</summary>
+    public SqlStandIn() : this(14330) { }
 
     protected SqlStandIn(int port)
     {
