@@ -282,7 +282,9 @@ namespace Agas_Common.Shares
         /// <summary>WsCloseDate = close of the last work shift opened at or before lAydate (CHXD WorkShift).</summary>
         public static void ReadWorkShift(long lAydate)
         {
-            DataTable dt = Read("CHXD", "SELECT TOP 1 CloseDate FROM WorkShift WHERE OpenDate <= @p0 ORDER BY OpenDate DESC", "ReadWorkShift", lAydate);
+            // Called every second while no shift is open: a database outage is logged by the start retry, not here.
+            string strErr = "";
+            DataTable dt = DbSqlCls.ExecuteReader("CHXD", "SELECT TOP 1 CloseDate FROM WorkShift WHERE OpenDate <= @p0 ORDER BY OpenDate DESC", ref strErr, lAydate);
             if (dt != null && dt.Rows.Count > 0) GloValue.Station.WsCloseDate = (long)Dbl(dt.Rows[0][0]);
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using Agas_Common.Shares;
 
 namespace Agas_DbSqlLib
 {
@@ -22,11 +23,12 @@ namespace Agas_DbSqlLib
 
         public static string GetConnect(string strSchema)
         {
+            // Before Start hands the strings over (the start event in OnStart), the station's own ones are used.
             switch ((strSchema ?? "").Trim().ToUpper())
             {
-                case "CHXD": return strConnectCHXD;
-                case "KTMS": return strConnectKTMS;
-                default: return strConnectMD;
+                case "CHXD": return strConnectCHXD ?? GloValue.Station.strConnectCHXD;
+                case "KTMS": return strConnectKTMS ?? GloValue.Station.strConnectKTMS;
+                default: return strConnectMD ?? GloValue.Station.strConnectMD;
             }
         }
 

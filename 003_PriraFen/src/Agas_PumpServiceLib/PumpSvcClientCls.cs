@@ -98,7 +98,7 @@ namespace Agas_PumpServiceLib
                 JObject rep = JObject.Parse(strRep);
                 if ((string)rep["apiname"] != "unitlog") return rep;
                 SaveUnitlog(rep["data"] as JArray);
-                link.Send("{\"apiname\":\"unitlog\",\"statuscode\":\"00\"}");
+                link.Send("{\"apiname\":\"unitlog\",\"statuscode\":\"00\"}", true);
             }
             return null;
         }
@@ -153,7 +153,7 @@ namespace Agas_PumpServiceLib
                 }
                 if (strFlag != strFlagSent)
                 {
-                    link.Send(strFlag);
+                    link.Send(strFlag, true);
                     strFlagSent = strFlag;
                 }
                 if (InbFlagPumpControl && Ok(Call(Json(new { apiname = "pumpcontrol", type = InTypeStartStop.ToString(), checkstatus = "1" }))))

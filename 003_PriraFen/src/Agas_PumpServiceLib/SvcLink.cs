@@ -40,13 +40,16 @@ namespace Agas_PumpServiceLib
             bNewConnection = true;
         }
 
-        public void Send(string strMsg)
+        /// <summary>Sends one message; bNoReply waits a little after it, because PumpService drops a second message that
+        /// arrives in the same read as one it does not answer.</summary>
+        public void Send(string strMsg, bool bNoReply = false)
         {
             try
             {
                 Connect();
                 byte[] bData = Encoding.UTF8.GetBytes(strMsg + (char)4);
                 ns.Write(bData, 0, bData.Length);
+                if (bNoReply) System.Threading.Thread.Sleep(300);
             }
             catch (Exception)
             {

@@ -90,15 +90,14 @@ namespace Agas_TankServiceLib
             {
                 long[] lTankId = InTankId;
                 if (link == null || lTankId == null || strConfig == "") return;
-                if (link.bNewConnection)
-                {
-                    link.bNewConnection = false;
-                    strConfigAccepted = "";
-                }
-                if (strConfig != strConfigAccepted)
+                // A new connection may be a restarted service: the configuration goes again.
+                if (strConfig != strConfigAccepted || link.bNewConnection)
                 {
                     string strSend = strConfig;
-                    if ((string)JObject.Parse(link.Request(strSend, 3000))["statuscode"] == "00")
+                    string strStatus = (string)JObject.Parse(link.Request(strSend, 3000))["statuscode"];
+                    link.bNewConnection = false;
+                    strConfigAccepted = "";
+                    if (strStatus == "00")
                     {
                         strConfigAccepted = strSend;
                         EventTextLog.WriteToEventlog("Ket noi TankService ", "Nap cau hinh be: " + string.Join(";", lTankId), GloValue.CodeStatus.intAgas1003TankConnectOK, "", "", true);
