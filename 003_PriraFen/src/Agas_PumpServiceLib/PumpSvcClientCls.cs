@@ -188,14 +188,14 @@ namespace Agas_PumpServiceLib
             {
                 link?.Close();
                 GloValue.Station.bCheckAllPumpIdle = false;
-                foreach (PumpParam pump in GloValue.Pumps.Values.ToArray())
-                {
-                    pump.CommStatus = 1;
-                    pump.CodeStatus = GloValue.CodeStatus.intPumpTimeOut;
-                }
                 if (!bConnectError)
                 {
                     bConnectError = true;
+                    foreach (PumpParam pump in GloValue.Pumps.Values.ToArray())
+                    {
+                        pump.CommStatus = 1;
+                        pump.CodeStatus = GloValue.CodeStatus.intPumpTimeOut;
+                    }
                     errorTextLog.WriteToErrorLog("PumpSvcClientCls.Round", ex.Message, ex.Source, ex.InnerException?.ToString());
                     EventTextLog.WriteToEventlog("Loi ket noi PumpService ", ex.Message, GloValue.CodeStatus.intAgas1004PumpConnectError, "", "", true);
                 }

@@ -126,15 +126,15 @@ namespace Agas_TankServiceLib
             catch (Exception ex)
             {
                 link?.Close();
-                foreach (TankParam tank in GloValue.Tanks.Values.ToArray())
-                {
-                    tank.bComStatus = false;
-                    tank.strComStatus = "1";
-                    tank.strTankStatus = GloValue.CodeStatus.intTankTimeOut.ToString();
-                }
                 if (!bConnectError)
                 {
                     bConnectError = true;
+                    foreach (TankParam tank in GloValue.Tanks.Values.ToArray())
+                    {
+                        tank.bComStatus = false;
+                        tank.strComStatus = "1";
+                        tank.strTankStatus = GloValue.CodeStatus.intTankTimeOut.ToString();
+                    }
                     errorTextLog.WriteToErrorLog("TankCls.Round", ex.Message, ex.Source, ex.InnerException?.ToString());
                     EventTextLog.WriteToEventlog("Loi ket noi TankService ", ex.Message, GloValue.CodeStatus.intAgas1005TankConnectError, "", "", true);
                 }
