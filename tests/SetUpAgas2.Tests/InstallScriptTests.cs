@@ -74,7 +74,13 @@ public class InstallScriptTests : IClassFixture<SqlStandIn>
         finally
         {
             foreach (string strLock in Directory.GetFiles(strHome, "*.lock", SearchOption.AllDirectories))
-                try { Process.Start("kill", File.ReadAllText(strLock).Trim()).WaitForExit(); } catch (IOException) { }
+                try
+                {
+                    var svc = Process.GetProcessById(int.Parse(File.ReadAllText(strLock).Trim()));
+                    Process.Start("kill", svc.Id.ToString()).WaitForExit();
+                    svc.WaitForExit(10000);
+                }
+                catch (Exception) { }
             Environment.CurrentDirectory = strCwd;
             try { Directory.Delete(strHome, true); } catch (IOException) { }
         }
