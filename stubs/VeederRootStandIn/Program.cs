@@ -4,6 +4,7 @@
 // (tank number at 17; height, water, temperature as IEEE-754 hex floats at 50/58/66; serial at 23;
 // six probe temperatures from 103), for the tanks whose values it is given. Fields nothing reads are zeros.
 // Unknown tanks and other requests get no answer, so the service times them out.
+// Each reply goes out after the time it takes at 9600 baud (about 1 ms a character), as on the console's serial port.
 // Usage: mono VeederRootStandIn.exe [--port 10001] [--pty PATH] TANK...
 //   TANK = number,level,water,temperature[,serial[,t1,t2,t3,t4,t5,t6]]   e.g. 1,1500,20,25.5,SN0001
 //   --port 0 turns TCP off; --pty PATH answers on a pty too (one end of a socat pty pair).
@@ -48,7 +49,7 @@ namespace VeederRootStandIn
             }
             if (pty != null)
             {
-                Stream input = new FileStream(pty, FileMode.Open, FileAccess.Read), output = new FileStream(pty, FileMode.Open, FileAccess.Write);
+                Stream input = new FileStream(pty, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), output = new FileStream(pty, FileMode.Open, FileAccess.Write, FileShare.ReadWrite);
                 new Thread(() => Serve(input, output)) { IsBackground = true }.Start();
                 Console.WriteLine("pty " + pty);
             }
@@ -95,6 +96,7 @@ namespace VeederRootStandIn
                         string reply = Reply(request.ToString(1, 4), request.ToString(5, 2));
                         request.Clear();
                         if (reply == null) continue;
+                        Thread.Sleep(reply.Length * 10000 / 9600);
                         byte[] bytes = Encoding.ASCII.GetBytes(reply);
                         output.Write(bytes, 0, bytes.Length);
                         output.Flush();
