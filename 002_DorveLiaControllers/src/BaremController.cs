@@ -121,7 +121,7 @@ namespace DorveLia.Controllers
                 ToCSV(tankBaremModel.dataTable, strPath);
                 ViewData["idError"] = "";
             }
-            return PartialView("CalBaremPartialView");
+            return PartialView("CalBaremPartialView", tankBaremModel);
         }
         [HttpPost]
         public ActionResult SetKPump(TankBaremModel tankBaremModel)

@@ -38,7 +38,7 @@ namespace DorveLia.Controllers
                 string strTotalLogSql = "";
                 if (dianogsticModel.EventCode > 0)
                 {
-                    strTotalLogSql = "Select top 2000 * from EventLog where EventCodeID = " + dianogsticModel.EventCode + " and time between '" + EscapeSqlLiteral(Function.getAydate(dianogsticModel.StartDate)) + "' and '" + EscapeSqlLiteral(Function.getAydate(dianogsticModel.EndDate)) + "' order by i desc";
+                    strTotalLogSql = "Select top 2000 * from EventLog where EventCodeID = " + dianogsticModel.EventCode + " and aydate between '" + EscapeSqlLiteral(Function.getAydate(dianogsticModel.StartDate)) + "' and '" + EscapeSqlLiteral(Function.getAydate(dianogsticModel.EndDate)) + "' order by i desc";
                 }
                 else
                 { 

@@ -187,11 +187,10 @@ public class WebApiTests : IClassFixture<Gateway>
         if (Path.GetDirectoryName(strCsv) != "") Directory.CreateDirectory(Path.GetDirectoryName(strCsv));
         File.Delete(strCsv);
         var barem = new BaremController();
-        var model = new TankBaremModel { tankId = 1 };
-        barem.CalBarem(model);
+        DataTable calBarem = Table(barem.CalBarem(new TankBaremModel { tankId = 1 }));
         Assert.Equal("", barem.ViewData["idError"]);
-        Assert.Equal(200, model.dataTable.Rows.Count);
-        Assert.Equal(Enumerable.Range(1, 200).Select(i => i * 10L), model.dataTable.Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["CalHigh"])));
+        Assert.Equal(200, calBarem.Rows.Count);
+        Assert.Equal(Enumerable.Range(1, 200).Select(i => i * 10L), calBarem.Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["CalHigh"])));
         string[] arrCsv = File.ReadAllLines(strCsv);
         Assert.Equal("TankId,CalHigh,calVolume,Pumpexport1,calvolume2,PumpExport2,calvolume3,PumpExport3", arrCsv[0], true);
         Assert.Equal(201, arrCsv.Length);
