@@ -2,15 +2,18 @@
 // had on this machine. It speaks enough TDS 7.4 for Mono's System.Data.SqlClient: PRELOGIN (encryption not
 // supported), LOGIN7, SQL batch, RPC sp_executesql, transaction-manager requests and ATTENTION, and runs the
 // T-SQL the project sends (Tsql.cs) on SQLite files kept in a folder. No security; one SQLite connection per
-// client connection. Start: SqlServerStandIn [ip] [port] [data folder]   (defaults 127.0.0.1 14330 ./sqldata)
+// client connection. Start: SqlServerStandIn [ip] [port] [data folder] [sa password]   (defaults 127.0.0.1 14330
+// ./sqldata, sa with any password). Logins made by CREATE LOGIN must give their own password.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
 static class Program
 {
+    public static string SaPassword;
     static void Main(string[] a)
     {
+        SaPassword = a.Length > 3 ? a[3] : null;
         var ip = IPAddress.Parse(a.Length > 0 ? a[0] : "127.0.0.1");
         int port = a.Length > 1 ? int.Parse(a[1]) : 14330;
         Eng.Init(a.Length > 2 ? a[2] : "sqldata");
@@ -227,13 +230,21 @@ partial class Session
         string F(int at) => Encoding.Unicode.GetString(d, BitConverter.ToUInt16(d, at), BitConverter.ToUInt16(d, at + 2) * 2);
         Pkt = Math.Clamp(BitConverter.ToInt32(d, 8), 512, 32767);
         string user = F(40), db = F(68);
+        // LOGIN7 carries the password with each byte's nibbles swapped and then XORed with 0xA5.
+        byte[] pw = new byte[BitConverter.ToUInt16(d, 46) * 2];
+        for (int i = 0; i < pw.Length; i++) { int b = d[BitConverter.ToUInt16(d, 44) + i] ^ 0xA5; pw[i] = (byte)((b << 4 | b >> 4) & 0xFF); }
+        string pwd = Encoding.Unicode.GetString(pw);
         try
         {
             Open();
             string defdb = "master";
-            if (!user.Equals("sa", StringComparison.OrdinalIgnoreCase))
+            if (user.Equals("sa", StringComparison.OrdinalIgnoreCase))
             {
-                var o = Q1("SELECT defdb FROM main.sys_logins WHERE name=$a", user);
+                if (Program.SaPassword != null && pwd != Program.SaPassword) { Err(18456, "Login failed for user '" + user + "'."); Done(2, 0, 0); return false; }
+            }
+            else
+            {
+                var o = Q1("SELECT defdb FROM main.sys_logins WHERE name=$a AND ifnull(pwd,'')=$b", user, pwd);
                 if (o == null) { Err(18456, "Login failed for user '" + user + "'."); Done(2, 0, 0); return false; }
                 defdb = Str(o) ?? "master";
             }
