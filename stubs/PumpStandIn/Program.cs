@@ -72,7 +72,7 @@ namespace PumpStandIn
         {
             lock (socats)
             {
-                foreach (Process p in socats) try { p.Kill(); } catch (Exception) { }
+                foreach (Process p in socats) try { Process.Start("kill", p.Id.ToString()).WaitForExit(); } catch (Exception) { }
                 socats.Clear();
             }
         }
@@ -80,6 +80,7 @@ namespace PumpStandIn
         static void StartSerial(string link, List<int> addresses)
         {
             link = Path.GetFullPath(link);
+            File.Delete(link);
             File.Delete(link + ".pump");
             Process socat = Process.Start(new ProcessStartInfo("socat", "pty,link=" + link + ",raw,echo=0 pty,link=" + link + ".pump,raw,echo=0") { UseShellExecute = false });
             lock (socats) socats.Add(socat);

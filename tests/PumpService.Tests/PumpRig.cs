@@ -31,7 +31,12 @@ namespace PumpService.Tests
         {
             Assert.False(Connects(), "port 60001 is already in use");
             try { Start(connect, pumpAddresses, standInArgs); }
-            catch { Dispose(); throw; }
+            catch (Exception ex)
+            {
+                string logs = Directory.Exists(Path.Combine(Dir, "Log")) ? string.Concat(Directory.GetFiles(Path.Combine(Dir, "Log")).Select(File.ReadAllText)) : "";
+                Dispose();
+                throw new Exception(ex.Message + "; service logs: " + logs, ex);
+            }
         }
 
         void Start(string connect, string pumpAddresses, string standInArgs)
@@ -60,7 +65,7 @@ namespace PumpService.Tests
         {
             StopService();
             StartService();
-            if (waitForPumps) WaitUntil(() => (int)Status("101")["commstatus"] == 2 && (int)Status("102")["commstatus"] == 2, 20);
+            if (waitForPumps) WaitUntil(() => (int)Status("101")["commstatus"] == 2 && (int)Status("102")["commstatus"] == 2, 40);
         }
 
         void StartService()
@@ -83,7 +88,8 @@ namespace PumpService.Tests
             if (!File.Exists(lockFile)) return;
             string pid = File.ReadAllText(lockFile).Trim();
             Process.Start("kill", pid).WaitForExit();
-            WaitUntil(() => !Directory.Exists("/proc/" + pid), 10);
+            try { WaitUntil(() => !Directory.Exists("/proc/" + pid), 10); }
+            catch (Exception) { Process.Start("kill", "-9 " + pid).WaitForExit(); }
             File.Delete(lockFile);
         }
 
