@@ -44,8 +44,6 @@ namespace PumpService.Tests
             Directory.CreateDirectory(Dir);
             foreach (string f in new[] { "PumpService.exe", "Newtonsoft.Json.dll" }) File.Copy(Path.Combine(Bin, f), Path.Combine(Dir, f));
             File.Copy("/usr/lib/mono/4.5/mono-service.exe", Path.Combine(Dir, "mono-service.exe"));
-            string shim = Path.GetFullPath(Path.Combine(Bin, "../../../../../stubs/PtyShim/ptyshim.c"));
-            Process.Start(new ProcessStartInfo("gcc", "-shared -fPIC -o " + Dir + "/libptyshim.so " + shim + " -ldl") { UseShellExecute = false }).WaitForExit();
             StartService();
             string[] a = pumpAddresses.Split(',');
             ConfigReply = (string)Call("{'apiname':'pumpconfig','totalpump':'2','pumpcomport':'3','pumpconnect':'" + connect + "','listpump':'101;102','data':[" +
@@ -73,7 +71,7 @@ namespace PumpService.Tests
             ProcessStartInfo start = new ProcessStartInfo("/bin/sh", "-c \"exec mono mono-service.exe -l:svc.lock -d:" + Dir + " PumpService.exe >svc.out 2>&1 </dev/null\"")
             { UseShellExecute = false, WorkingDirectory = Dir };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            start.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Dir, "libptyshim.so");
+            start.EnvironmentVariables["LD_PRELOAD"] = Path.GetFullPath(Path.Combine(Bin, "../../../../../stubs/PtyShim/libptyshim.so"));
             File.Delete(Path.Combine(Dir, "svc.lock"));
             Process.Start(start).Dispose();
             starts++;

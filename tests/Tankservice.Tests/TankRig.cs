@@ -31,7 +31,6 @@ namespace Tankservice.Tests
                 File.Copy(Path.Combine(Root, "007_Tankservice/bin", Configuration, "net48", file), Path.Combine(Dir, file));
             File.Copy(Path.Combine(Root, "007_Tankservice/App.config"), Path.Combine(Dir, "Tankservice.exe.config"));
             File.Copy("/usr/lib/mono/4.5/mono-service.exe", Path.Combine(Dir, "mono-service.exe"));
-            Run("gcc", "-shared -fPIC -o " + Dir + "/libptyshim.so " + Root + "/stubs/PtyShim/ptyshim.c -ldl").WaitForExit();
             WaitForPort(60002, false);
         }
 
@@ -124,7 +123,7 @@ namespace Tankservice.Tests
         {
             ProcessStartInfo start = new ProcessStartInfo(file, args) { UseShellExecute = false, WorkingDirectory = Dir, RedirectStandardOutput = true, RedirectStandardError = true };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            start.EnvironmentVariables["LD_PRELOAD"] = File.Exists(Dir + "/libptyshim.so") ? Dir + "/libptyshim.so" : "";
+            start.EnvironmentVariables["LD_PRELOAD"] = Root + "/stubs/PtyShim/libptyshim.so";
             Process process = Process.Start(start);
             process.OutputDataReceived += delegate { };
             process.ErrorDataReceived += delegate { };
