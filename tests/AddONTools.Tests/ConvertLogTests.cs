@@ -72,7 +72,7 @@ public class ConvertLogTests : IClassFixture<ConvertDb>
     [Fact]
     public void AWrongPasswordOrAMissingConvertLogFails()
     {
-        string strLog = Convert("bFlagConvertUnitlog", db.Conn("nobody"), strAppDir, out bool bResult);
+        string strLog = Convert("bFlagConvertUnitlog", db.Conn("sa", "wrong"), strAppDir, out bool bResult);
         Assert.False(bResult);
         Assert.Contains(" Convert UnitLog Error: ", strLog);
         Assert.Contains(" Convert Unitlog Failed", strLog);

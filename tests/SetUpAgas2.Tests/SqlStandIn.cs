@@ -23,7 +23,7 @@ public class SqlStandIn : IDisposable
     {
         intPort = port;
         string strDll = Path.Combine(strRoot, "stubs", "SqlServerStandIn", "bin", "Debug", "net10.0", "SqlServerStandIn.dll");
-        proc = Process.Start(new ProcessStartInfo("dotnet", "\"" + strDll + "\" 127.0.0.1 " + port + " \"" + strDataDir + "\"") { UseShellExecute = false });
+        proc = Process.Start(new ProcessStartInfo("dotnet", "\"" + strDll + "\" 127.0.0.1 " + port + " \"" + strDataDir + "\" Agas@123") { UseShellExecute = false });
         for (int i = 0; ; i++)
         {
             try { using (new TcpClient("127.0.0.1", port)) break; }
@@ -39,7 +39,7 @@ public class SqlStandIn : IDisposable
     }
 
     /// <summary>The connection string the forms build for 'SQL Server Login'.</summary>
-    public string Conn(string strUid = "sa") => "Data Source = 127.0.0.1," + intPort + "; user id = " + strUid + ";password = Agas@123;";
+    public string Conn(string strUid = "sa", string strPwd = "Agas@123") => "Data Source = 127.0.0.1," + intPort + "; user id = " + strUid + ";password = " + strPwd + ";";
 
     public object Scalar(string strSql)
     {
