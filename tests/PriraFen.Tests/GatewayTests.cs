@@ -4,12 +4,12 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Agas_Common.Log;
 using Agas_Common.Shares;
-using Agas_PumpServiceLib;
-using Agas_WarningLib;
+using Agas_DbSqlLib;
 using PriraFen;
 using Xunit;
 
@@ -23,6 +23,8 @@ public class Db : IDisposable
     public readonly string strDir = Path.Combine(Path.GetTempPath(), "prirafen-" + Guid.NewGuid().ToString("N"));
     readonly List<Process> processes = new List<Process>();
     readonly List<string> locks = new List<string>();
+    public AgasGatewayXpService Gateway;
+    public const BindingFlags bfPrivate = BindingFlags.NonPublic | BindingFlags.Instance;
 
     static string FindRoot()
     {
@@ -77,8 +79,8 @@ public class Db : IDisposable
     {
         for (int i = 0; ; i++)
         {
-            try { using (new System.Net.Sockets.TcpClient("127.0.0.1", intPort)) return; }
-            catch (System.Net.Sockets.SocketException) { if (i > 150) throw; Thread.Sleep(200); }
+            try { using (new TcpClient("127.0.0.1", intPort)) return; }
+            catch (SocketException) { if (i > 150) throw; Thread.Sleep(200); }
         }
     }
 
@@ -93,6 +95,13 @@ public class Db : IDisposable
 
     public void Dispose()
     {
+        // A started gateway's client threads end first, or they go on changing GloValue.
+        foreach (string strField in new[] { "pumpSvcClientCls", "tankCls", "posSvcClientCls", "sendMailCls", "syncLogSvcCls" })
+        {
+            Thread thread = Gateway == null ? null : Field<Thread>(Field<object>(Gateway, strField), "thread");
+            thread?.Abort();
+            thread?.Join(5000);
+        }
         foreach (string strLock in locks)
             if (File.Exists(strLock)) Process.Start("kill", File.ReadAllText(strLock).Trim()).WaitForExit();
         foreach (Process process in processes)
@@ -115,24 +124,25 @@ public class Db : IDisposable
         string strConn = "Data Source = 127.0.0.1," + intPort + " ;user id = {0} ;password = Agas@123 ;Initial Catalog = GasStation";
         GloValue.Station.strConnectMD = GloValue.Station.strConnectKTMS = string.Format(strConn, "MD");
         GloValue.Station.strConnectCHXD = string.Format(strConn, "CHXD");
+        DbSqlCls.DbSqlClsParam(null, null, null);
         return svc;
     }
 
     public static T Field<T>(object obj, string strName)
     {
-        return (T)obj.GetType().GetField(strName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(obj);
+        return (T)obj.GetType().GetField(strName, bfPrivate).GetValue(obj);
     }
 
     public static void SetField(object obj, string strName, object value)
     {
-        obj.GetType().GetField(strName, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(obj, value);
+        obj.GetType().GetField(strName, bfPrivate).SetValue(obj, value);
     }
 
     /// <summary>One timer tick of the service (DisplayScanInterval), with the tick counter set first when asked.</summary>
     public static void Tick(AgasGatewayXpService svc, int intIndexBefore = -1)
     {
         if (intIndexBefore >= 0) SetField(svc, "IndexTimer", intIndexBefore);
-        typeof(AgasGatewayXpService).GetMethod("DisplayScanInterval", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(svc, new object[] { null, null });
+        typeof(AgasGatewayXpService).GetMethod("DisplayScanInterval", bfPrivate).Invoke(svc, new object[] { null, null });
     }
 
     public static bool WaitFor(Func<bool> fnDone, int intSeconds)

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using Agas_Common.Shares;
 using PriraFen;
 using Xunit;
@@ -11,7 +10,6 @@ using Xunit;
 /// </summary>
 public class Station : Db
 {
-    public AgasGatewayXpService Gateway;
     public System.Diagnostics.Process PumpStandIn;
 
     public Station() : base(14396)
@@ -29,30 +27,21 @@ public class Station : Db
 
     void StartAll()
     {
-        string strShim = Path.Combine(strRoot, "stubs/PtyShim/libptyshim.so");
         // PumpService creates its pump driver at start from the saved configuration when updatedprogress.txt is "7".
-        string strPs = Service("005_PumpService/bin/Debug/net48", "PumpService.exe", strDir =>
+        Service("005_PumpService/bin/Debug/net48", "PumpService.exe", strDir =>
         {
             File.WriteAllText(Path.Combine(strDir, "pumpconfig.txt"), "{\"apiname\":\"pumpconfig\",\"totalpump\":\"2\",\"pumpcomport\":\"3\",\"pumpconnect\":\"1\",\"listpump\":\"1;2\",\"data\":[{\"pumpid\":\"1\",\"pumpaddress\":\"1\",\"subnozzle\":\"0\"},{\"pumpid\":\"2\",\"pumpaddress\":\"2\",\"subnozzle\":\"0\"}]}");
             File.WriteAllText(Path.Combine(strDir, "pumpprice.txt"), "{\"apiname\":\"pumpprice\",\"data\":[{\"pumpid\":\"1\",\"pumpprice\":\"23500\"},{\"pumpid\":\"2\",\"pumpprice\":\"21000\"}]}");
             File.WriteAllText(Path.Combine(strDir, "updatedprogress.txt"), "7");
-            PumpStandInStart(strDir);
-        }, strShim);
-        PumpStandIn = processLast;
+            PumpStandIn = Run("mono", "\"" + Path.Combine(strRoot, "stubs/PumpStandIn/bin/Debug/net48/PumpStandIn.exe") + "\" serial COM3 64,65", strDir);
+            WaitFor(() => File.Exists(Path.Combine(strDir, "COM3")), 10);
+        }, Path.Combine(strRoot, "stubs/PtyShim/libptyshim.so"));
         Run("mono", "\"" + Path.Combine(strRoot, "stubs/VeederRootStandIn/bin/Debug/net48/VeederRootStandIn.exe") + "\" 1,1950,20,25.5,SN1 2,1200,0,26,SN2", strDir);
         Service("007_Tankservice/bin/Debug/net48", "Tankservice.exe");
         WaitPort(60001);
         WaitPort(60002);
         Gateway = NewGateway();
         Tick(Gateway, 0);
-    }
-
-    System.Diagnostics.Process processLast;
-
-    void PumpStandInStart(string strDir)
-    {
-        processLast = Run("mono", "\"" + Path.Combine(strRoot, "stubs/PumpStandIn/bin/Debug/net48/PumpStandIn.exe") + "\" serial COM3 64,65", strDir);
-        WaitFor(() => File.Exists(Path.Combine(strDir, "COM3")), 10);
     }
 }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using Agas_Common.Shares;
 using Agas_PumpServiceLib;
@@ -20,7 +19,7 @@ public class RuleTests : IClassFixture<Db>
     AgasGatewayXpService Started(params long[] lTankId)
     {
         AgasGatewayXpService svc = db.NewGateway();
-        typeof(AgasGatewayXpService).GetMethod("DefineCodeStatus", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(svc, null);
+        typeof(AgasGatewayXpService).GetMethod("DefineCodeStatus", Db.bfPrivate).Invoke(svc, null);
         Db.SetField(svc, "bStartAppStatus", true);
         GloValue.Station.TankId = lTankId;
         GloValue.Station.TotalTank = lTankId.Length;
@@ -57,10 +56,10 @@ public class RuleTests : IClassFixture<Db>
         GloValue.Poss["A"] = new PosParam();
         GloValue.Station.bFlagStationPara = true;
         Db.Tick(svc);
-        Assert.Equal(new long[] { 2, 4 }, new List<long>(GloValue.Pumps.Keys).ToArray());
+        Assert.Equal(new long[] { 2, 4 }, GloValue.Pumps.Keys);
         Assert.Equal("P2", GloValue.Pumps[2].PumpName);
-        Assert.Equal(new long[] { 5 }, new List<long>(GloValue.Tanks.Keys).ToArray());
-        Assert.Equal(new[] { "B" }, new List<string>(GloValue.Poss.Keys).ToArray());
+        Assert.Equal(new long[] { 5 }, GloValue.Tanks.Keys);
+        Assert.Equal(new[] { "B" }, GloValue.Poss.Keys);
         Assert.False(GloValue.Station.bFlagStationPara);
         Assert.Same(GloValue.Station.PumpId, GloValue.Station.PrevPumpId);
     }
