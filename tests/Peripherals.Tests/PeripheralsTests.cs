@@ -137,7 +137,8 @@ namespace Peripherals.Tests
             sync.TimeSync = 1;
             sync.Start();
 
-            Assert.Contains("{\"apiname\":\"synclog\",\"logtype\":\"unitlog\",\"stationcode\":\"CH01\",\"data\":[{\"pumpid\":1,\"volume\":12.5},\"2|7.25\"]}", WaitRecord(strRecord, "unitlog"));
+            string strSent = "{\"apiname\":\"synclog\",\"logtype\":\"unitlog\",\"stationcode\":\"CH01\",\"data\":[{\"pumpid\":1,\"volume\":12.5},\"2|7.25\"]}";
+            Assert.Contains(strSent, WaitRecord(strRecord, strSent));
             for (int i = 0; i < 50 && (File.Exists(strFile) || File.Exists(strFile + ".sending")); i++) Thread.Sleep(100);
             Assert.False(File.Exists(strFile) || File.Exists(strFile + ".sending"));
         }
