@@ -47,16 +47,7 @@ namespace Agas_PumpServiceLib
         public void Start()
         {
             if (thread != null) return;
-            thread = new Thread(() =>
-            {
-                while (true)
-                {
-                    Round();
-                    Thread.Sleep(1000);
-                }
-            });
-            thread.IsBackground = true;
-            thread.Start();
+            thread = Agas_Common.Peripherals.EotSck.Every("PumpSvcClientCls.Round", () => 1000, Round);
         }
 
         public void SetPumpS3ForAllPump()

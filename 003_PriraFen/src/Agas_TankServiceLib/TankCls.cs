@@ -40,16 +40,7 @@ namespace Agas_TankServiceLib
         {
             if (thread != null) return;
             link = new SvcLink(strIp, intPort);
-            thread = new Thread(() =>
-            {
-                while (true)
-                {
-                    Round();
-                    Thread.Sleep(1000);
-                }
-            });
-            thread.IsBackground = true;
-            thread.Start();
+            thread = Agas_Common.Peripherals.EotSck.Every("TankCls.Round", () => 1000, Round);
         }
 
         /// <summary>Builds the tank configuration from the station's tanks; the next round sends it.</summary>
