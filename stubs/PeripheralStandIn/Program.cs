@@ -90,7 +90,8 @@ namespace PeripheralStandIn
                     Write(stream, "{\"apiname\":\"" + Field(strMsg, "apiname") + "\",\"statuscode\":\"00\"}");
                     if (bPos && Field(strMsg, "apiname") == "posconfig")
                     {
-                        new Thread(() => AskGateway(strMsg)) { IsBackground = true }.Start();
+                        string strConfig = strMsg;
+                        new Thread(() => AskGateway(strConfig)) { IsBackground = true }.Start();
                     }
                 }
             }
