@@ -470,9 +470,9 @@ namespace AddONTools
             {
                 string strFillPath = strAppDir + "\\ConvertLog.txt";
                 // ReadTxt handles its own errors and returns "" for a missing or unreadable file,
-                // so this method returns true in either case. An empty script only shows up later,
-                // when a convert method indexes the split array.
+                // so an empty script counts as a failed read.
                 strConvertLog = ReadTxt(strFillPath);
+                bResult = strConvertLog != "";
 
 
 

@@ -786,7 +786,7 @@ namespace SetUp_Agas2
                     cmd.Connection = connection;
                     transaction = connection.BeginTransaction();
                     cmd.Transaction = transaction;
-                    for (int i = 1; i < SQLs.Length; i++)
+                    for (int i = 0; i < SQLs.Length; i++)
                     {
                         cmd.CommandText = SQLs[i];
                         rs = cmd.ExecuteNonQuery();
@@ -834,6 +834,7 @@ namespace SetUp_Agas2
                 myProcess.WaitForExit();
 
                 strResult = myProcess.ExitCode.ToString();
+                myProcess.Dispose();
             }
             catch (Exception ex)
             {

@@ -81,7 +81,6 @@ public class ConvertLogTests : IClassFixture<ConvertDb>
         Directory.CreateDirectory(strEmpty);
         strLog = Convert("bFlagConvertTankLog", db.Conn(), strEmpty, out bResult);
         Assert.False(bResult);
-        Assert.Contains(" Convert TankLog Error: ", strLog);
-        Assert.Contains(" Convert Tanklog Failed", strLog);
+        Assert.DoesNotContain(" Read FileConvertLog Successful", strLog);
     }
 }
