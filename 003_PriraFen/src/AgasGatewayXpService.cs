@@ -136,7 +136,11 @@ namespace PriraFen
 
                     // Entries are keyed by id with default params. Each id must be unique:
                     // Dictionary.Add throws on a repeat, which ends Start in the outer catch
-                    // without setting bStartAppStatus.
+                    // without setting bStartAppStatus. The tables are emptied first, so a retry
+                    // after a failed attempt fills them afresh.
+                    GloValue.Pumps.Clear();
+                    GloValue.Tanks.Clear();
+                    GloValue.Poss.Clear();
                     if (GloValue.Station.PumpId != null)
                     {
                         for (int i = 0; i < GloValue.Station.PumpId.Length; i++)
@@ -289,7 +293,7 @@ namespace PriraFen
             GloValue.CodeStatus.intAgas1003TankConnectOK = 1003;
             GloValue.CodeStatus.intAgas1004PumpConnectError = 1004;
             GloValue.CodeStatus.intAgas1005TankConnectError = 1005;
-            GloValue.CodeStatus.intAgas1006Operation = 106;
+            GloValue.CodeStatus.intAgas1006Operation = 1006;
             GloValue.CodeStatus.intAgas1007PumpUncontrolable = 1007;
             GloValue.CodeStatus.intAgas2001TotalPump = 2001;
             GloValue.CodeStatus.intAgas2002TotalPumpError = 2002;

@@ -82,11 +82,14 @@ namespace PriraFen
                             break;
                     }
                 }
-                reader.Close();
             }
             catch
             {
 
+            }
+            finally
+            {
+                reader.Close();
             }
         }
     }

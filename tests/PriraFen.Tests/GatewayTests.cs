@@ -93,15 +93,21 @@ public class Db : IDisposable
         }
     }
 
-    public void Dispose()
+    /// <summary>Ends a started gateway's client threads, or they go on changing GloValue.</summary>
+    public static void Stop(AgasGatewayXpService svc)
     {
-        // A started gateway's client threads end first, or they go on changing GloValue.
         foreach (string strField in new[] { "pumpSvcClientCls", "tankCls", "posSvcClientCls", "sendMailCls", "syncLogSvcCls" })
         {
-            Thread thread = Gateway == null ? null : Field<Thread>(Field<object>(Gateway, strField), "thread");
+            Thread thread = svc == null ? null : Field<Thread>(Field<object>(svc, strField), "thread");
             thread?.Abort();
             thread?.Join(5000);
         }
+    }
+
+    public void Dispose()
+    {
+        // A started gateway's client threads end first.
+        Stop(Gateway);
         foreach (string strLock in locks)
             if (File.Exists(strLock)) Process.Start("kill", File.ReadAllText(strLock).Trim()).WaitForExit();
         foreach (Process process in processes)

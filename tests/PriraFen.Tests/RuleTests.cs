@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Agas_Common.Shares;
 using Agas_PumpServiceLib;
 using Agas_WarningLib;
@@ -39,6 +41,25 @@ public class RuleTests : IClassFixture<Db>
         Assert.False(Db.Field<bool>(svc, "bStartAppStatus"));
         Db.Tick(svc, 30);
         Assert.Equal(intBefore + 2, Db.EventText().Split(new[] { "Khong doc duoc thong tin StationConfig" }, StringSplitOptions.None).Length);
+    }
+
+    [Fact]
+    public void StartFailingOnHeldApiPort_StartsOnRetry()
+    {
+        AgasGatewayXpService svc = db.NewGateway();
+        db.Scalar("UPDATE MD.Sysparams SET SysValue = '60095' WHERE C = 'TcpIpPort'");
+        // The price sign and POS listeners count as open: their fixed ports may be held by the station's gateway.
+        foreach (string strField in new[] { "priceSignCls", "posSvcServerCls" })
+            Db.SetField(Db.Field<object>(svc, strField), "listener", new TcpListener(IPAddress.Loopback, 0));
+        TcpListener held = new TcpListener(IPAddress.Any, 60095);
+        held.Start();
+        Db.Tick(svc, 0);
+        held.Stop();
+        Assert.False(Db.Field<bool>(svc, "bStartAppStatus"));
+        Db.Tick(svc, 30);
+        Assert.True(Db.Field<bool>(svc, "bStartAppStatus"));
+        Assert.Equal(new long[] { 1, 2 }, GloValue.Pumps.Keys);
+        Db.Stop(svc);
     }
 
     [Fact]
