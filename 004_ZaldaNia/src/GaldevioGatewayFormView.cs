@@ -103,9 +103,11 @@ namespace ZaldaNia
         //-------------------------------------------------------------------------------
         private void Start()
         {
-            // The interval is 1000 ms. Elapsed can fire again while a slow tick is still running.
+            // The interval is 1000 ms. AutoReset is off and each tick arms the next one when it
+            // ends, so a slow tick or its error dialog never has a second tick running beside it.
             this.DisplayViewScanTmr.Elapsed += new System.Timers.ElapsedEventHandler(this.DisplayViewScanInterval);
             this.DisplayViewScanTmr.Interval = 1000;
+            this.DisplayViewScanTmr.AutoReset = false;
             this.DisplayViewScanTmr.Enabled = true;
             this.DisplayViewScanTmr.Start();
 
@@ -130,6 +132,9 @@ namespace ZaldaNia
             {
                 MessageBox.Show(ex.Message);
             }
+            // Once Dispose has released the timer, Start throws and the timer drops the exception,
+            // so no tick follows the close.
+            DisplayViewScanTmr.Start();
         }
         //-------------------------------------------------------------------------------
         private void AddUcHeader()
@@ -334,10 +339,11 @@ namespace ZaldaNia
                 {
                     strPumpLiveStatus = "New";
                 }
-                // This keeps the counter bounded. 50000 ticks is roughly 14 hours.
+                // This keeps the counter bounded without dropping it back under the Old threshold.
+                // 50000 ticks is roughly 14 hours.
                 if (indexCheckFilePumpLive > 50000)
                 {
-                    indexCheckFilePumpLive = 0;
+                    indexCheckFilePumpLive = 50000;
                 }
 
             }
@@ -402,7 +408,7 @@ namespace ZaldaNia
                 }
                 if(indexCheckFileTankLive > 50000)
                 {
-                    indexCheckFileTankLive = 0;
+                    indexCheckFileTankLive = 50000;
                 }
 
             }
@@ -432,6 +438,10 @@ namespace ZaldaNia
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                DisplayViewScanTmr.Dispose();
             }
             base.Dispose(disposing);
         }

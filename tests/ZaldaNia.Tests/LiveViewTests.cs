@@ -1,5 +1,8 @@
+using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 using ZaldaNia;
@@ -46,5 +49,24 @@ public class LiveViewTests
             for (int i = 0; i < 11; i++) Tick(form);
             Assert.Equal("Old|Old", txtStatus.Text);
         }
+    }
+
+    [Fact]
+    public void MalformedPumpFileShowsOneDialogAtATimeAndClosingStopsTheTicks()
+    {
+        string strDir = Path.Combine(Application.StartupPath, "TankPumpInventory", "View");
+        Directory.CreateDirectory(strDir);
+        File.WriteAllText(Path.Combine(strDir, "Pumplive.dat"), "[]");
+        var form = new GaldevioGatewayFormView();
+        File.WriteAllText(Path.Combine(strDir, "Pumplive.dat"), "[{\"PumpId\":");
+        Thread.Sleep(3500);
+        var dialogs = Application.OpenForms.Cast<Form>().ToList();
+        Assert.Single(dialogs);
+
+        form.Dispose();
+        foreach (var dialog in dialogs) dialog.Invoke((Action)dialog.Close);
+        int intTicks = (int)Field(form, "indexCheckFilePumpLive");
+        Thread.Sleep(2500);
+        Assert.Equal(intTicks, (int)Field(form, "indexCheckFilePumpLive"));
     }
 }
