@@ -105,7 +105,11 @@ namespace DorveLia.Controllers
             // One file per tank. ToCSV overwrites any earlier export for the same tank.
             string strPath = @"C:\CHXDTCTY\CalBarem\CalbaremBe" + id.ToString() + ".csv";
 
-            VerifyCalbarem(id.ToString(), 1, ref exMsg);
+            if (!VerifyCalbarem(id.ToString(), 1, ref exMsg))
+            {
+                ViewData["idError"] = "Calibration failed " + exMsg;
+                return PartialView("CalBaremPartialView", tankBaremModel);
+            }
 
             string SqlStr = "";
             string DsCalbarem = "";
@@ -161,8 +165,8 @@ namespace DorveLia.Controllers
         /// <summary>
         /// Rebuilds the calibration table for one tank. Measured readings fill the slots between
         /// i_point_min and i_point_max, and Barem volumes extend the table below and above that
-        /// range. The method returns false when a slot cannot be derived or a measured export came
-        /// out as zero.
+        /// range. The method returns false when a slot cannot be derived, a measured export came
+        /// out as zero or a gateway read or the write fails.
         /// </summary>
         private bool VerifyCalbarem(string tankId, int CalIndex, ref string exMsg)
         {
@@ -194,7 +198,7 @@ namespace DorveLia.Controllers
             string strSql = "";
             string strSql2 = "";
             string strSql3 = "";
-            Double dblBaremVolume = 0;
+            Double dblBaremVolume = 1;
 
             try
             {
@@ -224,7 +228,9 @@ namespace DorveLia.Controllers
                         JArray jsonArray2 = JArray.Parse(strResultsDcRcv);
                         dt59 = JsonConvert.DeserializeObject<DataTable>(jsonArray2.ToString());
                     }
+                    else { exMsg = strResultsDcRcv; return false; }
                 }
+                else return false;
                 string strKPumpFactors = "", strKfactorAllPumps = "";
                 foreach (DataRow row59 in dt59.Rows)
                 {
@@ -287,10 +293,11 @@ namespace DorveLia.Controllers
                 {
                     string exMsgDcRcv = "";
                     string strResultsDcRcv = GaldevioSck.ProcessDataRcv(strResults, out exMsgDcRcv);
-                    if (exMsgDcRcv == "-999") return false;
+                    if (exMsgDcRcv == "-999") { exMsg = strResultsDcRcv; return false; }
                     JArray jsonArray2 = JArray.Parse(strResultsDcRcv);
                     dt = JsonConvert.DeserializeObject<DataTable>(jsonArray2.ToString());
                 }
+                else return false;
 
                 foreach (DataRow row in dt.Rows)
                 {
@@ -443,8 +450,8 @@ namespace DorveLia.Controllers
                                 flagFindStrTotal = true;
                                 intHighNext = i - j;
                                 Totalizer = strKpumpFactor[i - j];
-                                dbTotalizer[i] = double.Parse(strKpumpFactor1[i - j]);
-                                intTotalizerFirstH = Convert.ToInt32(dbTotalizer[i]);
+                                dbHigh = double.Parse(strKpumpFactor1[i - j]);
+                                intTotalizerFirstH = Convert.ToInt32(dbHigh);
                                 j = 11;
                                 if (strTotalFirtForVeryfy == "")
                                 {
@@ -484,8 +491,8 @@ namespace DorveLia.Controllers
                                 dbSumTotalPumpExport += dbPumpExport[i];
                             }
                         }
-                        // The top slot is replaced here by a plain difference of heights, before
-                        // the scaling below.
+                        // The top slot is replaced here by the difference of its Barem volumes,
+                        // before the scaling below.
                         if (i == i_point_max)
                         {
                             dbPumpExport[i] = dbTotalizer[i] - dbTotalizer[i - 1];
@@ -493,6 +500,7 @@ namespace DorveLia.Controllers
                     }
                     catch (Exception)
                     {
+                        flagCalculateGood = false;
                     }
                     // Scales every measured slot so their sum matches the meter change from the
                     // first reading to the last. For example, a total of 1000 against a slot sum
@@ -533,6 +541,12 @@ namespace DorveLia.Controllers
                 string commandCalf = strDatabaseName + "|" + strCalBarem + "|" + strSchemaMD;
                 string strResultsCalf = GaldevioSck.SendMessage(1, strGaldevioIp, intGaldevioPort, "60^^" + commandCalf,
                     strAuthKey, intWaitSecond, intReadSecond, false, ref exMsg);
+                string strResultsDcRcvCalf = GaldevioSck.ProcessDataRcv(strResultsCalf, out string exMsgDcRcvCalf);
+                if (exMsgDcRcvCalf == "-999")
+                {
+                    flagCalculateGood = false;
+                    exMsg = strResultsDcRcvCalf;
+                }
             }
             catch (Exception ex)
             {

@@ -260,6 +260,10 @@ namespace DorveLia.Controllers
                         ViewData["idError"] = getData;
                     }
                 }
+                else
+                {
+                    ViewData["idError"] = msgErr;
+                }
 
             }
             return PartialView("TotalLogPartialView", reportModel);

@@ -74,6 +74,10 @@ namespace DorveLia.Controllers
                         ViewData["idError"] = getData;
                     }
                 }
+                else
+                {
+                    ViewData["idError"] = msgErr;
+                }
               
             }
             return PartialView("EventLogPartialView", dianogsticModel);

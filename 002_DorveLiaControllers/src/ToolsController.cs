@@ -49,9 +49,9 @@ namespace DorveLia.Controllers
                     qry = String.Format("DECLARE @maxAyDate bigint SELECT @maxAyDate=MAX(AYDate) FROM Totallog where pumpid ='{0}' and AYDate between '{1}' and '{2}' ", pumpId, dateStart, dateStop)
                     + String.Format("DECLARE @minAyDate bigint SELECT @minAyDate=MIN(AYDate) FROM Totallog where pumpid ='{0}' and AYDate between '{1}' and '{2}' ", pumpId, dateStart, dateStop)
 
-                    + $"select top 1 TotalVolume as valuedata  from Totallog where pumpid ='{pumpId}' and aydate =@maxAyDate union "
-                    + $"select top 1 TotalVolume as valuedata  from Totallog where pumpid = '{pumpId}' and aydate = @minAyDate union "
-                    + $"select SUM(Volume) as valuedata from Unitlog where pumpid = '{pumpId}' and AYDate between @minAyDate and @maxAyDate";
+                    + $"select SUM(Volume) as valuedata from Unitlog where pumpid = '{pumpId}' and AYDate between @minAyDate and @maxAyDate union all "
+                    + $"select top 1 TotalVolume as valuedata  from Totallog where pumpid = '{pumpId}' and aydate = @minAyDate union all "
+                    + $"select top 1 TotalVolume as valuedata  from Totallog where pumpid ='{pumpId}' and aydate =@maxAyDate";
                 }
 
                 // The remote side expects database, query and schema joined by '|'; the query
@@ -90,10 +90,8 @@ namespace DorveLia.Controllers
                     // computed and "Value Null" is shown.
                     if (dt.Rows.Count >= 3)
                     {
-                        // The three unioned selects come back as one column; UNION drops
-                        // duplicates and does not promise order, so reading row 0 as the unit-log
-                        // sum and rows 1 and 2 as start and stop totals depends on the order the
-                        // server returns.
+                        // The three selects come back as one column; UNION ALL keeps equal totals
+                        // and yields the selects in turn: unit-log sum, start total, stop total.
                         string sum = dt.Rows[0]["valuedata"].ToString();
                         string start = dt.Rows[1]["valuedata"].ToString();
                         string stop = dt.Rows[2]["valuedata"].ToString();

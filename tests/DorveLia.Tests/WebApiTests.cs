@@ -162,6 +162,11 @@ public class WebApiTests : IClassFixture<Gateway>
         Assert.Equal("1000", tools.ViewBag.TotalStart);
         Assert.Equal("1050.5", tools.ViewBag.TotalStop);
         Assert.Equal("50.5", tools.ViewBag.SubTotal);
+        // No sale between the two readings: equal totals.
+        var noSale = new ToolsController();
+        noSale.CheckSaleLog(new ReportModel { StartDate = strStart, EndDate = "2024/10/19 08:05:00", PumpId = 1 });
+        Assert.Equal("", noSale.ViewData["idError"]);
+        Assert.Equal("1000|1000|0|0", $"{noSale.ViewBag.TotalStart}|{noSale.ViewBag.TotalStop}|{noSale.ViewBag.SubTotal}|{noSale.ViewBag.SumUnitLog}");
     }
 
     [Fact]
@@ -191,9 +196,20 @@ public class WebApiTests : IClassFixture<Gateway>
         Assert.Equal("", barem.ViewData["idError"]);
         Assert.Equal(200, calBarem.Rows.Count);
         Assert.Equal(Enumerable.Range(1, 200).Select(i => i * 10L), calBarem.Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["CalHigh"])));
+        // Below the readings (1450, 1500) the table is the Barem's; the top read slot holds its Barem volume step.
+        Assert.Equal(294L, Convert.ToInt64(calBarem.Select("CalHigh = 100")[0]["calVolume"]));
+        Assert.Equal(87L, Convert.ToInt64(calBarem.Select("CalHigh = 1500")[0]["Pumpexport1"]));
         string[] arrCsv = File.ReadAllLines(strCsv);
         Assert.Equal("TankId,CalHigh,calVolume,Pumpexport1,calvolume2,PumpExport2,calvolume3,PumpExport3", arrCsv[0], true);
         Assert.Equal(201, arrCsv.Length);
+    }
+
+    [Fact]
+    public void CalBaremOfATankWithoutMeterReadingsShowsTheFailure()
+    {
+        var barem = new BaremController();
+        Assert.Null(Table(barem.CalBarem(new TankBaremModel { tankId = 2 })));
+        Assert.StartsWith("Calibration failed", (string)barem.ViewData["idError"]);
     }
 
     [Fact]
