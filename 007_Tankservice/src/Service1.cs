@@ -46,7 +46,7 @@ namespace Tankservice
         private int ModeVeederRoot;
         public string strtankadress = "";
         public string strtankid = "";
-        public int timerout = 0;
+        public int[] timerout = new int[13];
         public float[] CurrentTemperature1 = new float[13];
         public float[] CurrentTemperature2 = new float[13];
         public float[] CurrentTemperature3 = new float[13];
@@ -60,8 +60,8 @@ namespace Tankservice
         /// Required designer variable.
         /// </summary>
         private System.ComponentModel.IContainer components = null;
-        string a, collectionResult, result;
-        List<tankdata> tankdatas;
+        [ThreadStatic] static string a, collectionResult, result;
+        [ThreadStatic] static List<tankdata> tankdatas;
         public Service1()
         {
             /* Goi component*/
@@ -144,9 +144,9 @@ namespace Tankservice
                 for (int i = 1; i < NoOfTankVeederRoot+1; i++)
                 {
                     Status[i] = Tank_VeederRootTcp.Status[i];
-                    if (Status[i] == 1) timerout++;
-                    else timerout = 0;
-                    if (Status[i] == 2 && timerout < 100)
+                    if (Status[i] == 1) timerout[i]++;
+                    else timerout[i] = 0;
+                    if (Status[i] == 2 && timerout[i] < 100)
                     {
                         TotalLevel[i] = Tank_VeederRootTcp.TotalLevel[i];
                         WaterLevel[i] = Tank_VeederRootTcp.WaterLevel[i];
@@ -160,7 +160,7 @@ namespace Tankservice
                         CurrentTemperature5[i] = Tank_VeederRootTcp.CurrentTemperature5[i];
                         comstatus[i] = 2;
                     }
-                    if (Status[i] == 1 && timerout >= 100)
+                    if (Status[i] == 1 && timerout[i] >= 100)
                     {
                         Tank_VeederRootTcp.strSerial_Number[i] = "";
                         Tank_VeederRootTcp.TotalLevel[i] = 0;
@@ -191,9 +191,9 @@ namespace Tankservice
                 for (int i = 1; i < NoOfTankVeederRoot + 1; i++)
                 {
                     Status[i] = Tank_VeederRoot.Status[i];
-                    if (Status[i] == 1) timerout++;
-                    else timerout = 0;
-                    if (Status[i] == 2 && timerout < 100)
+                    if (Status[i] == 1) timerout[i]++;
+                    else timerout[i] = 0;
+                    if (Status[i] == 2 && timerout[i] < 100)
                     {
                         TotalLevel[i] = Tank_VeederRoot.TotalLevel[i];
                         WaterLevel[i] = Tank_VeederRoot.WaterLevel[i];
@@ -208,7 +208,7 @@ namespace Tankservice
                         Serial_Number[i] = Tank_VeederRoot.strSerial_Number[i];
                         comstatus[i] = 2;
                     }
-                    if (Status[i] == 1 && timerout >= 100)
+                    if (Status[i] == 1 && timerout[i] >= 100)
                     {
                         Tank_VeederRoot.strSerial_Number[i] = "";
                         Tank_VeederRoot.TotalLevel[i] = 0;
@@ -262,7 +262,7 @@ namespace Tankservice
 		{			
 			try
 			{
-				IPadr = new IPEndPoint(IPAddress.Any, port);
+				IPadr = new IPEndPoint(IPAddress.Loopback, port);
 				sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream,ProtocolType.IP);
 				sock.Bind(IPadr);
 				StartListener(port);
@@ -356,7 +356,7 @@ namespace Tankservice
                     else
                     {
                         textlog.WriteErrorlog("Thieu eot", "", st, "");
-                        Bytes.Clear();
+                        if (k == 0) Bytes.Clear();
                     }
                 }
                 Bytes.Clear();
@@ -498,7 +498,7 @@ namespace Tankservice
             }
             catch (Exception Err)
             {
-
+                result = JsonConvert.SerializeObject(new tankcontrol { apiname = "tankcontrol", statuscode = "02" });
                 textlog.WriteErrorlog("API Tankcontrol", Err.Message, Err.Source, Err.StackTrace);
             }
 
@@ -576,6 +576,7 @@ namespace Tankservice
                 }
                 else
                 {
+                    Boolean bstartold = bstartapp;
                     bstartapp = false;
                     Boolean bcom;
                     Boolean bvalueok = true;
@@ -632,6 +633,8 @@ namespace Tankservice
                                         else
                                         {
                                             SetSetting("PORTNAME", "COM" + port);
+                                            SetSetting("ModeOfVeederRoot", "2");
+                                            Tank_VeederRootTcp.disconnect();
                                             Tank_VeederRoot.NoOfTankVeederRoot = numberofveederroot;
                                             Tank_VeederRoot.restart("COM" + port);
                                         }
@@ -656,6 +659,7 @@ namespace Tankservice
                                         else
                                         {
                                             SetSetting("IpOfVeederRoot", port);
+                                            SetSetting("ModeOfVeederRoot", "1");
                                             Tank_VeederRootTcp.disconnect();
                                             Tank_VeederRootTcp.NoOfTankVeederRoot = numberofveederroot;
                                             Tank_VeederRootTcp.connect(port, 10001);
@@ -668,7 +672,7 @@ namespace Tankservice
                         else
                         {
                             bvalueok = false;
-
+                            bstartapp = bstartold;
                         }
 
                     }
@@ -680,6 +684,7 @@ namespace Tankservice
                     {
                         tankadress = itankadress;
                         tankid = itankid;
+                        this.totaltank = totaltank;
                         NoOfTankVeederRoot = numberofveederroot;
                         tankconfig_respone obj_tankconfig_respone = new tankconfig_respone
                         {
@@ -704,7 +709,7 @@ namespace Tankservice
                 }
             }
             catch (Exception)
-            { }
+            { result = JsonConvert.SerializeObject(new tankconfig_respone { apiname = "tankconfig", statuscode = "01" }); }
         }
         public void functankstatus() {
             try
@@ -715,7 +720,7 @@ namespace Tankservice
                     JArray array = jParent.Value<JArray>("data");
                     int NoOfJsonObject = array.Count;
                     tankdatas = new List<tankdata>();
-                    for (int i = 1; i <= NoOfJsonObject && i < tankadress.Length; i++)
+                    for (int i = 1; i <= NoOfJsonObject && i <= totaltank; i++)
                     {
                         int j = tankadress[i];
                         tankdatas.Add(new tankdata
@@ -744,7 +749,7 @@ namespace Tankservice
             }
             catch
             {
-
+                collectionResult = "{\"apiname\":\"tankstatus\",\"statuscode\":\"01\",\"data\":[]}";
             }
         }
         private static void SetSetting(string key, string value)

@@ -1,5 +1,6 @@
 using System;
 using System.IO.Ports;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Timers;
 using System.Configuration;
@@ -60,7 +61,7 @@ namespace Tankservice
 
         /// <summary>
         /// Reads settings, starts the scan timer, opens the port and sends the first request. Any
-        /// failure outside the port block is swallowed, leaving the object only partly set up.
+        /// failure outside the port block is logged, leaving the object only partly set up.
         /// </summary>
         public TankVeederRoot()
         {
@@ -117,11 +118,13 @@ namespace Tankservice
                 // if that flag is already set.
                 Request_i201(CurrentTank);
 	        }
-	        catch
+	        catch (Exception ex)
 	        {
+                textLog.WriteErrorlog(ex.Message, "", ex.Source, "Lỗi đọc cấu hình");
 	        }
         }
         //--------------------TIMER FUCNTION--------------//
+        [MethodImpl(MethodImplOptions.Synchronized)]
         void ScanInterval(object sender, ElapsedEventArgs e)
         {
             TimeOutCount[CurrentTank]++;
@@ -226,8 +229,10 @@ namespace Tankservice
         }
         /// <summary>
         /// Collects chunks until the buffer starts with SOH and ends with ETX, then decodes by the
-        /// command pending for CurrentTank. Any parse error is swallowed and the buffer is kept.
+        /// command pending for CurrentTank. A parse error turns the timer back on, so the poll
+        /// moves on at the next tick.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void serialPort_DataReceived(object sender, System.IO.Ports.SerialDataReceivedEventArgs e)
         {
             try
@@ -334,7 +339,7 @@ namespace Tankservice
                                     }
                                     // Alarm count is two digits at 19, followed by two characters
                                     // per alarm, e.g. "02" reads 4 characters from 21. A count
-                                    // larger than the frame throws, and the catch swallows it.
+                                    // larger than the frame throws, and the catch turns the timer on.
                                     if (DataBuffer.Length > 24)
                                     {
                                         Status[CurrentTank] = 2;
@@ -369,6 +374,7 @@ namespace Tankservice
             }
             catch
             {
+                TimerScan.Enabled = true;
             }
 
         }
@@ -407,8 +413,8 @@ namespace Tankservice
             int sign = Int32.Parse(signB);
             int exponet = Convert.ToInt32(exp2, 2);
             int ieee_754 = Convert.ToInt32(IEEE754, 2);
-            double pow_7f = Math.Round(Math.Pow(2, exponet - 127), 5);
-            double pow_7f_ieee = Math.Round(1d + (ieee_754 / 8388608d), 5);
+            double pow_7f = exponet == 0 ? 0 : Math.Pow(2, exponet - 127);
+            double pow_7f_ieee = 1d + (ieee_754 / 8388608d);
             double result;
             if (sign == 0) result = pow_7f * pow_7f_ieee;
             else result = -(pow_7f * pow_7f_ieee);

@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Timers;
@@ -64,8 +65,9 @@ namespace Tankservice
                 CurrentTank = 1;
                 SendCommand();
             }
-            catch
+            catch (Exception ex)
             {
+                textLog.WriteErrorlog(ex.Message, "", ex.Source, "Loi doc cau hinh");
             }
         }
         public void connect(string ip, int port)
@@ -126,6 +128,7 @@ namespace Tankservice
             }
             if (socket == s) bopen_tcp = false;
         }
+        [MethodImpl(MethodImplOptions.Synchronized)]
         void ScanInterval(object sender, ElapsedEventArgs e)
         {
             CurrentCommand[CurrentTank] = 1;
@@ -153,8 +156,10 @@ namespace Tankservice
         }
         /// <summary>
         /// Same framing as the serial class: a buffer from SOH to ETX is decoded by the command pending for
-        /// CurrentTank (i201 89 chars, iA18 362 chars, i205 longer than 24); other buffers are dropped.
+        /// CurrentTank (i201 89 chars, iA18 362 chars, i205 longer than 24); other buffers are dropped. A parse
+        /// error turns the timer back on, so the poll moves on at the next tick.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         void DataReceived(string data)
         {
             try
@@ -219,17 +224,18 @@ namespace Tankservice
             }
             catch
             {
+                TimerScan.Enabled = true;
             }
         }
         /// <summary>
-        /// Eight hex digits of an IEEE-754 single, decoded as the serial class does: sign x Round(2^(e-127), 5) x Round(1 + m/2^23, 5).
+        /// Eight hex digits of an IEEE-754 single, decoded as the serial class does: sign x 2^(e-127) x (1 + m/2^23), 0 for e = 0.
         /// </summary>
         private double ConvertBinaryStringToFloat(string hexvalue)
         {
             string files = Convert.ToString(Convert.ToInt32(hexvalue, 16), 2).PadLeft(32, '0');
             int exponet = Convert.ToInt32(files.Substring(1, 8), 2);
             int ieee_754 = Convert.ToInt32(files.Substring(9, 23), 2);
-            double result = Math.Round(Math.Pow(2, exponet - 127), 5) * Math.Round(1d + (ieee_754 / 8388608d), 5);
+            double result = (exponet == 0 ? 0 : Math.Pow(2, exponet - 127)) * (1d + (ieee_754 / 8388608d));
             return files[0] == '0' ? result : -result;
         }
         public void NextTank()

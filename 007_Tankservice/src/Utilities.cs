@@ -7,7 +7,7 @@ namespace Tankservice
     {
         /// <summary>
         /// Appends to LogFile.txt in the base directory. Failures are swallowed, and the writer is
-        /// not closed if WriteLine throws.
+        /// closed all the same.
         /// </summary>
         public static void WriteLogError(Exception ex)
         {
@@ -21,6 +21,7 @@ namespace Tankservice
             }
             catch
             {
+                try { if (swLog != null) swLog.Close(); } catch { }
             }
         }
 
@@ -36,6 +37,7 @@ namespace Tankservice
             }
             catch
             {
+                try { if (swLog != null) swLog.Close(); } catch { }
             }
         }
     }

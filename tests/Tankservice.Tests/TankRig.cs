@@ -66,14 +66,17 @@ namespace Tankservice.Tests
             return link + ".gauge";
         }
 
-        public static JObject Send(string request)
+        /// <summary>Sends request (in two writes half a second apart when split > 0) and returns the reply.</summary>
+        public static JObject Send(string request, int split = 0)
         {
             using (TcpClient client = new TcpClient("127.0.0.1", 60002))
             {
                 NetworkStream stream = client.GetStream();
                 stream.ReadTimeout = 5000;
                 byte[] bytes = Encoding.ASCII.GetBytes(request + "\x04");
-                stream.Write(bytes, 0, bytes.Length);
+                stream.Write(bytes, 0, split);
+                Thread.Sleep(split > 0 ? 500 : 0);
+                stream.Write(bytes, split, bytes.Length - split);
                 StringBuilder reply = new StringBuilder();
                 byte[] b = new byte[4096];
                 while (reply.Length == 0 || reply[reply.Length - 1] != '\x04')

@@ -1,8 +1,12 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -64,8 +68,8 @@ namespace Tankservice.Tests
 
                 Assert.Equal("00", TankRig.Status(ConfigTcp));
                 JArray tanks = TankRig.WaitForTanks(2, AllRead);
-                Assert.Equal(JToken.Parse("{\"tankid\":101,\"serialnumber\":\"SN0001\",\"totallevel\":1499.99622,\"waterlevel\":20.0,\"avgtemperature\":25.5,\"temperature1\":25.5,\"temperature2\":25.5,\"temperature3\":25.5,\"temperature4\":25.5,\"temperature5\":25.5,\"commstatus\":\"2\"}"), tanks[0], JToken.EqualityComparer);
-                Assert.Equal(JToken.Parse("{\"tankid\":102,\"serialnumber\":\"ABC123\",\"totallevel\":1234.50366,\"waterlevel\":0.0099968,\"avgtemperature\":-5.25,\"temperature1\":20.0,\"temperature2\":21.0,\"temperature3\":22.0,\"temperature4\":23.0,\"temperature5\":24.0,\"commstatus\":\"2\"}"), tanks[1], JToken.EqualityComparer);
+                Assert.Equal(JToken.Parse("{\"tankid\":101,\"serialnumber\":\"SN0001\",\"totallevel\":1500.0,\"waterlevel\":20.0,\"avgtemperature\":25.5,\"temperature1\":25.5,\"temperature2\":25.5,\"temperature3\":25.5,\"temperature4\":25.5,\"temperature5\":25.5,\"commstatus\":\"2\"}"), tanks[0], JToken.EqualityComparer);
+                Assert.Equal(JToken.Parse("{\"tankid\":102,\"serialnumber\":\"ABC123\",\"totallevel\":1234.5,\"waterlevel\":0.01,\"avgtemperature\":-5.25,\"temperature1\":20.0,\"temperature2\":21.0,\"temperature3\":22.0,\"temperature4\":23.0,\"temperature5\":24.0,\"commstatus\":\"2\"}"), tanks[1], JToken.EqualityComparer);
             }
         }
 
@@ -102,9 +106,45 @@ namespace Tankservice.Tests
                 Assert.Contains("<add key=\"ModeOfVeederRoot\" value=\"2\" />", rig.Config);
                 JArray tanks = TankRig.WaitForTanks(2, AllRead);
                 Assert.Equal(new[] { "PTY001", "PTY002" }, tanks.Select(t => (string)t["serialnumber"]));
-                Assert.Equal(new[] { 899.9987f, 2000.25085f }, tanks.Select(t => (float)t["totallevel"]));
+                Assert.Equal(new[] { 900f, 2000.25f }, tanks.Select(t => (float)t["totallevel"]));
                 Assert.Equal(new[] { 18.5f, 30f }, tanks.Select(t => (float)t["avgtemperature"]));
                 Assert.Equal("00", Control(1, 2));
+            }
+        }
+
+        [Fact]
+        public void Listener_AnswersOnLoopbackOnly()
+        {
+            using (TankRig rig = new TankRig())
+            {
+                rig.StartService();
+                foreach (IPAddress ip in NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(u => u.Address).Where(ip => ip.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(ip)))
+                    Assert.Throws<SocketException>(() => new TcpClient(ip.ToString(), 60002).Close());
+                Assert.Equal("01", TankRig.Status(StatusOne));
+            }
+        }
+
+        [Fact]
+        public void Request_SplitAcrossTwoReads_IsAnswered()
+        {
+            using (TankRig rig = new TankRig())
+            {
+                rig.StartService();
+                Assert.Equal("01", (string)TankRig.Send(StatusOne, 20)["statuscode"]);
+            }
+        }
+
+        [Fact]
+        public async Task TwoClientsAtOnce_EachGetsTheReplyToItsOwnRequest()
+        {
+            using (TankRig rig = new TankRig())
+            {
+                rig.StartService();
+                await Task.WhenAll(new[] { 1, 2 }.Select(n => Task.Run(() =>
+                {
+                    for (int i = 0; i < 200; i++)
+                        Assert.Equal(n, (int)TankRig.Send("{\"apiname\":\"tankcontrol\",\"type\":1,\"checkstatus\":" + n + "}")["checkstatus"]);
+                })));
             }
         }
     }
@@ -144,6 +184,25 @@ namespace Tankservice.Tests
 
         const char SOH = (char)1, ETX = (char)3;
 
+        /// <summary>A gauge: answers each 7-character request with reply(request) on a background thread, nothing for null.</summary>
+        static void Answer(Stream input, Stream output, Func<string, string> reply)
+        {
+            new Thread(() =>
+            {
+                try
+                {
+                    for (byte[] b = new byte[7]; ;)
+                    {
+                        for (int n = 0; n < 7;) { int k = input.Read(b, n, 7 - n); if (k == 0) return; n += k; }
+                        byte[] answer = Encoding.ASCII.GetBytes(reply(Encoding.ASCII.GetString(b)) ?? "");
+                        output.Write(answer, 0, answer.Length);
+                        output.Flush();
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+        }
+
         /// <summary>A reply laid out as TankVeederRoot decodes it, with fixed hex floats.</summary>
         static string Frame(string command, int tank)
         {
@@ -154,7 +213,7 @@ namespace Tankservice.Tests
         }
 
         [Fact]
-        public void GaugeReplies_OfAnotherLengthOrForAnotherTankAreNotStored_HexFloatsDecodeAsTheCodeRounds()
+        public void GaugeReplies_OfAnotherLengthOrForAnotherTankAreNotStored_HexFloatsDecodeAsIeeeSingles()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 10001);
             listener.Start();
@@ -188,7 +247,7 @@ namespace Tankservice.Tests
                     JArray tanks = TankRig.WaitForTanks(3, t => (string)t[0]["serialnumber"] != null && (float)t[0]["totallevel"] != 0);
                     Thread.Sleep(4000);
                     tanks = TankRig.WaitForTanks(3, t => true);
-                    Assert.Equal(JToken.Parse("{\"tankid\":1,\"serialnumber\":\"HEX001\",\"totallevel\":1499.99622,\"waterlevel\":20.0,\"avgtemperature\":-5.25,\"temperature1\":0.0099968,\"temperature2\":28.37008,\"temperature3\":0.0,\"temperature4\":0.0,\"temperature5\":0.0,\"commstatus\":\"2\"}"), tanks[0], JToken.EqualityComparer);
+                    Assert.Equal(JToken.Parse("{\"tankid\":1,\"serialnumber\":\"HEX001\",\"totallevel\":1500.0,\"waterlevel\":20.0,\"avgtemperature\":-5.25,\"temperature1\":0.01,\"temperature2\":28.37,\"temperature3\":0.0,\"temperature4\":0.0,\"temperature5\":0.0,\"commstatus\":\"2\"}"), tanks[0], JToken.EqualityComparer);
                     foreach (JToken tank in tanks.Skip(1))
                     {
                         Assert.Null((string)tank["serialnumber"]);
@@ -196,6 +255,46 @@ namespace Tankservice.Tests
                         Assert.Equal(0f, (float)tank["temperature1"]);
                         Assert.Equal("1", (string)tank["commstatus"]);
                     }
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void SerialGauge_AReplyWithABadHexFieldDoesNotStopThePolling()
+        {
+            using (TankRig rig = new TankRig())
+            {
+                string gauge = rig.PtyPair("COM7");
+                int bad = 1;
+                Answer(new FileStream(gauge, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), new FileStream(gauge, FileMode.Open, FileAccess.Write, FileShare.ReadWrite),
+                    request => Frame(request.Substring(1, 4), 1).Replace("44BB8000", Interlocked.Exchange(ref bad, 0) == 1 ? "44BB80X0" : "44BB8000"));
+                rig.StartService();
+                Assert.Equal("00", Config("\"totaltank\":1,\"tankcomport\":\"7\",\"listtank\":\"1\",\"data\":[{\"tankaddress\":1,\"tankid\":1}]"));
+                TankRig.WaitForTanks(1, t => (float)t[0]["totallevel"] != 0);
+            }
+        }
+
+        [Fact]
+        public void TankStatus_ATankThatStopsAnsweringTimesOutWhileAnotherStillAnswers()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 10001);
+            listener.Start();
+            try
+            {
+                using (TankRig rig = new TankRig())
+                {
+                    rig.StartService();
+                    Assert.Equal("00", Config("\"totaltank\":2,\"tankcomport\":\"127.0.0.1\",\"listtank\":\"1;2\",\"data\":[{\"tankaddress\":1,\"tankid\":1},{\"tankaddress\":2,\"tankid\":2}]"));
+                    NetworkStream stream = listener.AcceptTcpClient().GetStream();
+                    bool bTank2 = true;
+                    Answer(stream, stream, request => request.EndsWith("01") || bTank2 ? Frame(request.Substring(1, 4), int.Parse(request.Substring(5))) : null);
+                    TankRig.WaitForTanks(2, t => t.All(tank => (string)tank["commstatus"] == "2"));
+                    bTank2 = false;
+                    TankRig.WaitFor(() => (string)TankRig.Send("{\"apiname\":\"tankstatus\",\"data\":[{},{}]}")["data"][1]["commstatus"] == "1", 130000);
                 }
             }
             finally
