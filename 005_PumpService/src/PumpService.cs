@@ -357,9 +357,9 @@ namespace PumpService
                 {
                     foreach (UserSock us in workerSockets.Values)
                     {
-                        // Only connected sockets are closed; entries are cleared regardless so no
-                        // stale number survives a restart.
-                        if (us.UserSocket.Connected) us.UserSocket.Close();
+                        // Every socket is closed, also those whose client has gone, and the entries
+                        // are cleared so no stale number survives a restart.
+                        us.UserSocket.Close();
                     }
                     workerSockets.Clear();
                 }
@@ -382,7 +382,7 @@ namespace PumpService
             try
             {
                 // Removes the table entry only; the socket is not closed here.
-                workerSockets.Remove(nClientID);
+                lock (workerSockets) workerSockets.Remove(nClientID);
             }
             catch (System.Net.Sockets.SocketException SockEX)
             {
@@ -437,10 +437,16 @@ namespace PumpService
             // yet".
             int number = -1;
             int iCount = 0;
+            int[] ipKeys = new int[0];
 
             try
             {
-                iCount = workerSockets.Count;
+                lock (workerSockets)
+                {
+                    ipKeys = new int[workerSockets.Count];
+                    workerSockets.Keys.CopyTo(ipKeys, 0);
+                }
+                iCount = ipKeys.Length;
             }
             catch (System.Net.Sockets.SocketException SockEX)
             {
@@ -465,7 +471,7 @@ namespace PumpService
                 {
                     int[] ip = new int[iCount];
                     int i = 0;
-                    foreach (int key in workerSockets.Keys)
+                    foreach (int key in ipKeys)
                     {
                         iIndex = key;
                         ip[i] = iIndex;
@@ -525,7 +531,7 @@ namespace PumpService
                             // A gap found above a free low number is overridden so the lowest
                             // numbers are filled first; with keys 3,5 the gap gives 3, then iMin 3
                             // gives 1 and the new client becomes 2.
-                            if (number > iMin)
+                            if (number >= iMin)
                             {
                                 if (iMin > 1)
                                 {
@@ -542,9 +548,14 @@ namespace PumpService
                 }
                 else
                 {
-                    // When the table is at or over iMaxConnected, the server is restarted, which
-                    // closes every client and clears the table, so numbering begins again at 1.
-                    Listen();
+                    // When the table is at or over iMaxConnected, every client is closed and the table
+                    // cleared, so numbering begins again at 1. The listening socket stays: the
+                    // connection being accepted came through it.
+                    lock (workerSockets)
+                    {
+                        foreach (UserSock us in workerSockets.Values) us.UserSocket.Close();
+                        workerSockets.Clear();
+                    }
                     number = 0;
                 }
 
@@ -602,14 +613,15 @@ namespace PumpService
                     try
                       {
                         // EndAccept runs inside its own try so a failed accept leaves the table
-                        // unchanged; the connect callback and WaitForData still run, and
-                        // WaitForData returns at once when the number is absent.
+                        // unchanged and is logged; the connect callback and WaitForData still run,
+                        // and WaitForData returns at once when the number is absent.
                         UserSock newUsock = new UserSock(_currentClientNumber, _mainSocket.EndAccept(asyn));
                         workerSockets.Add(_currentClientNumber, newUsock);
                         TcpLogger.WriteToTcpLog("Add socket :", _currentClientNumber.ToString());
                     }
-                    catch (Exception)
+                    catch (Exception eX)
                     {
+                        ErrorLogger.WriteToErrorLog("SERVER EXCEPTION in OnReceiveConnection:  " + eX.Message, eX.Source, eX.StackTrace);
                     }
                 }
                 // Tell the world that I have a new client
@@ -774,8 +786,8 @@ namespace PumpService
                 catch (System.Net.Sockets.SocketException SockEX)
                 {
 
-                    // Only these two socket error codes raise the disconnect callback; any other
-                    // socket error ends the receive loop silently without notifying the owner.
+                    // Any socket error ends the receive loop, so every one raises the disconnect
+                    // callback: these two codes here, any other in the else branch.
                     if ((SockEX.ErrorCode == 10054) || (SockEX.ErrorCode == 10060))
                     {
                         try
@@ -797,6 +809,7 @@ namespace PumpService
                     }
                     else
                     {
+                        if (OnClientDisconnect != null) OnClientDisconnect(thePacket.ClientNumber);
                     }
                 }
                 catch (Exception)

@@ -131,6 +131,7 @@ namespace PumpService
             try
             {
                 ResetSocketData(Index);
+                strAgasListenWskBuffer[Index] = "";
                 PumpServiceListenWsk.RemoveSocketIndex(Index);
                 TcpLogger.WriteToTcpLog("Close Socket = " + Index.ToString(),"");
                 Thread.Sleep(10);
@@ -157,16 +158,20 @@ namespace PumpService
                 }
                 Eventlog.WriteToEventLog("Qua so ket noi Tcp ", MaxConnected.ToString());
             }
-            String SocketData = Encoding.UTF8.GetString(message);
+            String SocketData = Encoding.UTF8.GetString(message, 0, messageSize);
             strAgasListenWskBuffer[clientNumber] += SocketData.ToLower();
             TcpLogger.WriteToTcpLog(" PosListen.Tcp recive. Socket = " + clientNumber.ToString() + "; Remote address:" + RemoteEndpoint.ToString(), ". DataReceive:" + SocketData);
                 strData = strAgasListenWskBuffer[clientNumber].Split(Eot);
                 int intLenght = strData.Length;
                 if (intLenght > 1)
                 {
-                    strAgasListenWskBuffer[clientNumber] = "";
+                    // What follows the first EOT is kept for the next request.
+                    strAgasListenWskBuffer[clientNumber] = strAgasListenWskBuffer[clientNumber].Substring(strData[0].Length + 1);
                     String sDataReceived = strData[0];
-                    int iResult = FuncProcessDataArrival(sDataReceived, clientNumber, RemoteEndpoint.ToString());
+                    lock (strAgasListenWskBuffer) FuncProcessDataArrival(sDataReceived, clientNumber, RemoteEndpoint.ToString());
+                    // A unitlog acknowledgement gets no reply, so a request that came in the same read is taken at once.
+                    if (global::PumpService.SocketData.strApiName[clientNumber] == "unitlog" && strAgasListenWskBuffer[clientNumber].IndexOf(Eot) >= 0)
+                        OnDataReceived(clientNumber, new byte[0], 0, RemoteEndpoint);
                 }
                 else
                 {
@@ -180,6 +185,7 @@ namespace PumpService
         }
         private void ResetSocketData(int indexsck)
         {
+            lock (strAgasListenWskBuffer)
             try
             {
                 switch (SocketData.strApiName[indexsck])
@@ -196,7 +202,7 @@ namespace PumpService
                 SocketData.strResponse[indexsck] = "";
                 SocketData.strReceive[indexsck] = "";
                 SocketData.longcounterTimeOut[indexsck] = 1000;
-                strAgasListenWskBuffer[indexsck] = "";
+                SocketData.bResponseLog[indexsck] = false;
             }
             catch (Exception ex)
             {
@@ -232,6 +238,7 @@ namespace PumpService
             IndexTcpStart ++;
             try
             {
+                lock (strAgasListenWskBuffer)
                 for (int i = 1; i <= 63; i++)
                 {
                     if (!string.IsNullOrEmpty(SocketData.strApiName[i]))
@@ -458,12 +465,12 @@ namespace PumpService
                                         }
                                     }
                                     SocketData.strResponse[indexSck] = FuncCreatePumpControlResponse("00", SocketData.strCheckStatus[indexSck]);
-                                    SocketData.bResponseLog[indexSck] = true;                                   
+                                    SocketData.bResponseLog[indexSck] = false;                                   
                                 }
                                 else
                                 {
                                     SocketData.strResponse[indexSck] = FuncCreatePumpControlResponse("00", SocketData.strCheckStatus[indexSck]);
-                                    SocketData.bResponseLog[indexSck] = true;
+                                    SocketData.bResponseLog[indexSck] = false;
                                 }
                                 break;
                             case "pumpconfig":
@@ -782,7 +789,7 @@ namespace PumpService
                         }
                     }
                 }
-                strResult += "]}" + Varia.PumpConfig.strEot;
+                strResult = strResult.TrimEnd(',') + "]}" + Varia.PumpConfig.strEot;
             }
             catch (Exception ex)
             {
@@ -825,7 +832,7 @@ namespace PumpService
                                 Eventlog.WriteToEventLog("Yeu cau lay so tong cot bom: " + pumpidreq, "");
                                 if (!string.IsNullOrEmpty(typereq))
                                 {
-                                    if (Funcions.IsNumeric(typereq)) SocketData.iTypeofTotal[iPumpIndex] = Convert.ToInt16(typereq);
+                                    if (Funcions.IsNumeric(typereq)) SocketData.iTypeofTotal[indexSck] = Convert.ToInt16(typereq);
                                 }
                             }else{
                                 Eventlog.WriteToEventLog("Yeu cau lay so tong cot bom: " + iPumpIndex.ToString(),". Cot bom dang bom hang");
@@ -890,6 +897,7 @@ namespace PumpService
             catch (Exception ex)
             {
                 ErrorLogger.WriteToErrorLog("TcpIp.FuncProcessPumpPrice", ex.Message, ex.StackTrace);
+                return 0;
             }
             return 1;
         }
@@ -1281,6 +1289,7 @@ namespace PumpService
             catch (Exception ex)
             {
                 ErrorLogger.WriteToErrorLog("TcpIp.FuncProcessPumpConfig", ex.Message, ex.StackTrace);
+                return 0;
             }
             return 1;
         }

@@ -113,6 +113,9 @@ namespace PumpService.Tests
             catch (Exception) { return false; }
         }
 
+        /// <summary>The text of the last reply, as sent (Json.NET also reads some invalid JSON).</summary>
+        public static string LastReply;
+
         /// <summary>One request through the service's listener; its reply, or null when none comes within waitMs.</summary>
         public static JObject Call(string json, int waitMs = 12000)
         {
@@ -136,6 +139,7 @@ namespace PumpService.Tests
                 catch (IOException)
                 {
                 }
+                LastReply = reply;
                 return reply.Length == 0 ? null : JObject.Parse(reply.TrimEnd('\x04'));
             }
         }

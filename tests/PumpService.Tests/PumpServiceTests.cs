@@ -1,5 +1,7 @@
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static PumpService.Tests.PumpRig;
@@ -137,7 +139,28 @@ namespace PumpService.Tests
             Assert.Equal("01", (string)Call("{'apiname':'pumpprice','data':[{'pumpid':'999','pumpprice':'20000'}]}")["statuscode"]);
             Assert.Equal("01", (string)Call("{'apiname':'pumpprice','data':[{'pumpid':'101','pumpprice':'abc'}]}")["statuscode"]);
             Assert.Equal("01", (string)Call("{'apiname':'pumpconfig','totalpump':'x','pumpcomport':'3','pumpconnect':'4','listpump':'101;102','data':[{'pumpid':'101'}]}")["statuscode"]);
+            Assert.Equal("01", (string)Call("{'apiname':'pumpconfig','totalpump':'2','pumpcomport':'3','pumpconnect':'4','listpump':'101;102'}")["statuscode"]);
+            Assert.Equal("01", (string)Call("{'apiname':'pumpprice','data':[{'pumpid':'101','pumpprice':'20000.5'}]}")["statuscode"]);
+            Call("{'apiname':'requeststatus','data':[{'pumpid':'101'},{'pumpid':'999'}]}");
+            Assert.EndsWith("}]}\x04", LastReply);
             Assert.Equal(2, (int)Status("102")["commstatus"]);
+        }
+
+        [Fact]
+        public void AnAckARequestAndTheStartOfTheNextInOneRead_BothRequestsAreAnswered()
+        {
+            string[] parts = { "{'apiname':'unitlog','statuscode':'01'}\x04{'apiname':'requeststatus','data':[{'pumpid':'101'}]}\x04{'apiname':'requeststatus','data':[{'pump", "id':'102'}]}\x04" };
+            using (TcpClient client = new TcpClient("127.0.0.1", 60001))
+            {
+                client.GetStream().ReadTimeout = 5000;
+                for (int n = 0; n < 2; n++)
+                {
+                    client.GetStream().Write(Encoding.UTF8.GetBytes(parts[n]), 0, parts[n].Length);
+                    string reply = "";
+                    while (!reply.EndsWith("\x04")) reply += (char)client.GetStream().ReadByte();
+                    Assert.Equal(101 + n, (int)JObject.Parse(reply.TrimEnd('\x04'))["data"][0]["pumpid"]);
+                }
+            }
         }
     }
 
@@ -153,6 +176,7 @@ namespace PumpService.Tests
             rig.Lift(31001, "0.5");
             rig.WaitForSale(31001);
             Assert.Contains("\"malanbom\":\"1\"", File.ReadAllText(Path.Combine(rig.Dir, "pumpindexnd.txt")));
+            Call("{'apiname':'pumpcontrol','type':'1','checkstatus':'2'}");
             rig.Restart(false);
             for (int n = 0; n < 2; n++)
             {
@@ -166,6 +190,10 @@ namespace PumpService.Tests
             }
             Ack();
             Assert.Equal("setpumptpv", (string)Call("{'apiname':'setpumptpv','pumpid':'101','pumpmode':'2'}")["apiname"]);
+            rig.Lift(31001, "0.5");
+            rig.WaitForSale(31001);
+            Call("{'apiname':'requesttotal','data':[{'pumpid':'101'}]}");
+            Assert.Contains("\"pumpid\":\"101\"", File.ReadAllText(Path.Combine(rig.Dir, "pumplog.txt")));
         }
 
         [Fact]
@@ -179,12 +207,15 @@ namespace PumpService.Tests
             Assert.Equal("01", (string)Call(request)["statuscode"]);
             System.Threading.Thread.Sleep(rig.StartedAt.AddSeconds(21) - System.DateTime.Now);
             Assert.Equal("01", (string)Call("{'apiname':'requesttotal','data':[{'pumpid':'999','type':'1'}]}")["statuscode"]);
-            JObject reply = Call(request);
+            JObject reply;
+            // Two idle clients hold the first socket numbers, so the request's number is not pump 102's index.
+            using (new TcpClient("127.0.0.1", 60001)) using (new TcpClient("127.0.0.1", 60001)) reply = Call(request);
             Assert.Equal("00", (string)reply["statuscode"]);
             JToken total = reply["data"].Single();
             Assert.Equal("00", (string)total["statuscode"]);
             Assert.Equal(0.4, (double)total["totalvolume"]);
             Assert.Equal(8400, (double)total["totalamount"]);
+            Assert.Equal(1, (int)total["type"]);
         }
     }
 }

@@ -40,8 +40,8 @@ namespace Agas_PumpServiceLib
             bNewConnection = true;
         }
 
-        /// <summary>Sends one message; bNoReply waits a little after it, because PumpService drops a second message that
-        /// arrives in the same read as one it does not answer.</summary>
+        /// <summary>Sends one message; bNoReply waits a little after it, so a message that gets no answer and the next one
+        /// reach PumpService in separate reads.</summary>
         public void Send(string strMsg, bool bNoReply = false)
         {
             try
