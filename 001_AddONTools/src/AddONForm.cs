@@ -418,7 +418,7 @@ namespace AddONTools
         {
             bool bResult = false;
             string strMsgErr = "";
-            string strConvertQueryUnitLog = "";
+            string strConvertQueryTankLog = "";
 
             try
             {
@@ -431,9 +431,9 @@ namespace AddONTools
                     {
                         // The tank log copy is the second ';'-separated statement. With fewer than
                         // two statements nothing runs and false is returned.
-                        strConvertQueryUnitLog = arrSqlInsert[1];
+                        strConvertQueryTankLog = arrSqlInsert[1];
 
-                        intEffect = dbSqlCls.ExecuteNonQueryTrans(strConvertQueryUnitLog, strCon, ref strMsgErr);
+                        intEffect = dbSqlCls.ExecuteNonQueryTrans(strConvertQueryTankLog, strCon, ref strMsgErr);
 
                         if (strMsgErr == "")
                         {
@@ -443,12 +443,12 @@ namespace AddONTools
                     }
                     else
                     {
-                        SetText(" Convert TankLog Error: " + strConvertQueryUnitLog + " \r\n");
+                        SetText(" Convert TankLog Error: " + strConvertQueryTankLog + " \r\n");
                     }
                 }
                 else
                 {
-                    SetText(" Convert TankLog Error: " + strConvertQueryUnitLog + " \r\n");
+                    SetText(" Convert TankLog Error: " + strConvertQueryTankLog + " \r\n");
                 }
             }
             catch (Exception ex)
