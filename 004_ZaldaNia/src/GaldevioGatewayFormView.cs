@@ -291,9 +291,9 @@ namespace ZaldaNia
 
                 // Malformed JSON throws here and lands in the catch below. By then the stale
                 // counter has already been updated.
-                IList<PumpLive> deserializedProduct = JsonConvert.DeserializeObject<IList<PumpLive>>(json);
+                IList<PumpLive> deserializedPumpLive = JsonConvert.DeserializeObject<IList<PumpLive>>(json);
 
-                if (deserializedProduct != null && pumpUcs != null)
+                if (deserializedPumpLive != null && pumpUcs != null)
                 {
                     // Always set pump uc
                     if (pumpUcs != null)
@@ -301,14 +301,14 @@ namespace ZaldaNia
                         // List item i goes to row i+1. Items beyond the rows built at start-up are
                         // dropped, and if the list shrinks, the leftover rows keep their last
                         // values.
-                        for (int i = 0; i < deserializedProduct.Count && i + 1 < pumpUcs.Length; i++)
+                        for (int i = 0; i < deserializedPumpLive.Count && i + 1 < pumpUcs.Length; i++)
                         {
                             int ucIdx = i + 1;
 
                             pumpUcs[ucIdx].SetTextUcNo((ucIdx).ToString());
-                            pumpUcs[ucIdx].SetTextUcPumpId(deserializedProduct[i].PumpId);
-                            pumpUcs[ucIdx].SetTextUcPumpName(deserializedProduct[i].PumpName);
-                            var strPumpStatus = deserializedProduct[i].PumpStatus;
+                            pumpUcs[ucIdx].SetTextUcPumpId(deserializedPumpLive[i].PumpId);
+                            pumpUcs[ucIdx].SetTextUcPumpName(deserializedPumpLive[i].PumpName);
+                            var strPumpStatus = deserializedPumpLive[i].PumpStatus;
                             System.Drawing.Color color;
                             // Status "3" gets a yellow background. Every other value sets white,
                             // which also clears an earlier yellow.
@@ -320,11 +320,11 @@ namespace ZaldaNia
                             {
                                 color = System.Drawing.Color.White;
                             }
-                            pumpUcs[ucIdx].SetTextUcPumpStatus(deserializedProduct[i].PumpStatus, color);
-                            pumpUcs[ucIdx].SetTextUcSalePrice(deserializedProduct[i].SalePrice);
-                            pumpUcs[ucIdx].SetTextUcVolume(deserializedProduct[i].Volume);
-                            pumpUcs[ucIdx].SetTextUcAmount(deserializedProduct[i].Amount);
-                            pumpUcs[ucIdx].SetTextUcCommStatus(deserializedProduct[i].ComStatus);
+                            pumpUcs[ucIdx].SetTextUcPumpStatus(deserializedPumpLive[i].PumpStatus, color);
+                            pumpUcs[ucIdx].SetTextUcSalePrice(deserializedPumpLive[i].SalePrice);
+                            pumpUcs[ucIdx].SetTextUcVolume(deserializedPumpLive[i].Volume);
+                            pumpUcs[ucIdx].SetTextUcAmount(deserializedPumpLive[i].Amount);
+                            pumpUcs[ucIdx].SetTextUcCommStatus(deserializedPumpLive[i].ComStatus);
                         }
                     }
                 }
@@ -370,30 +370,30 @@ namespace ZaldaNia
                     indexCheckFileTankLive = 0;
                 }
 
-                IList<TankLive> deserializedProduct = JsonConvert.DeserializeObject<IList<TankLive>>(json);
+                IList<TankLive> deserializedTankLive = JsonConvert.DeserializeObject<IList<TankLive>>(json);
 
-                if (deserializedProduct != null && tankUcs != null)
+                if (deserializedTankLive != null && tankUcs != null)
                 {
-                    for (int i = 0; i < deserializedProduct.Count && i + 1 < tankUcs.Length; i++)
+                    for (int i = 0; i < deserializedTankLive.Count && i + 1 < tankUcs.Length; i++)
                     {
                         int ucIdx = i + 1;
 
                         tankUcs[ucIdx].SetTextUcNo((ucIdx).ToString());
-                        tankUcs[ucIdx].SetTextUcTankId(deserializedProduct[i].TankId);
-                        tankUcs[ucIdx].SetTextUcTankName(deserializedProduct[i].TankName);
-                        tankUcs[ucIdx].SetTextUcTempEvg(deserializedProduct[i].TempEvg);
-                        tankUcs[ucIdx].SetTextUcTotalLevel(deserializedProduct[i].TotalLevel);
-                        tankUcs[ucIdx].SetTextUcWaterLevel(deserializedProduct[i].WaterLevel);
-                        tankUcs[ucIdx].SetTextUcTemp1(deserializedProduct[i].Temp1);
-                        tankUcs[ucIdx].SetTextUcTemp2(deserializedProduct[i].Temp2);
-                        tankUcs[ucIdx].SetTextUcTemp3(deserializedProduct[i].Temp3);
-                        tankUcs[ucIdx].SetTextUcTemp4(deserializedProduct[i].Temp4);
-                        tankUcs[ucIdx].SetTextUcTemp5(deserializedProduct[i].Temp5);
-                        tankUcs[ucIdx].SetTextUcWaterVolume(deserializedProduct[i].WaterVolume);
-                        tankUcs[ucIdx].SetTextUcTotalVolume(deserializedProduct[i].TotalVolume);
-                        tankUcs[ucIdx].SetTextUcTankCodeStatus(deserializedProduct[i].TankCodeStatus);
-                        tankUcs[ucIdx].SetTextUcTCv15(deserializedProduct[i].TankVolumev15);
-                        tankUcs[ucIdx].SetTextUcComStatus(deserializedProduct[i].ComStatus);
+                        tankUcs[ucIdx].SetTextUcTankId(deserializedTankLive[i].TankId);
+                        tankUcs[ucIdx].SetTextUcTankName(deserializedTankLive[i].TankName);
+                        tankUcs[ucIdx].SetTextUcTempEvg(deserializedTankLive[i].TempEvg);
+                        tankUcs[ucIdx].SetTextUcTotalLevel(deserializedTankLive[i].TotalLevel);
+                        tankUcs[ucIdx].SetTextUcWaterLevel(deserializedTankLive[i].WaterLevel);
+                        tankUcs[ucIdx].SetTextUcTemp1(deserializedTankLive[i].Temp1);
+                        tankUcs[ucIdx].SetTextUcTemp2(deserializedTankLive[i].Temp2);
+                        tankUcs[ucIdx].SetTextUcTemp3(deserializedTankLive[i].Temp3);
+                        tankUcs[ucIdx].SetTextUcTemp4(deserializedTankLive[i].Temp4);
+                        tankUcs[ucIdx].SetTextUcTemp5(deserializedTankLive[i].Temp5);
+                        tankUcs[ucIdx].SetTextUcWaterVolume(deserializedTankLive[i].WaterVolume);
+                        tankUcs[ucIdx].SetTextUcTotalVolume(deserializedTankLive[i].TotalVolume);
+                        tankUcs[ucIdx].SetTextUcTankCodeStatus(deserializedTankLive[i].TankCodeStatus);
+                        tankUcs[ucIdx].SetTextUcTCv15(deserializedTankLive[i].TankVolumev15);
+                        tankUcs[ucIdx].SetTextUcComStatus(deserializedTankLive[i].ComStatus);
                     }
                 }
 
