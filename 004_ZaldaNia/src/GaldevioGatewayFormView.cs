@@ -198,7 +198,6 @@ namespace ZaldaNia
             {
                 pumpUcs[i].Tag = i;
                 pumpUcs[i].Top = top;
-                int width = pumpUcs[i].Width;
                 panelPumpLive.Controls.Add(pumpUcs[i]);
                 // Rows stack with a 1 px gap. At the designed height of 38 they sit at 0, 39 and
                 // 78.
@@ -226,7 +225,6 @@ namespace ZaldaNia
                 top = top + tankUcs[i].Height + 1;
                 tankUcs[i].Left = left;
                 tankUcs[i].Top = top;
-                int width = tankUcs[i].Width;
                 // Tank rows go onto the tab page itself at a fixed left of 418, not into
                 // panelPumpLive.
                 tPagePumpTankLive.Controls.Add(tankUcs[i]);
