@@ -779,7 +779,6 @@ namespace SetUp_Agas2
             try
             {
                 strExMsg = "";
-                string str = strCon;
                 using (SqlConnection connection = new SqlConnection(strCon))
                 {
                     connection.Open();
