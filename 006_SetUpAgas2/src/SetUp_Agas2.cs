@@ -361,16 +361,16 @@ namespace SetUp_Agas2
             int result;
             try
             {
-                string str = "";
+                string strCon = "";
                 if (!bFlagWinLogon)
                 {
-                    str = "user id = " + strUid + ";password = " + strPwd + ";server=" + strSrvname + ";database=GasStation";
+                    strCon = "user id = " + strUid + ";password = " + strPwd + ";server=" + strSrvname + ";database=GasStation";
                 }
                 else
                 {
-                    str = "user id = " + strUid + ";password = " + strPwd + ";server=" + strSrvname + ";database=GasStation";
+                    strCon = "user id = " + strUid + ";password = " + strPwd + ";server=" + strSrvname + ";database=GasStation";
                 }
-                using (SqlConnection sqlConnection = new SqlConnection(str))
+                using (SqlConnection sqlConnection = new SqlConnection(strCon))
                 {
                     sqlConnection.Open();
                     SqlCommand sqlCommand = new SqlCommand(strQuery, sqlConnection);
