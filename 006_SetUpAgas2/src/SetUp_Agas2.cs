@@ -425,8 +425,8 @@ namespace SetUp_Agas2
             bool bResult = false;
             try
             {
-                string CHXDDbAgasTxt = strFileSystemsDir + @"\CHXD_DbAgas.txt";
-                strCHXDDbAgasTxt = ReadTxt(CHXDDbAgasTxt);
+                string CHXDDbAgasPath = strFileSystemsDir + @"\CHXD_DbAgas.txt";
+                strCHXDDbAgasTxt = ReadTxt(CHXDDbAgasPath);
                 if (strCHXDDbAgasTxt != "")
                 {
                     if (bRunScript(strCHXDDbAgasTxt, strConn))
