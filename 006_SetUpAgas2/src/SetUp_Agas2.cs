@@ -361,16 +361,16 @@ namespace SetUp_Agas2
             int result;
             try
             {
-                string str = "";
+                string strCon = "";
                 if (!bFlagWinLogon)
                 {
-                    str = "user id = " + strUid + ";password = " + strPwd + ";server=" + strSrvname + ";database=GasStation";
+                    strCon = "user id = " + strUid + ";password = " + strPwd + ";server=" + strSrvname + ";database=GasStation";
                 }
                 else
                 {
-                    str = "user id = " + strUid + ";password = " + strPwd + ";server=" + strSrvname + ";database=GasStation";
+                    strCon = "user id = " + strUid + ";password = " + strPwd + ";server=" + strSrvname + ";database=GasStation";
                 }
-                using (SqlConnection sqlConnection = new SqlConnection(str))
+                using (SqlConnection sqlConnection = new SqlConnection(strCon))
                 {
                     sqlConnection.Open();
                     SqlCommand sqlCommand = new SqlCommand(strQuery, sqlConnection);
@@ -425,8 +425,8 @@ namespace SetUp_Agas2
             bool bResult = false;
             try
             {
-                string CHXDDbAgasTxt = strFileSystemsDir + @"\CHXD_DbAgas.txt";
-                strCHXDDbAgasTxt = ReadTxt(CHXDDbAgasTxt);
+                string CHXDDbAgasPath = strFileSystemsDir + @"\CHXD_DbAgas.txt";
+                strCHXDDbAgasTxt = ReadTxt(CHXDDbAgasPath);
                 if (strCHXDDbAgasTxt != "")
                 {
                     if (bRunScript(strCHXDDbAgasTxt, strConn))
@@ -779,7 +779,6 @@ namespace SetUp_Agas2
             try
             {
                 strExMsg = "";
-                string str = strCon;
                 using (SqlConnection connection = new SqlConnection(strCon))
                 {
                     connection.Open();
