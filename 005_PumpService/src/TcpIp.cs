@@ -229,7 +229,7 @@ namespace PumpService
         private string FuncCreatePumpControlResponse(string strStatusCode,string strCheckStatus)
         {
             string strReponse = "";
-            strReponse = "{\"apiname\": \"" + "pumpcontrol".ToString() + "\"," +
+            strReponse = "{\"apiname\": \"" + "pumpcontrol" + "\"," +
                           "\"statuscode\":\"" + strStatusCode + "\",\"checkstatus\":\"" + strCheckStatus + "\"}" + Varia.PumpConfig.strEot;
             return strReponse;
         }
@@ -396,7 +396,7 @@ namespace PumpService
             try
             {
                 string[] splitValues = str.Split(':');
-                IPAddress ip = IPAddress.Parse(splitValues[0].ToString());
+                IPAddress ip = IPAddress.Parse(splitValues[0]);
                 ie = new IPEndPoint(ip, Convert.ToInt32(splitValues[1]));
             }
             catch (Exception ex)
@@ -408,7 +408,7 @@ namespace PumpService
         private string FuncCreateUnitLogResponse()
         {
             string strReponse = "";
-            strReponse = "{\"apiname\": \"" + "unitlog".ToString() + "\"," +
+            strReponse = "{\"apiname\": \"" + "unitlog" + "\"," +
                             "\"data\":[" + Varia.PumpData.strLog + "]}" + Varia.PumpConfig.strEot;
             Varia.PumpData.LenOfStrLog = Varia.PumpData.strLog.Length;
             return strReponse;
@@ -484,12 +484,12 @@ namespace PumpService
                                     int iPumpConfig = FuncProcessPumpConfig(json, indexSck);
                                     if (iPumpConfig == 1)
                                     {
-                                        SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "pumpconfig".ToString() + "\"," +
+                                        SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "pumpconfig" + "\"," +
                                                         "\"statuscode\":\"00\"}" + Varia.PumpConfig.strEot;
                                     }
                                     else
                                     {
-                                        SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "pumpconfig".ToString() + "\"," +
+                                        SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "pumpconfig" + "\"," +
                                                        "\"statuscode\":\"01\"}" + Varia.PumpConfig.strEot;
                                     }
                                 }
@@ -505,10 +505,10 @@ namespace PumpService
                                 int iPumpPrice = FuncProcessPumpPrice(json, indexSck);
                                 if (iPumpPrice == 1)
                                 {
-                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "pumpprice".ToString() + "\"," +
+                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "pumpprice" + "\"," +
                                                 "\"statuscode\":\"00\"}" + Varia.PumpConfig.strEot;
                                 }else{
-                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "pumpprice".ToString() + "\"," +
+                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "pumpprice" + "\"," +
                                                 "\"statuscode\":\"01\"}" + Varia.PumpConfig.strEot;}
                                 }
                                  Funcions. Writetxt(AppDomain.CurrentDomain.BaseDirectory + "\\pumpprice.txt",json.ToString());
@@ -539,12 +539,12 @@ namespace PumpService
                                 break;
                             case "requesttotal":
                                 if(IndexTcpStart < 200){
-                                     SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "requesttotal".ToString() + "\"," +
+                                     SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "requesttotal" + "\"," +
                                                                "\"statuscode\":\"01\"}" + Varia.PumpConfig.strEot; 
                                 }else{
                                 bool bTotalResult = FuncProcessRequestTotal(json, indexSck, RemoteEndPoint);
                                 if(!bTotalResult){
-                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "requesttotal".ToString() + "\"," +
+                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "requesttotal" + "\"," +
                                                                "\"statuscode\":\"01\"}" + Varia.PumpConfig.strEot;
                                 }
                                 }
@@ -565,14 +565,14 @@ namespace PumpService
 
                                 if (lngSetPumpTPV == 1)
                                 {
-                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "setpumptpv".ToString() + "\"," +
+                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "setpumptpv" + "\"," +
                                                "\"statuscode\":\"00\"," +
                                                "\"substatuscode\":null," +
                                                "\"pumpid\":\"" + strpumpIdTpv + "\"}" + Varia.PumpConfig.strEot;
                                 }
                                 else
                                 {
-                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "setpumptpv".ToString() + "\"," +
+                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "setpumptpv" + "\"," +
                                                "\"statuscode\":\"01\"," +
                                                "\"substatuscode\":\"" + lngSetPumpTPV.ToString() + "\"," +
                                                "\"pumpid\":\"" + strpumpIdTpv + "\"}" + Varia.PumpConfig.strEot;
@@ -594,14 +594,14 @@ namespace PumpService
                                     int iPumpTransaction = Funcions.iCheckPumpIdExist(strpumpIdTransaction, Varia.PumpConfig.m_iMaxNozzle, Varia.PumpConfig.longPumpId);
                                     if (lngSetTransaction == 0 || lngSetTransaction == 1)
                                     {
-                                        SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "settransaction".ToString() + "\"," +
+                                        SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "settransaction" + "\"," +
                                                    "\"statuscode\":\"00\"," +
                                                    "\"substatuscode\":null," +
                                                    "\"pumpid\":\"" + strpumpIdTransaction + "\"}" + Varia.PumpConfig.strEot;
                                     }
                                     else
                                     {
-                                        SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "settransaction".ToString() + "\"," +
+                                        SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "settransaction" + "\"," +
                                                    "\"statuscode\":\"01\"," +
                                                    "\"substatuscode\":\"" + lngSetTransaction.ToString() + "\"," +
                                                    "\"pumpid\":\"" + strpumpIdTransaction + "\"}" + Varia.PumpConfig.strEot;
@@ -697,11 +697,11 @@ namespace PumpService
             }
             if (bResponseTotalResult)
             {
-                 strRequesttotalResponse = "{\"apiname\": \"" + "requesttotal".ToString() + "\"," +
+                 strRequesttotalResponse = "{\"apiname\": \"" + "requesttotal" + "\"," +
                         "\"statuscode\":\"00\"," +
                         "\"data\":[" + strPumpidTotalItem + "]}" + Varia.PumpConfig.strEot;
             }else{
-                 strRequesttotalResponse = "{\"apiname\": \"" + "requesttotal".ToString() + "\"," +
+                 strRequesttotalResponse = "{\"apiname\": \"" + "requesttotal" + "\"," +
                         "\"statuscode\":\"01\"," +
                         "\"data\":[" + strPumpidTotalItem + "]}" + Varia.PumpConfig.strEot;
             }
@@ -720,10 +720,10 @@ namespace PumpService
                 int iLenData = arrpumpid.Count;
                 if (iLenData == 0)
                 {
-                    strResult = "{\"apiname\": \"" + "requeststatus".ToString() + "\",\"statuscode\":\"01\"}" + Varia.PumpConfig.strEot;
+                    strResult = "{\"apiname\": \"" + "requeststatus" + "\",\"statuscode\":\"01\"}" + Varia.PumpConfig.strEot;
                     return strResult;
                 }
-                 strResult = "{\"apiname\": \"" + "requeststatus".ToString() + "\",\"statuscode\":\"00\",\"data\":[";
+                 strResult = "{\"apiname\": \"" + "requeststatus" + "\",\"statuscode\":\"00\",\"data\":[";
                 for (int j = 0; j < iLenData; j++)
                 {
                     string pumpidreq = (string)json["data"][j]["pumpid"];
