@@ -464,12 +464,12 @@ namespace PumpService
                                                 break;
                                         }
                                     }
-                                    SocketData.strResponse[indexSck] = FuncCreatePumpControlResponse("00", SocketData.strCheckStatus[indexSck]);
+                                    SocketData.strResponse[indexSck] = FuncCreatePumpControlResponse(CodeStatus.statusOK, SocketData.strCheckStatus[indexSck]);
                                     SocketData.bResponseLog[indexSck] = false;                                   
                                 }
                                 else
                                 {
-                                    SocketData.strResponse[indexSck] = FuncCreatePumpControlResponse("00", SocketData.strCheckStatus[indexSck]);
+                                    SocketData.strResponse[indexSck] = FuncCreatePumpControlResponse(CodeStatus.statusOK, SocketData.strCheckStatus[indexSck]);
                                     SocketData.bResponseLog[indexSck] = false;
                                 }
                                 break;
@@ -526,7 +526,7 @@ namespace PumpService
                             case "unitlog":
                                 string statuscode = (string)json["statuscode"];
                                 if(!string.IsNullOrEmpty(statuscode)){
-                                    if(statuscode=="00"){
+                                    if(statuscode==CodeStatus.statusOK){
                                         if(Varia.PumpData.strLog.Length> Varia.PumpData.LenOfStrLog){
                                             Eventlog.WriteToEventLog("Agas gui statuscode OK, da nhan log ban:",".Phat sinh log tai PumpService sau khi gui log cho AgasGateway");
                                         }
@@ -983,21 +983,21 @@ namespace PumpService
                     var TransactionPreset = Convert.ToInt64(Presetvalue);
                     if(flagtransaction=="1"){
                         if(TransactionPrice <= 100 || TransactionPreset <=900){
-                            lngResult = Convert.ToInt64("434");
+                            lngResult = Convert.ToInt64(CodeStatus.ErrorPresetvalue);
                             Eventlog.WriteToEventLog(" FuncProcessSetTransaction. Gia tri strPrice/strPresetvalue khong hop le.", json.ToString());
                             return lngResult;
                         }
                         if(Varia.PumpData.b_SetTransactionS3[iPumpTransaction] & Varia.PumpData.S3_StatusTransaction[iPumpTransaction]!=1){
-                            lngResult = Convert.ToInt64("431");
+                            lngResult = Convert.ToInt64(CodeStatus.HaveTransaction);
                             Eventlog.WriteToEventLog(" FuncProcessSetTransaction. Đã có lệnh đang xuất tại cột bơm."+iPumpTransaction.ToString(),json.ToString());
                             return lngResult;}
                         if(Varia.PumpData.m_iNozzleStatus[iPumpTransaction]==1 || Varia.PumpData.m_iNozzleStatus[iPumpTransaction]==3 ){
-                            lngResult = Convert.ToInt64("438");
+                            lngResult = Convert.ToInt64(CodeStatus.PumpFueling);
                             Eventlog.WriteToEventLog("FuncSetPumpTransaction","Voi bom:"+iPumpTransaction.ToString()+" dang bom hang. Khong cho set Transaction");
                             return lngResult;
                         }
                         if(!Varia.PumpData.b_PumpS3[iPumpTransaction]){
-                            lngResult = Convert.ToInt64("435");
+                            lngResult = Convert.ToInt64(CodeStatus.PummpNormalNotPermitSet);
                             Eventlog.WriteToEventLog("FuncSetPumpTransaction","Vòi bơm:"+iPumpTransaction.ToString()+" đang ở chế độ bơm tự do, không cho phép set transaction");
                             return lngResult;
                         }
@@ -1057,11 +1057,11 @@ namespace PumpService
                     switch(strPumpMode){
                         case "1":
                         if(Varia.PumpData.m_iNozzleStatus[iPumpIndex] == 3){
-                             lngResult = Convert.ToInt64("438");
+                             lngResult = Convert.ToInt64(CodeStatus.PumpFueling);
                             Eventlog.WriteToEventLog("FuncSetPumpTPV","Voi bom:"+iPumpIndex.ToString()+" dang bom hang. Khong cho set pump TPV");
                         }else{
                             if(Varia.PumpData.b_SetTransactionS3[iPumpIndex]){
-                                lngResult = Convert.ToInt64("431");
+                                lngResult = Convert.ToInt64(CodeStatus.HaveTransaction);
                             Eventlog.WriteToEventLog("FuncSetPumpTPV","Voi bom:"+iPumpIndex.ToString()+" dang co Transaction. Khong cho set pump TPV");                          
                             }else{
                                 Varia.PumpData.b_PumpS3[iPumpIndex] = true;
@@ -1073,11 +1073,11 @@ namespace PumpService
                         break;
 			            case "2":
                         if(Varia.PumpData.m_iNozzleStatus[iPumpIndex] == 3){
-                             lngResult = Convert.ToInt64("438");
+                             lngResult = Convert.ToInt64(CodeStatus.PumpFueling);
                             Eventlog.WriteToEventLog("FuncSetPumpTPV","Voi bom:"+iPumpIndex.ToString()+" dang bom hang. Khong cho set pump TPV");
                         }else{
                            if(Varia.PumpData.b_SetTransactionS3[iPumpIndex]){
-                                lngResult = Convert.ToInt64("431");
+                                lngResult = Convert.ToInt64(CodeStatus.HaveTransaction);
                             Eventlog.WriteToEventLog("FuncSetPumpTPV","Voi bom:"+iPumpIndex.ToString()+" dang co Transaction. Khong cho set pump TPV");
                            }else{
                             Varia.PumpData.b_PumpS3[iPumpIndex] = false;
