@@ -65,12 +65,12 @@ namespace PumpService
                         JToken jsonPumpConfig = JObject.Parse(strPumpConfig);
                         if (jsonPumpConfig.Type != JTokenType.Null)
                         {
-                            int ilngReturn = FuncProcessPumpConfig(jsonPumpConfig, 1000);
+                            FuncProcessPumpConfig(jsonPumpConfig, 1000);
                         }
                         JToken jsonPumpPrice = JObject.Parse(strPumpPrice);
                         if (jsonPumpPrice.Type != JTokenType.Null)
                         {
-                            int ilngReturn = FuncProcessPumpPrice(jsonPumpPrice, 1000);
+                            FuncProcessPumpPrice(jsonPumpPrice, 1000);
                         }
                         Varia.PumpConfig.strStartPump = "1";
                     }
@@ -99,7 +99,7 @@ namespace PumpService
                 Varia.PumpData.jsonMLB = JObject.Parse(strMlb);
                     if (Varia.PumpData.jsonMLB.Type != JTokenType.Null)
                     {
-                        int ilngReturn = FuncProcessPumpMLB(Varia.PumpData.jsonMLB, 1000);
+                        FuncProcessPumpMLB(Varia.PumpData.jsonMLB, 1000);
                     }
                 break;
            }
