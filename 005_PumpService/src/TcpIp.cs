@@ -158,9 +158,9 @@ namespace PumpService
                 }
                 Eventlog.WriteToEventLog("Qua so ket noi Tcp ", MaxConnected.ToString());
             }
-            String SocketData = Encoding.UTF8.GetString(message, 0, messageSize);
-            strAgasListenWskBuffer[clientNumber] += SocketData.ToLower();
-            TcpLogger.WriteToTcpLog(" PosListen.Tcp recive. Socket = " + clientNumber.ToString() + "; Remote address:" + RemoteEndpoint.ToString(), ". DataReceive:" + SocketData);
+            String strSocketData = Encoding.UTF8.GetString(message, 0, messageSize);
+            strAgasListenWskBuffer[clientNumber] += strSocketData.ToLower();
+            TcpLogger.WriteToTcpLog(" PosListen.Tcp recive. Socket = " + clientNumber.ToString() + "; Remote address:" + RemoteEndpoint.ToString(), ". DataReceive:" + strSocketData);
                 strData = strAgasListenWskBuffer[clientNumber].Split(Eot);
                 int intLenght = strData.Length;
                 if (intLenght > 1)
@@ -170,12 +170,12 @@ namespace PumpService
                     String sDataReceived = strData[0];
                     lock (strAgasListenWskBuffer) FuncProcessDataArrival(sDataReceived, clientNumber, RemoteEndpoint.ToString());
                     // A unitlog acknowledgement gets no reply, so a request that came in the same read is taken at once.
-                    if (global::PumpService.SocketData.strApiName[clientNumber] == "unitlog" && strAgasListenWskBuffer[clientNumber].IndexOf(Eot) >= 0)
+                    if (SocketData.strApiName[clientNumber] == "unitlog" && strAgasListenWskBuffer[clientNumber].IndexOf(Eot) >= 0)
                         OnDataReceived(clientNumber, new byte[0], 0, RemoteEndpoint);
                 }
                 else
                 {
-                    TcpLogger.WriteToTcpLog(" PosListen.POS hoi Agas. Khong co ky tu ket thuc EOT. Pos Address" + RemoteEndpoint.ToString(),  ". DataReceive:" + SocketData);
+                    TcpLogger.WriteToTcpLog(" PosListen.POS hoi Agas. Khong co ky tu ket thuc EOT. Pos Address" + RemoteEndpoint.ToString(),  ". DataReceive:" + strSocketData);
                 }
             }
                     catch (Exception ex)
@@ -418,31 +418,31 @@ namespace PumpService
             int iResult = 0;
             try
             {
-                int flag = 1;
+                int iStep = 1;
                 JToken json = JObject.Parse(strData);
                 if (json.Type == JTokenType.Null)
                 {
                     return 0;
                 }
-                flag = 2;
+                iStep = 2;
                 string strApiName = (string)json["apiname"];
-                flag = 3;
+                iStep = 3;
                 if (!string.IsNullOrEmpty(strApiName))
                 {
                     if (strApiName.Length > 1)
                     {
-                        flag = 4;
+                        iStep = 4;
                         SocketData.strApiName[indexSck] = strApiName;
                         SocketData.intIndexSocket[indexSck] = Convert.ToInt16(indexSck);
                         SocketData.RemoteEndPoint[indexSck] = RemoteEndPoint;
                         SocketData.longcounterTimeOut[indexSck] = 0;
                         SocketData.strResponse[indexSck] = "";
-                        flag = 5;
+                        iStep = 5;
 
                         switch (strApiName)
                         {
                             case "pumpcontrol":
-                                flag = 6;
+                                iStep = 6;
                                 string strTypePumpControl = (string)json["type"];
                                 string strCheckStatus = (string)json["checkstatus"];
                                 SocketData.strCheckStatus[indexSck] = strCheckStatus;
@@ -874,17 +874,17 @@ namespace PumpService
                 {
                     string pumpidprice = (string)json["data"][j]["pumpid"];
                     string pricevalue = (string)json["data"][j]["pumpprice"];
-                    long iPumpPrice = Funcions.iCheckPumpIdExist(pumpidprice,Varia.PumpConfig.m_iMaxNozzle,Varia.PumpConfig.longPumpId);
+                    long lngPumpIndex = Funcions.iCheckPumpIdExist(pumpidprice,Varia.PumpConfig.m_iMaxNozzle,Varia.PumpConfig.longPumpId);
                     long PriceValue;
                     if(Funcions.IsNumeric(pricevalue)){
                         PriceValue = Convert.ToInt64(pricevalue);
                     }else{
                         return 0;
                     }
-                    if (iPumpPrice > 0)
+                    if (lngPumpIndex > 0)
                     {
-                        Varia.PumpConfig.UnitPrice[iPumpPrice] = PriceValue;
-                        Varia.PumpData.b_HaveSubUnitPrice[iPumpPrice] = true;
+                        Varia.PumpConfig.UnitPrice[lngPumpIndex] = PriceValue;
+                        Varia.PumpData.b_HaveSubUnitPrice[lngPumpIndex] = true;
                         Eventlog.WriteToEventLog("Nhan gia cot bom " + pumpidprice, " tu Agas. Don gia la " + PriceValue.ToString());
                     }
                     else
@@ -1293,19 +1293,19 @@ namespace PumpService
             }
             return 1;
         }
-        private void SendDataToClient(byte[] byteData1, string RemoteEndPoint, int indexSocket)
+        private void SendDataToClient(byte[] byteData, string RemoteEndPoint, int indexSocket)
         {
             try
             {
                 if (PumpServiceListenWsk.workerSockets[indexSocket].UserSocket.Connected)
                 {
-                    if (byteData1.Length > 10)
+                    if (byteData.Length > 10)
                     {
                         if(SocketData.bResponseLog[indexSocket]){
                             Funcions.Writetxt(AppDomain.CurrentDomain.BaseDirectory + "\\pumplog.txt","");
                         }
-                        TcpLogger.WriteToTcpLog(" .Send to Remote address:" + RemoteEndPoint, ".Data send:" + Encoding.ASCII.GetString(byteData1));
-                        PumpServiceListenWsk.SendMessage(indexSocket, byteData1);
+                        TcpLogger.WriteToTcpLog(" .Send to Remote address:" + RemoteEndPoint, ".Data send:" + Encoding.ASCII.GetString(byteData));
+                        PumpServiceListenWsk.SendMessage(indexSocket, byteData);
                         ResetSocketData(indexSocket);
                     }
                 }
