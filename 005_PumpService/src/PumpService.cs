@@ -39,7 +39,7 @@ namespace PumpService
                 Varia.PumpConfig.TermAuthS3 = "3";
                 // Creating TcpIp opens the pump link; the reference is not kept, so the service
                 // holds no handle to it.
-                TcpIp listenPort = new TcpIp();
+                new TcpIp();
                 Eventlog.WriteToEventLog("On Start PumpService", "");
             }
             catch (Exception eX)
