@@ -437,16 +437,16 @@ namespace PumpService
             // yet".
             int number = -1;
             int iCount = 0;
-            int[] ipKeys = new int[0];
+            int[] arrKeys = new int[0];
 
             try
             {
                 lock (workerSockets)
                 {
-                    ipKeys = new int[workerSockets.Count];
-                    workerSockets.Keys.CopyTo(ipKeys, 0);
+                    arrKeys = new int[workerSockets.Count];
+                    workerSockets.Keys.CopyTo(arrKeys, 0);
                 }
-                iCount = ipKeys.Length;
+                iCount = arrKeys.Length;
             }
             catch (System.Net.Sockets.SocketException SockEX)
             {
@@ -469,12 +469,12 @@ namespace PumpService
                 // non-empty and below iMaxConnected.
                 if ((iCount < this.iMaxConnected) & (iCount > 0))
                 {
-                    int[] ip = new int[iCount];
+                    int[] arrSortedKeys = new int[iCount];
                     int i = 0;
-                    foreach (int key in ipKeys)
+                    foreach (int key in arrKeys)
                     {
                         iIndex = key;
-                        ip[i] = iIndex;
+                        arrSortedKeys[i] = iIndex;
                         i++;
 
                         if (iIndex > lastIndex)
@@ -487,10 +487,10 @@ namespace PumpService
                         }
                     }
 
-                    Array.Sort(ip);
-                    for (int x = 0; x < ip.Length; x++)
+                    Array.Sort(arrSortedKeys);
+                    for (int x = 0; x < arrSortedKeys.Length; x++)
                     {
-                        iIndex = ip[x];
+                        iIndex = arrSortedKeys[x];
                         if (PrevId >= 0)
                         {
                             // With keys in ascending order, a jump of more than one marks a free
@@ -715,9 +715,9 @@ namespace PumpService
                 {
                     ErrorLogger.WriteToErrorLog("SERVER EXCEPTION in WaitForClientData:  " + SockEX.Message, SockEX.Source, SockEX.StackTrace);
                 }
-                catch (Exception set_eX)
+                catch (Exception eX)
                 {
-                    ErrorLogger.WriteToErrorLog("SERVER EXCEPTION in WaitForClientData:  " + set_eX.Message, set_eX.Source, set_eX.StackTrace);
+                    ErrorLogger.WriteToErrorLog("SERVER EXCEPTION in WaitForClientData:  " + eX.Message, eX.Source, eX.StackTrace);
                 }
             }
         }
