@@ -65,12 +65,12 @@ namespace PumpService
                         JToken jsonPumpConfig = JObject.Parse(strPumpConfig);
                         if (jsonPumpConfig.Type != JTokenType.Null)
                         {
-                            int ilngReturn = FuncProcessPumpConfig(jsonPumpConfig, 1000);
+                            FuncProcessPumpConfig(jsonPumpConfig, 1000);
                         }
                         JToken jsonPumpPrice = JObject.Parse(strPumpPrice);
                         if (jsonPumpPrice.Type != JTokenType.Null)
                         {
-                            int ilngReturn = FuncProcessPumpPrice(jsonPumpPrice, 1000);
+                            FuncProcessPumpPrice(jsonPumpPrice, 1000);
                         }
                         Varia.PumpConfig.strStartPump = "1";
                     }
@@ -99,7 +99,7 @@ namespace PumpService
                 Varia.PumpData.jsonMLB = JObject.Parse(strMlb);
                     if (Varia.PumpData.jsonMLB.Type != JTokenType.Null)
                     {
-                        int ilngReturn = FuncProcessPumpMLB(Varia.PumpData.jsonMLB, 1000);
+                        FuncProcessPumpMLB(Varia.PumpData.jsonMLB, 1000);
                     }
                 break;
            }
@@ -158,9 +158,9 @@ namespace PumpService
                 }
                 Eventlog.WriteToEventLog("Qua so ket noi Tcp ", MaxConnected.ToString());
             }
-            String SocketData = Encoding.UTF8.GetString(message, 0, messageSize);
-            strAgasListenWskBuffer[clientNumber] += SocketData.ToLower();
-            TcpLogger.WriteToTcpLog(" PosListen.Tcp recive. Socket = " + clientNumber.ToString() + "; Remote address:" + RemoteEndpoint.ToString(), ". DataReceive:" + SocketData);
+            String strSocketData = Encoding.UTF8.GetString(message, 0, messageSize);
+            strAgasListenWskBuffer[clientNumber] += strSocketData.ToLower();
+            TcpLogger.WriteToTcpLog(" PosListen.Tcp recive. Socket = " + clientNumber.ToString() + "; Remote address:" + RemoteEndpoint.ToString(), ". DataReceive:" + strSocketData);
                 strData = strAgasListenWskBuffer[clientNumber].Split(Eot);
                 int intLenght = strData.Length;
                 if (intLenght > 1)
@@ -170,12 +170,12 @@ namespace PumpService
                     String sDataReceived = strData[0];
                     lock (strAgasListenWskBuffer) FuncProcessDataArrival(sDataReceived, clientNumber, RemoteEndpoint.ToString());
                     // A unitlog acknowledgement gets no reply, so a request that came in the same read is taken at once.
-                    if (global::PumpService.SocketData.strApiName[clientNumber] == "unitlog" && strAgasListenWskBuffer[clientNumber].IndexOf(Eot) >= 0)
+                    if (SocketData.strApiName[clientNumber] == "unitlog" && strAgasListenWskBuffer[clientNumber].IndexOf(Eot) >= 0)
                         OnDataReceived(clientNumber, new byte[0], 0, RemoteEndpoint);
                 }
                 else
                 {
-                    TcpLogger.WriteToTcpLog(" PosListen.POS hoi Agas. Khong co ky tu ket thuc EOT. Pos Address" + RemoteEndpoint.ToString(),  ". DataReceive:" + SocketData);
+                    TcpLogger.WriteToTcpLog(" PosListen.POS hoi Agas. Khong co ky tu ket thuc EOT. Pos Address" + RemoteEndpoint.ToString(),  ". DataReceive:" + strSocketData);
                 }
             }
                     catch (Exception ex)
@@ -229,7 +229,7 @@ namespace PumpService
         private string FuncCreatePumpControlResponse(string strStatusCode,string strCheckStatus)
         {
             string strReponse = "";
-            strReponse = "{\"apiname\": \"" + "pumpcontrol".ToString() + "\"," +
+            strReponse = "{\"apiname\": \"" + "pumpcontrol" + "\"," +
                           "\"statuscode\":\"" + strStatusCode + "\",\"checkstatus\":\"" + strCheckStatus + "\"}" + Varia.PumpConfig.strEot;
             return strReponse;
         }
@@ -396,7 +396,7 @@ namespace PumpService
             try
             {
                 string[] splitValues = str.Split(':');
-                IPAddress ip = IPAddress.Parse(splitValues[0].ToString());
+                IPAddress ip = IPAddress.Parse(splitValues[0]);
                 ie = new IPEndPoint(ip, Convert.ToInt32(splitValues[1]));
             }
             catch (Exception ex)
@@ -408,7 +408,7 @@ namespace PumpService
         private string FuncCreateUnitLogResponse()
         {
             string strReponse = "";
-            strReponse = "{\"apiname\": \"" + "unitlog".ToString() + "\"," +
+            strReponse = "{\"apiname\": \"" + "unitlog" + "\"," +
                             "\"data\":[" + Varia.PumpData.strLog + "]}" + Varia.PumpConfig.strEot;
             Varia.PumpData.LenOfStrLog = Varia.PumpData.strLog.Length;
             return strReponse;
@@ -418,31 +418,31 @@ namespace PumpService
             int iResult = 0;
             try
             {
-                int flag = 1;
+                int iStep = 1;
                 JToken json = JObject.Parse(strData);
                 if (json.Type == JTokenType.Null)
                 {
                     return 0;
                 }
-                flag = 2;
+                iStep = 2;
                 string strApiName = (string)json["apiname"];
-                flag = 3;
+                iStep = 3;
                 if (!string.IsNullOrEmpty(strApiName))
                 {
                     if (strApiName.Length > 1)
                     {
-                        flag = 4;
+                        iStep = 4;
                         SocketData.strApiName[indexSck] = strApiName;
                         SocketData.intIndexSocket[indexSck] = Convert.ToInt16(indexSck);
                         SocketData.RemoteEndPoint[indexSck] = RemoteEndPoint;
                         SocketData.longcounterTimeOut[indexSck] = 0;
                         SocketData.strResponse[indexSck] = "";
-                        flag = 5;
+                        iStep = 5;
 
                         switch (strApiName)
                         {
                             case "pumpcontrol":
-                                flag = 6;
+                                iStep = 6;
                                 string strTypePumpControl = (string)json["type"];
                                 string strCheckStatus = (string)json["checkstatus"];
                                 SocketData.strCheckStatus[indexSck] = strCheckStatus;
@@ -464,12 +464,12 @@ namespace PumpService
                                                 break;
                                         }
                                     }
-                                    SocketData.strResponse[indexSck] = FuncCreatePumpControlResponse("00", SocketData.strCheckStatus[indexSck]);
+                                    SocketData.strResponse[indexSck] = FuncCreatePumpControlResponse(CodeStatus.statusOK, SocketData.strCheckStatus[indexSck]);
                                     SocketData.bResponseLog[indexSck] = false;                                   
                                 }
                                 else
                                 {
-                                    SocketData.strResponse[indexSck] = FuncCreatePumpControlResponse("00", SocketData.strCheckStatus[indexSck]);
+                                    SocketData.strResponse[indexSck] = FuncCreatePumpControlResponse(CodeStatus.statusOK, SocketData.strCheckStatus[indexSck]);
                                     SocketData.bResponseLog[indexSck] = false;
                                 }
                                 break;
@@ -484,12 +484,12 @@ namespace PumpService
                                     int iPumpConfig = FuncProcessPumpConfig(json, indexSck);
                                     if (iPumpConfig == 1)
                                     {
-                                        SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "pumpconfig".ToString() + "\"," +
+                                        SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "pumpconfig" + "\"," +
                                                         "\"statuscode\":\"00\"}" + Varia.PumpConfig.strEot;
                                     }
                                     else
                                     {
-                                        SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "pumpconfig".ToString() + "\"," +
+                                        SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "pumpconfig" + "\"," +
                                                        "\"statuscode\":\"01\"}" + Varia.PumpConfig.strEot;
                                     }
                                 }
@@ -505,10 +505,10 @@ namespace PumpService
                                 int iPumpPrice = FuncProcessPumpPrice(json, indexSck);
                                 if (iPumpPrice == 1)
                                 {
-                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "pumpprice".ToString() + "\"," +
+                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "pumpprice" + "\"," +
                                                 "\"statuscode\":\"00\"}" + Varia.PumpConfig.strEot;
                                 }else{
-                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "pumpprice".ToString() + "\"," +
+                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "pumpprice" + "\"," +
                                                 "\"statuscode\":\"01\"}" + Varia.PumpConfig.strEot;}
                                 }
                                  Funcions. Writetxt(AppDomain.CurrentDomain.BaseDirectory + "\\pumpprice.txt",json.ToString());
@@ -526,7 +526,7 @@ namespace PumpService
                             case "unitlog":
                                 string statuscode = (string)json["statuscode"];
                                 if(!string.IsNullOrEmpty(statuscode)){
-                                    if(statuscode=="00"){
+                                    if(statuscode==CodeStatus.statusOK){
                                         if(Varia.PumpData.strLog.Length> Varia.PumpData.LenOfStrLog){
                                             Eventlog.WriteToEventLog("Agas gui statuscode OK, da nhan log ban:",".Phat sinh log tai PumpService sau khi gui log cho AgasGateway");
                                         }
@@ -539,12 +539,12 @@ namespace PumpService
                                 break;
                             case "requesttotal":
                                 if(IndexTcpStart < 200){
-                                     SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "requesttotal".ToString() + "\"," +
+                                     SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "requesttotal" + "\"," +
                                                                "\"statuscode\":\"01\"}" + Varia.PumpConfig.strEot; 
                                 }else{
                                 bool bTotalResult = FuncProcessRequestTotal(json, indexSck, RemoteEndPoint);
                                 if(!bTotalResult){
-                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "requesttotal".ToString() + "\"," +
+                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "requesttotal" + "\"," +
                                                                "\"statuscode\":\"01\"}" + Varia.PumpConfig.strEot;
                                 }
                                 }
@@ -565,14 +565,14 @@ namespace PumpService
 
                                 if (lngSetPumpTPV == 1)
                                 {
-                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "setpumptpv".ToString() + "\"," +
+                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "setpumptpv" + "\"," +
                                                "\"statuscode\":\"00\"," +
                                                "\"substatuscode\":null," +
                                                "\"pumpid\":\"" + strpumpIdTpv + "\"}" + Varia.PumpConfig.strEot;
                                 }
                                 else
                                 {
-                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "setpumptpv".ToString() + "\"," +
+                                    SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "setpumptpv" + "\"," +
                                                "\"statuscode\":\"01\"," +
                                                "\"substatuscode\":\"" + lngSetPumpTPV.ToString() + "\"," +
                                                "\"pumpid\":\"" + strpumpIdTpv + "\"}" + Varia.PumpConfig.strEot;
@@ -594,14 +594,14 @@ namespace PumpService
                                     int iPumpTransaction = Funcions.iCheckPumpIdExist(strpumpIdTransaction, Varia.PumpConfig.m_iMaxNozzle, Varia.PumpConfig.longPumpId);
                                     if (lngSetTransaction == 0 || lngSetTransaction == 1)
                                     {
-                                        SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "settransaction".ToString() + "\"," +
+                                        SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "settransaction" + "\"," +
                                                    "\"statuscode\":\"00\"," +
                                                    "\"substatuscode\":null," +
                                                    "\"pumpid\":\"" + strpumpIdTransaction + "\"}" + Varia.PumpConfig.strEot;
                                     }
                                     else
                                     {
-                                        SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "settransaction".ToString() + "\"," +
+                                        SocketData.strResponse[indexSck] = "{\"apiname\": \"" + "settransaction" + "\"," +
                                                    "\"statuscode\":\"01\"," +
                                                    "\"substatuscode\":\"" + lngSetTransaction.ToString() + "\"," +
                                                    "\"pumpid\":\"" + strpumpIdTransaction + "\"}" + Varia.PumpConfig.strEot;
@@ -697,11 +697,11 @@ namespace PumpService
             }
             if (bResponseTotalResult)
             {
-                 strRequesttotalResponse = "{\"apiname\": \"" + "requesttotal".ToString() + "\"," +
+                 strRequesttotalResponse = "{\"apiname\": \"" + "requesttotal" + "\"," +
                         "\"statuscode\":\"00\"," +
                         "\"data\":[" + strPumpidTotalItem + "]}" + Varia.PumpConfig.strEot;
             }else{
-                 strRequesttotalResponse = "{\"apiname\": \"" + "requesttotal".ToString() + "\"," +
+                 strRequesttotalResponse = "{\"apiname\": \"" + "requesttotal" + "\"," +
                         "\"statuscode\":\"01\"," +
                         "\"data\":[" + strPumpidTotalItem + "]}" + Varia.PumpConfig.strEot;
             }
@@ -720,10 +720,10 @@ namespace PumpService
                 int iLenData = arrpumpid.Count;
                 if (iLenData == 0)
                 {
-                    strResult = "{\"apiname\": \"" + "requeststatus".ToString() + "\",\"statuscode\":\"01\"}" + Varia.PumpConfig.strEot;
+                    strResult = "{\"apiname\": \"" + "requeststatus" + "\",\"statuscode\":\"01\"}" + Varia.PumpConfig.strEot;
                     return strResult;
                 }
-                 strResult = "{\"apiname\": \"" + "requeststatus".ToString() + "\",\"statuscode\":\"00\",\"data\":[";
+                 strResult = "{\"apiname\": \"" + "requeststatus" + "\",\"statuscode\":\"00\",\"data\":[";
                 for (int j = 0; j < iLenData; j++)
                 {
                     string pumpidreq = (string)json["data"][j]["pumpid"];
@@ -874,17 +874,17 @@ namespace PumpService
                 {
                     string pumpidprice = (string)json["data"][j]["pumpid"];
                     string pricevalue = (string)json["data"][j]["pumpprice"];
-                    long iPumpPrice = Funcions.iCheckPumpIdExist(pumpidprice,Varia.PumpConfig.m_iMaxNozzle,Varia.PumpConfig.longPumpId);
+                    long lngPumpIndex = Funcions.iCheckPumpIdExist(pumpidprice,Varia.PumpConfig.m_iMaxNozzle,Varia.PumpConfig.longPumpId);
                     long PriceValue;
                     if(Funcions.IsNumeric(pricevalue)){
                         PriceValue = Convert.ToInt64(pricevalue);
                     }else{
                         return 0;
                     }
-                    if (iPumpPrice > 0)
+                    if (lngPumpIndex > 0)
                     {
-                        Varia.PumpConfig.UnitPrice[iPumpPrice] = PriceValue;
-                        Varia.PumpData.b_HaveSubUnitPrice[iPumpPrice] = true;
+                        Varia.PumpConfig.UnitPrice[lngPumpIndex] = PriceValue;
+                        Varia.PumpData.b_HaveSubUnitPrice[lngPumpIndex] = true;
                         Eventlog.WriteToEventLog("Nhan gia cot bom " + pumpidprice, " tu Agas. Don gia la " + PriceValue.ToString());
                     }
                     else
@@ -983,21 +983,21 @@ namespace PumpService
                     var TransactionPreset = Convert.ToInt64(Presetvalue);
                     if(flagtransaction=="1"){
                         if(TransactionPrice <= 100 || TransactionPreset <=900){
-                            lngResult = Convert.ToInt64("434");
+                            lngResult = Convert.ToInt64(CodeStatus.ErrorPresetvalue);
                             Eventlog.WriteToEventLog(" FuncProcessSetTransaction. Gia tri strPrice/strPresetvalue khong hop le.", json.ToString());
                             return lngResult;
                         }
                         if(Varia.PumpData.b_SetTransactionS3[iPumpTransaction] & Varia.PumpData.S3_StatusTransaction[iPumpTransaction]!=1){
-                            lngResult = Convert.ToInt64("431");
+                            lngResult = Convert.ToInt64(CodeStatus.HaveTransaction);
                             Eventlog.WriteToEventLog(" FuncProcessSetTransaction. Đã có lệnh đang xuất tại cột bơm."+iPumpTransaction.ToString(),json.ToString());
                             return lngResult;}
                         if(Varia.PumpData.m_iNozzleStatus[iPumpTransaction]==1 || Varia.PumpData.m_iNozzleStatus[iPumpTransaction]==3 ){
-                            lngResult = Convert.ToInt64("438");
+                            lngResult = Convert.ToInt64(CodeStatus.PumpFueling);
                             Eventlog.WriteToEventLog("FuncSetPumpTransaction","Voi bom:"+iPumpTransaction.ToString()+" dang bom hang. Khong cho set Transaction");
                             return lngResult;
                         }
                         if(!Varia.PumpData.b_PumpS3[iPumpTransaction]){
-                            lngResult = Convert.ToInt64("435");
+                            lngResult = Convert.ToInt64(CodeStatus.PummpNormalNotPermitSet);
                             Eventlog.WriteToEventLog("FuncSetPumpTransaction","Vòi bơm:"+iPumpTransaction.ToString()+" đang ở chế độ bơm tự do, không cho phép set transaction");
                             return lngResult;
                         }
@@ -1057,11 +1057,11 @@ namespace PumpService
                     switch(strPumpMode){
                         case "1":
                         if(Varia.PumpData.m_iNozzleStatus[iPumpIndex] == 3){
-                             lngResult = Convert.ToInt64("438");
+                             lngResult = Convert.ToInt64(CodeStatus.PumpFueling);
                             Eventlog.WriteToEventLog("FuncSetPumpTPV","Voi bom:"+iPumpIndex.ToString()+" dang bom hang. Khong cho set pump TPV");
                         }else{
                             if(Varia.PumpData.b_SetTransactionS3[iPumpIndex]){
-                                lngResult = Convert.ToInt64("431");
+                                lngResult = Convert.ToInt64(CodeStatus.HaveTransaction);
                             Eventlog.WriteToEventLog("FuncSetPumpTPV","Voi bom:"+iPumpIndex.ToString()+" dang co Transaction. Khong cho set pump TPV");                          
                             }else{
                                 Varia.PumpData.b_PumpS3[iPumpIndex] = true;
@@ -1073,11 +1073,11 @@ namespace PumpService
                         break;
 			            case "2":
                         if(Varia.PumpData.m_iNozzleStatus[iPumpIndex] == 3){
-                             lngResult = Convert.ToInt64("438");
+                             lngResult = Convert.ToInt64(CodeStatus.PumpFueling);
                             Eventlog.WriteToEventLog("FuncSetPumpTPV","Voi bom:"+iPumpIndex.ToString()+" dang bom hang. Khong cho set pump TPV");
                         }else{
                            if(Varia.PumpData.b_SetTransactionS3[iPumpIndex]){
-                                lngResult = Convert.ToInt64("431");
+                                lngResult = Convert.ToInt64(CodeStatus.HaveTransaction);
                             Eventlog.WriteToEventLog("FuncSetPumpTPV","Voi bom:"+iPumpIndex.ToString()+" dang co Transaction. Khong cho set pump TPV");
                            }else{
                             Varia.PumpData.b_PumpS3[iPumpIndex] = false;
@@ -1293,19 +1293,19 @@ namespace PumpService
             }
             return 1;
         }
-        private void SendDataToClient(byte[] byteData1, string RemoteEndPoint, int indexSocket)
+        private void SendDataToClient(byte[] byteData, string RemoteEndPoint, int indexSocket)
         {
             try
             {
                 if (PumpServiceListenWsk.workerSockets[indexSocket].UserSocket.Connected)
                 {
-                    if (byteData1.Length > 10)
+                    if (byteData.Length > 10)
                     {
                         if(SocketData.bResponseLog[indexSocket]){
                             Funcions.Writetxt(AppDomain.CurrentDomain.BaseDirectory + "\\pumplog.txt","");
                         }
-                        TcpLogger.WriteToTcpLog(" .Send to Remote address:" + RemoteEndPoint, ".Data send:" + Encoding.ASCII.GetString(byteData1));
-                        PumpServiceListenWsk.SendMessage(indexSocket, byteData1);
+                        TcpLogger.WriteToTcpLog(" .Send to Remote address:" + RemoteEndPoint, ".Data send:" + Encoding.ASCII.GetString(byteData));
+                        PumpServiceListenWsk.SendMessage(indexSocket, byteData);
                         ResetSocketData(indexSocket);
                     }
                 }
