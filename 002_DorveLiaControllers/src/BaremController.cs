@@ -170,8 +170,8 @@ namespace DorveLia.Controllers
         /// </summary>
         private bool VerifyCalbarem(string tankId, int CalIndex, ref string exMsg)
         {
-            String[] strKpumpFactor = new String[1000];
-            String[] strKpumpFactor1 = new String[1000];
+            String[] strSlotTotal = new String[1000];
+            String[] strSlotHigh = new String[1000];
             int[] inI = new int[1000];
 
             String High, Totalizer, FirstPoundTotalizer;
@@ -303,8 +303,8 @@ namespace DorveLia.Controllers
                 {
                     High = row[1].ToString();
 
-                    bool IsUnicode = double.TryParse(High, out dbHigh);
-                    if (IsUnicode)
+                    bool flagIsNumber = double.TryParse(High, out dbHigh);
+                    if (flagIsNumber)
                     {
                         dbHigh = Convert.ToDouble(High);
                         // The first row sets i_point_min and every later row moves i_point_max.
@@ -324,8 +324,8 @@ namespace DorveLia.Controllers
                         // 1000-entry arrays.
                         if (intHigh > 0 && intHigh < 350)
                         {
-                            strKpumpFactor[intHigh] = row[2].ToString();
-                            strKpumpFactor1[intHigh] = row[1].ToString();
+                            strSlotTotal[intHigh] = row[2].ToString();
+                            strSlotHigh[intHigh] = row[1].ToString();
                         }
                     }
                 }
@@ -354,8 +354,8 @@ namespace DorveLia.Controllers
                 foreach (DataRow row in dt2.Rows)
                 {
                     High = row[1].ToString();
-                    bool IsUnicode = double.TryParse(High, out dbHigh);
-                    if (IsUnicode)
+                    bool flagIsNumber = double.TryParse(High, out dbHigh);
+                    if (flagIsNumber)
                     {
                         dbHigh = Convert.ToDouble(High);
                         if (intHigh == 0)
@@ -445,12 +445,12 @@ namespace DorveLia.Controllers
                         // reading found overall is kept as the start of the full-range check.
                         for (int j = 0; j < 10; j++)
                         {
-                            if (strKpumpFactor[i - j] != null && flagFindStrTotal == false)
+                            if (strSlotTotal[i - j] != null && flagFindStrTotal == false)
                             {
                                 flagFindStrTotal = true;
                                 intHighNext = i - j;
-                                Totalizer = strKpumpFactor[i - j];
-                                dbHigh = double.Parse(strKpumpFactor1[i - j]);
+                                Totalizer = strSlotTotal[i - j];
+                                dbHigh = double.Parse(strSlotHigh[i - j]);
                                 intTotalizerFirstH = Convert.ToInt32(dbHigh);
                                 j = 11;
                                 if (strTotalFirtForVeryfy == "")
@@ -463,11 +463,11 @@ namespace DorveLia.Controllers
                         // slots. Each hit moves the end of the full-range check forward.
                         for (int j = 1; j < 10; j++)
                         {
-                            if (strKpumpFactor[intHighNext + j] != null && flagFindStrTotal2 == false)
+                            if (strSlotTotal[intHighNext + j] != null && flagFindStrTotal2 == false)
                             {
                                 flagFindStrTotal2 = true;
-                                FirstPoundTotalizer = strKpumpFactor[intHighNext + j];
-                                dbFirstPoundTotalizer = double.Parse(strKpumpFactor1[intHighNext + j]);
+                                FirstPoundTotalizer = strSlotTotal[intHighNext + j];
+                                dbFirstPoundTotalizer = double.Parse(strSlotHigh[intHighNext + j]);
                                 intTotalizerFirst10 = Convert.ToInt32(dbFirstPoundTotalizer);
                                 j = 11;
                                 strTotalSecondForVerify = FirstPoundTotalizer;
