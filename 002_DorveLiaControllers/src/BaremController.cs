@@ -34,9 +34,8 @@ namespace DorveLia.Controllers
             tankBaremModel.dataTable = null;
             if (tankBaremModel.tankId > 0)
             {
-                var strTankId = tankBaremModel.tankId;
                 String exMsgReadCalBarem = "";
-                String strRespondCalBarem = FnCmd.FnReadCalBarem(strTankId.ToString(), ref exMsgReadCalBarem);
+                String strRespondCalBarem = FnCmd.FnReadCalBarem(tankBaremModel.tankId.ToString(), ref exMsgReadCalBarem);
                 if (exMsgReadCalBarem == "-999")
                     ViewData["idError"] = strRespondCalBarem;
                 else
@@ -159,8 +158,7 @@ namespace DorveLia.Controllers
         public String LoadBaremConfig()
         {
             string exMsg = "";
-            String strStrartBarem = LoadBaremConfig(ref exMsg);
-            return strStrartBarem;
+            return LoadBaremConfig(ref exMsg);
         }
         /// <summary>
         /// Rebuilds the calibration table for one tank. Measured readings fill the slots between
@@ -487,7 +485,7 @@ namespace DorveLia.Controllers
                                 // Turns the metered volume between two readings into volume per 10
                                 // height units. For example, 90 over heights 1200 to 1230 gives 90
                                 // * 10 / 30 = 30 per slot.
-                                dbPumpExport[i] = dbPumpExport[i] * 10 / (double)(intTotalizerFirst10 - intTotalizerFirstH);
+                                dbPumpExport[i] = dbPumpExport[i] * 10 / (intTotalizerFirst10 - intTotalizerFirstH);
                                 dbSumTotalPumpExport += dbPumpExport[i];
                             }
                         }
@@ -627,7 +625,7 @@ namespace DorveLia.Controllers
                         }
                         else
                         {
-                            dbCalculatePumpExport = dbCalculatePumpExport + (Finish[NozzleId] - Start[NozzleId]) * (double)1 * dbKfactorAllPump;
+                            dbCalculatePumpExport = dbCalculatePumpExport + (Finish[NozzleId] - Start[NozzleId]) * 1 * dbKfactorAllPump;
                         }
                     }
                 }
@@ -645,7 +643,6 @@ namespace DorveLia.Controllers
         /// </summary>
         protected string updateCalBarem(string strTankId, int index, double dbvalue, double pumpExport, int calIndex)
         {
-            String strSql = "";
             string SQL1, SQL2, SQL_Where;
             Int32 intHigh = index * 10;
             string strValStrTotal = Convert.ToInt64(dbvalue).ToString();
@@ -661,8 +658,7 @@ namespace DorveLia.Controllers
             SQL_Where = "IF (NOT EXISTS (SELECT * FROM CalBarem WHERE TankId = '" + strTankId + "' AND CalHigh = " + intHigh.ToString() + ")) BEGIN "
                 + SQL1 + "  END Else Begin " + SQL2 + " End";
 
-            strSql = SQL_Where;
-            return strSql;
+            return SQL_Where;
         }
 
         private void ToCSV(DataTable dtDataTable, string strFilePath)
@@ -831,8 +827,7 @@ namespace DorveLia.Controllers
             if (exMsgDcRcv == "-999") ViewData["idError"] = strResultsDcRcv;
             else
             {
-                String strResulfs = strResultsDcRcv;
-                strCalBarem = strResulfs;
+                strCalBarem = strResultsDcRcv;
                 ViewData["idError"] = "";
             }
             return strCalBarem;
