@@ -215,7 +215,7 @@ namespace DorveLia.Controllers
                 exMsg = "";
                 DataTable dt59 = new DataTable();
 
-                string strResults59 = GaldevioSck.SendMessage(1, strGaldevioIp, intGaldevioPort, "59^^" + Command3,
+                string strResults59 = GaldevioSck.SendMessage((int)EGroupCommand.Excute, strGaldevioIp, intGaldevioPort, "59^^" + Command3,
                     strAuthKey, intWaitSecond, intReadSecond, false, ref exMsg);
                 if (exMsg == "")
                 {
@@ -285,7 +285,7 @@ namespace DorveLia.Controllers
 
                 DataTable dt = new DataTable();
                 string Command = strDatabaseName + "|" + strSql + "|" + strSchemaMD;
-                string strResults = GaldevioSck.SendMessage(1, strGaldevioIp, intGaldevioPort, "59^^" + Command,
+                string strResults = GaldevioSck.SendMessage((int)EGroupCommand.Excute, strGaldevioIp, intGaldevioPort, "59^^" + Command,
                     strAuthKey, intWaitSecond, intReadSecond, false, ref exMsg);
                 if (exMsg == "")
                 {
@@ -336,7 +336,7 @@ namespace DorveLia.Controllers
                 exMsg = "";
                 DataTable dt2 = new DataTable();
 
-                string strResults2 = GaldevioSck.SendMessage(1, strGaldevioIp, intGaldevioPort, "59^^" + Command2,
+                string strResults2 = GaldevioSck.SendMessage((int)EGroupCommand.Excute, strGaldevioIp, intGaldevioPort, "59^^" + Command2,
                     strAuthKey, intWaitSecond, intReadSecond, false, ref exMsg);
                 if (exMsg == "")
                 {
@@ -537,7 +537,7 @@ namespace DorveLia.Controllers
                     strCalBarem = strCalBarem + strSql;
                 }
                 string commandCalf = strDatabaseName + "|" + strCalBarem + "|" + strSchemaMD;
-                string strResultsCalf = GaldevioSck.SendMessage(1, strGaldevioIp, intGaldevioPort, "60^^" + commandCalf,
+                string strResultsCalf = GaldevioSck.SendMessage((int)EGroupCommand.Excute, strGaldevioIp, intGaldevioPort, "60^^" + commandCalf,
                     strAuthKey, intWaitSecond, intReadSecond, false, ref exMsg);
                 string strResultsDcRcvCalf = GaldevioSck.ProcessDataRcv(strResultsCalf, out string exMsgDcRcvCalf);
                 if (exMsgDcRcvCalf == "-999")
@@ -742,7 +742,7 @@ namespace DorveLia.Controllers
             string Command = strDatabaseName + "|" + strSql_Barem + "|" + strSchemaMD;
 
 
-            string strResults = GaldevioSck.SendMessage(1, strGaldevioIp, intGaldevioPort, "60^^" +
+            string strResults = GaldevioSck.SendMessage((int)EGroupCommand.Excute, strGaldevioIp, intGaldevioPort, "60^^" +
                 Command, strAuthKey, intWaitSecond, intReadSecond, false, ref exMsg);
             return flagFindStart;
         }
@@ -766,7 +766,7 @@ namespace DorveLia.Controllers
             exMsg = "";
             DataTable dt = new DataTable();
 
-            string strResults = GaldevioSck.SendMessage(1, strGaldevioIp, intGaldevioPort, "59^^" + Command,
+            string strResults = GaldevioSck.SendMessage((int)EGroupCommand.Excute, strGaldevioIp, intGaldevioPort, "59^^" + Command,
                 strAuthKey, intWaitSecond, intReadSecond, false, ref exMsg);
             if (exMsg == "")
             {
@@ -819,7 +819,7 @@ namespace DorveLia.Controllers
             exMsg = "";
             DataTable dt = new DataTable();
 
-            string strResults = GaldevioSck.SendMessage(1, strGaldevioIp, intGaldevioPort, "59^^" + Command,
+            string strResults = GaldevioSck.SendMessage((int)EGroupCommand.Excute, strGaldevioIp, intGaldevioPort, "59^^" + Command,
                 strAuthKey, intWaitSecond, intReadSecond, false, ref exMsg);
 
             string exMsgDcRcv = "";
