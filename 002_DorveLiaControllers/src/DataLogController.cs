@@ -49,9 +49,9 @@ namespace DorveLia.Controllers
             int read;
             int.TryParse(galdevio_readSeconds, out read);
             string msgErr = "";
-            string rs3 = GaldevioSck.SendMessage(CMD.ExecuteReader, galdevio_ip, port, "59^^" + strSchemaNameTableName, galdevio_key, wait, read, false, out msgErr);
+            string rs = GaldevioSck.SendMessage(CMD.ExecuteReader, galdevio_ip, port, "59^^" + strSchemaNameTableName, galdevio_key, wait, read, false, out msgErr);
             string isErr = "";
-            string getData = GaldevioSck.ProcessDataRcv(rs3, out isErr);
+            string getData = GaldevioSck.ProcessDataRcv(rs, out isErr);
             if (isErr != "-999")
             {
                 JArray jArrayResult = JArray.Parse(getData);
@@ -64,8 +64,7 @@ namespace DorveLia.Controllers
                     }
 
                 }
-                string strListPump1 = strListPump.Replace(';', '|');
-                strListObjOut = strListPump1;
+                strListObjOut = strListPump.Replace(';', '|');
                 ViewData["idError"] = "";
 
             }
@@ -95,23 +94,22 @@ namespace DorveLia.Controllers
             int read;
             int.TryParse(galdevio_readSeconds, out read);
             string msgErr = "";
-            string rs3 = GaldevioSck.SendMessage(CMD.ExecuteReader, galdevio_ip, port, "59^^" + strSchemaNameTableName, galdevio_key, wait, read, false, out msgErr);
+            string rs = GaldevioSck.SendMessage(CMD.ExecuteReader, galdevio_ip, port, "59^^" + strSchemaNameTableName, galdevio_key, wait, read, false, out msgErr);
             string isErr = "";
-            string getData = GaldevioSck.ProcessDataRcv(rs3, out isErr);
+            string getData = GaldevioSck.ProcessDataRcv(rs, out isErr);
             if (isErr != "-999")
             {
                 JArray jArrayResult = JArray.Parse(getData);
-                string strListPump = "";
+                string strListTank = "";
                 foreach (JObject jArrayItem in jArrayResult.Children<JObject>())
                 {
                     foreach (JProperty jArrayProperty in jArrayItem.Properties())
                     {
-                        strListPump = jArrayProperty.Value.ToString();
+                        strListTank = jArrayProperty.Value.ToString();
                     }
 
                 }
-                string strListPump1 = strListPump.Replace(';', '|');
-                strListObjOut = strListPump1;
+                strListObjOut = strListTank.Replace(';', '|');
                 ViewData["idError"] = "";
 
             }
@@ -145,9 +143,9 @@ namespace DorveLia.Controllers
             int read;
             int.TryParse(galdevio_readSeconds, out read);
             string msgErr = "";
-            string rs3 = GaldevioSck.SendMessage(CMD.ExecuteReader, galdevio_ip, port, "59^^" + strSchemaNameTableName, galdevio_key, wait, read, true, out msgErr);
+            string rs = GaldevioSck.SendMessage(CMD.ExecuteReader, galdevio_ip, port, "59^^" + strSchemaNameTableName, galdevio_key, wait, read, true, out msgErr);
             string isErr = "";
-            string getData = GaldevioSck.ProcessDataRcv(rs3, out isErr);
+            string getData = GaldevioSck.ProcessDataRcv(rs, out isErr);
             if (isErr != "-999")
             {
 
@@ -186,9 +184,9 @@ namespace DorveLia.Controllers
             int read;
             int.TryParse(galdevio_readSeconds, out read);
             string msgErr = "";
-            string rs3 = GaldevioSck.SendMessage(CMD.ExecuteReader, galdevio_ip, port, "59^^" + strSchemaNameTableName, galdevio_key, wait, read, true, out msgErr);
+            string rs = GaldevioSck.SendMessage(CMD.ExecuteReader, galdevio_ip, port, "59^^" + strSchemaNameTableName, galdevio_key, wait, read, true, out msgErr);
             string isErr = "";
-            string getData = GaldevioSck.ProcessDataRcv(rs3, out isErr);
+            string getData = GaldevioSck.ProcessDataRcv(rs, out isErr);
             if (isErr != "-999")
             {
 
@@ -243,11 +241,11 @@ namespace DorveLia.Controllers
                 int read;
                 int.TryParse(galdevio_readSeconds, out read);
                 string msgErr = "";
-                string rs3 = GaldevioSck.SendMessage(CMD.ExecuteReader, galdevio_ip, port, "59^^" + strSchemaNameTableName, galdevio_key, wait, read, false, out msgErr);
+                string rs = GaldevioSck.SendMessage(CMD.ExecuteReader, galdevio_ip, port, "59^^" + strSchemaNameTableName, galdevio_key, wait, read, false, out msgErr);
                 if (msgErr == "")
                 {
                     string isErr = "";
-                    string getData = GaldevioSck.ProcessDataRcv(rs3, out isErr);
+                    string getData = GaldevioSck.ProcessDataRcv(rs, out isErr);
                     if (isErr != "-999")
                     {
                         JArray JDataArray = JArray.Parse(getData);
@@ -306,9 +304,9 @@ namespace DorveLia.Controllers
                 int read;
                 int.TryParse(galdevio_readSeconds, out read);
                 string msgErr = "";
-                string rs3 = GaldevioSck.SendMessage(CMD.ExecuteReader, galdevio_ip, port, "59^^" + strSchemaNameTableName, galdevio_key, wait, read, false, out msgErr);
+                string rs = GaldevioSck.SendMessage(CMD.ExecuteReader, galdevio_ip, port, "59^^" + strSchemaNameTableName, galdevio_key, wait, read, false, out msgErr);
                 string isErr = "";
-                string getData = GaldevioSck.ProcessDataRcv(rs3, out isErr);
+                string getData = GaldevioSck.ProcessDataRcv(rs, out isErr);
                 if (isErr != "-999")
                 {
                     JArray JDataArray = JArray.Parse(getData);
