@@ -35,17 +35,17 @@ namespace DorveLia.Controllers
             dianogsticModel.dataTable = null;
             if (dianogsticModel.EndDate != null && dianogsticModel.StartDate != null)
             {
-                string strTotalLogSql = "";
+                string strEventLogSql = "";
                 if (dianogsticModel.EventCode > 0)
                 {
-                    strTotalLogSql = "Select top 2000 * from EventLog where EventCodeID = " + dianogsticModel.EventCode + " and aydate between '" + EscapeSqlLiteral(Function.getAydate(dianogsticModel.StartDate)) + "' and '" + EscapeSqlLiteral(Function.getAydate(dianogsticModel.EndDate)) + "' order by i desc";
+                    strEventLogSql = "Select top 2000 * from EventLog where EventCodeID = " + dianogsticModel.EventCode + " and aydate between '" + EscapeSqlLiteral(Function.getAydate(dianogsticModel.StartDate)) + "' and '" + EscapeSqlLiteral(Function.getAydate(dianogsticModel.EndDate)) + "' order by i desc";
                 }
                 else
                 { 
-                    strTotalLogSql = "Select top 2000 * from EventLog where  aydate between '" + EscapeSqlLiteral(Function.getAydate(dianogsticModel.StartDate)) + "' and '" + EscapeSqlLiteral(Function.getAydate(dianogsticModel.EndDate)) + "' order by i desc";
+                    strEventLogSql = "Select top 2000 * from EventLog where  aydate between '" + EscapeSqlLiteral(Function.getAydate(dianogsticModel.StartDate)) + "' and '" + EscapeSqlLiteral(Function.getAydate(dianogsticModel.EndDate)) + "' order by i desc";
                 }
 
-                string strSchemaNameTableName = strDatabaseName + "|" + strTotalLogSql + "|" + strSchemaCHXD;
+                string strSchemaNameTableName = strDatabaseName + "|" + strEventLogSql + "|" + strSchemaCHXD;
                 string galdevio_ip = ConfigurationManager.AppSettings["GaldevioIp"];
                 string galdevio_port = ConfigurationManager.AppSettings["GaldevioPort"];
                 string galdevio_key = ConfigurationManager.AppSettings["AuthKey"];
@@ -58,10 +58,10 @@ namespace DorveLia.Controllers
                 int read;
                 int.TryParse(galdevio_readSeconds, out read);
                 string msgErr = "";
-                string rs3 = GaldevioSck.SendMessage(CMD.ExecuteReader, galdevio_ip, port, "59^^" + strSchemaNameTableName, galdevio_key, wait, read, false, out msgErr);
+                string rs = GaldevioSck.SendMessage(CMD.ExecuteReader, galdevio_ip, port, "59^^" + strSchemaNameTableName, galdevio_key, wait, read, false, out msgErr);
                 if (msgErr == "") {
                     string isErr = "";
-                    string getData = GaldevioSck.ProcessDataRcv(rs3, out isErr);
+                    string getData = GaldevioSck.ProcessDataRcv(rs, out isErr);
                     if (isErr != "-999")
                     {
                         JArray JDataArray = JArray.Parse(getData);
