@@ -31,7 +31,7 @@ namespace DorveLia.Controllers
         public ActionResult CheckSaleLog(ReportModel reportModel)
         {
             reportModel.dataTable = null;
-            CheckSaleLogModel obj = new CheckSaleLogModel();
+            CheckSaleLogModel checkSaleLogModel = new CheckSaleLogModel();
             if (reportModel.EndDate != null && reportModel.StartDate != null)
             {
                 string qry = "";
@@ -95,9 +95,9 @@ namespace DorveLia.Controllers
                         string sum = dt.Rows[0]["valuedata"].ToString();
                         string start = dt.Rows[1]["valuedata"].ToString();
                         string stop = dt.Rows[2]["valuedata"].ToString();
-                        double Val;
+                        double dSum;
                         // An unparsable value becomes 0 because TryParse's result is ignored.
-                        double.TryParse(sum, out Val);
+                        double.TryParse(sum, out dSum);
                         double dStop;
                         double.TryParse(stop, out dStop);
                         double dStart;
@@ -106,15 +106,15 @@ namespace DorveLia.Controllers
                         // 1250.456 and a start of 1000.1 give 250.36, which is meant to be set
                         // beside SumUnitLog.
                         double dSub = Math.Round(dStop - dStart, 2);
-                        obj.SumUnitLog = Val.ToString();
-                        obj.TotalStart = start.ToString();
-                        obj.TotalStop = dStop.ToString();
-                        obj.SubTotal = dSub.ToString();
+                        checkSaleLogModel.SumUnitLog = dSum.ToString();
+                        checkSaleLogModel.TotalStart = start.ToString();
+                        checkSaleLogModel.TotalStop = dStop.ToString();
+                        checkSaleLogModel.SubTotal = dSub.ToString();
 
-                        ViewBag.SumUnitLog = obj.SumUnitLog;
-                        ViewBag.TotalStart = obj.TotalStart;
-                        ViewBag.TotalStop = obj.TotalStop;
-                        ViewBag.SubTotal = obj.SubTotal;
+                        ViewBag.SumUnitLog = checkSaleLogModel.SumUnitLog;
+                        ViewBag.TotalStart = checkSaleLogModel.TotalStart;
+                        ViewBag.TotalStop = checkSaleLogModel.TotalStop;
+                        ViewBag.SubTotal = checkSaleLogModel.SubTotal;
 
                         ViewData["idError"] = "";
                     }
@@ -184,23 +184,23 @@ namespace DorveLia.Controllers
                     // "Value-Null" of a null average.
                     if (dt.Rows.Count >= 1)
                     {
-                        string sum = dt.Rows[0]["AvgTemp"].ToString();
+                        string avgTemp = dt.Rows[0]["AvgTemp"].ToString();
                         // An empty range makes AVG return SQL NULL, which reaches here as the text
                         // "Null" and is reported as "Value-Null" instead of being converted.
-                        if (sum != "Null")
+                        if (avgTemp != "Null")
                         {
                             try
                             {
                                 // The average is rounded to three decimal places; text that cannot
                                 // convert to decimal is caught and shown with its raw value.
-                                Decimal TempVal = Math.Round(Convert.ToDecimal(sum), 3);
+                                Decimal TempVal = Math.Round(Convert.ToDecimal(avgTemp), 3);
 
                                 ViewBag.AvgTemp = TempVal;
                                 ViewData["idError"] = "";
                             }
                             catch(Exception ex)
                             {
-                                ViewData["idError"] = "Value: " + sum +" : "+ ex.Message;
+                                ViewData["idError"] = "Value: " + avgTemp +" : "+ ex.Message;
                             }
                            
                         }
