@@ -34,9 +34,8 @@ namespace DorveLia.Controllers
             tankBaremModel.dataTable = null;
             if (tankBaremModel.tankId > 0)
             {
-                var strTankId = tankBaremModel.tankId;
                 String exMsgReadCalBarem = "";
-                String strRespondCalBarem = FnCmd.FnReadCalBarem(strTankId.ToString(), ref exMsgReadCalBarem);
+                String strRespondCalBarem = FnCmd.FnReadCalBarem(tankBaremModel.tankId.ToString(), ref exMsgReadCalBarem);
                 if (exMsgReadCalBarem == "-999")
                     ViewData["idError"] = strRespondCalBarem;
                 else
@@ -159,8 +158,7 @@ namespace DorveLia.Controllers
         public String LoadBaremConfig()
         {
             string exMsg = "";
-            String strStrartBarem = LoadBaremConfig(ref exMsg);
-            return strStrartBarem;
+            return LoadBaremConfig(ref exMsg);
         }
         /// <summary>
         /// Rebuilds the calibration table for one tank. Measured readings fill the slots between
@@ -170,8 +168,8 @@ namespace DorveLia.Controllers
         /// </summary>
         private bool VerifyCalbarem(string tankId, int CalIndex, ref string exMsg)
         {
-            String[] strKpumpFactor = new String[1000];
-            String[] strKpumpFactor1 = new String[1000];
+            String[] strSlotTotal = new String[1000];
+            String[] strSlotHigh = new String[1000];
             int[] inI = new int[1000];
 
             String High, Totalizer, FirstPoundTotalizer;
@@ -217,7 +215,7 @@ namespace DorveLia.Controllers
                 exMsg = "";
                 DataTable dt59 = new DataTable();
 
-                string strResults59 = GaldevioSck.SendMessage(1, strGaldevioIp, intGaldevioPort, "59^^" + Command3,
+                string strResults59 = GaldevioSck.SendMessage((int)EGroupCommand.Excute, strGaldevioIp, intGaldevioPort, "59^^" + Command3,
                     strAuthKey, intWaitSecond, intReadSecond, false, ref exMsg);
                 if (exMsg == "")
                 {
@@ -287,7 +285,7 @@ namespace DorveLia.Controllers
 
                 DataTable dt = new DataTable();
                 string Command = strDatabaseName + "|" + strSql + "|" + strSchemaMD;
-                string strResults = GaldevioSck.SendMessage(1, strGaldevioIp, intGaldevioPort, "59^^" + Command,
+                string strResults = GaldevioSck.SendMessage((int)EGroupCommand.Excute, strGaldevioIp, intGaldevioPort, "59^^" + Command,
                     strAuthKey, intWaitSecond, intReadSecond, false, ref exMsg);
                 if (exMsg == "")
                 {
@@ -303,8 +301,8 @@ namespace DorveLia.Controllers
                 {
                     High = row[1].ToString();
 
-                    bool IsUnicode = double.TryParse(High, out dbHigh);
-                    if (IsUnicode)
+                    bool flagIsNumber = double.TryParse(High, out dbHigh);
+                    if (flagIsNumber)
                     {
                         dbHigh = Convert.ToDouble(High);
                         // The first row sets i_point_min and every later row moves i_point_max.
@@ -324,8 +322,8 @@ namespace DorveLia.Controllers
                         // 1000-entry arrays.
                         if (intHigh > 0 && intHigh < 350)
                         {
-                            strKpumpFactor[intHigh] = row[2].ToString();
-                            strKpumpFactor1[intHigh] = row[1].ToString();
+                            strSlotTotal[intHigh] = row[2].ToString();
+                            strSlotHigh[intHigh] = row[1].ToString();
                         }
                     }
                 }
@@ -338,7 +336,7 @@ namespace DorveLia.Controllers
                 exMsg = "";
                 DataTable dt2 = new DataTable();
 
-                string strResults2 = GaldevioSck.SendMessage(1, strGaldevioIp, intGaldevioPort, "59^^" + Command2,
+                string strResults2 = GaldevioSck.SendMessage((int)EGroupCommand.Excute, strGaldevioIp, intGaldevioPort, "59^^" + Command2,
                     strAuthKey, intWaitSecond, intReadSecond, false, ref exMsg);
                 if (exMsg == "")
                 {
@@ -354,8 +352,8 @@ namespace DorveLia.Controllers
                 foreach (DataRow row in dt2.Rows)
                 {
                     High = row[1].ToString();
-                    bool IsUnicode = double.TryParse(High, out dbHigh);
-                    if (IsUnicode)
+                    bool flagIsNumber = double.TryParse(High, out dbHigh);
+                    if (flagIsNumber)
                     {
                         dbHigh = Convert.ToDouble(High);
                         if (intHigh == 0)
@@ -445,12 +443,12 @@ namespace DorveLia.Controllers
                         // reading found overall is kept as the start of the full-range check.
                         for (int j = 0; j < 10; j++)
                         {
-                            if (strKpumpFactor[i - j] != null && flagFindStrTotal == false)
+                            if (strSlotTotal[i - j] != null && flagFindStrTotal == false)
                             {
                                 flagFindStrTotal = true;
                                 intHighNext = i - j;
-                                Totalizer = strKpumpFactor[i - j];
-                                dbHigh = double.Parse(strKpumpFactor1[i - j]);
+                                Totalizer = strSlotTotal[i - j];
+                                dbHigh = double.Parse(strSlotHigh[i - j]);
                                 intTotalizerFirstH = Convert.ToInt32(dbHigh);
                                 j = 11;
                                 if (strTotalFirtForVeryfy == "")
@@ -463,11 +461,11 @@ namespace DorveLia.Controllers
                         // slots. Each hit moves the end of the full-range check forward.
                         for (int j = 1; j < 10; j++)
                         {
-                            if (strKpumpFactor[intHighNext + j] != null && flagFindStrTotal2 == false)
+                            if (strSlotTotal[intHighNext + j] != null && flagFindStrTotal2 == false)
                             {
                                 flagFindStrTotal2 = true;
-                                FirstPoundTotalizer = strKpumpFactor[intHighNext + j];
-                                dbFirstPoundTotalizer = double.Parse(strKpumpFactor1[intHighNext + j]);
+                                FirstPoundTotalizer = strSlotTotal[intHighNext + j];
+                                dbFirstPoundTotalizer = double.Parse(strSlotHigh[intHighNext + j]);
                                 intTotalizerFirst10 = Convert.ToInt32(dbFirstPoundTotalizer);
                                 j = 11;
                                 strTotalSecondForVerify = FirstPoundTotalizer;
@@ -487,7 +485,7 @@ namespace DorveLia.Controllers
                                 // Turns the metered volume between two readings into volume per 10
                                 // height units. For example, 90 over heights 1200 to 1230 gives 90
                                 // * 10 / 30 = 30 per slot.
-                                dbPumpExport[i] = dbPumpExport[i] * 10 / (double)(intTotalizerFirst10 - intTotalizerFirstH);
+                                dbPumpExport[i] = dbPumpExport[i] * 10 / (intTotalizerFirst10 - intTotalizerFirstH);
                                 dbSumTotalPumpExport += dbPumpExport[i];
                             }
                         }
@@ -539,7 +537,7 @@ namespace DorveLia.Controllers
                     strCalBarem = strCalBarem + strSql;
                 }
                 string commandCalf = strDatabaseName + "|" + strCalBarem + "|" + strSchemaMD;
-                string strResultsCalf = GaldevioSck.SendMessage(1, strGaldevioIp, intGaldevioPort, "60^^" + commandCalf,
+                string strResultsCalf = GaldevioSck.SendMessage((int)EGroupCommand.Excute, strGaldevioIp, intGaldevioPort, "60^^" + commandCalf,
                     strAuthKey, intWaitSecond, intReadSecond, false, ref exMsg);
                 string strResultsDcRcvCalf = GaldevioSck.ProcessDataRcv(strResultsCalf, out string exMsgDcRcvCalf);
                 if (exMsgDcRcvCalf == "-999")
@@ -627,7 +625,7 @@ namespace DorveLia.Controllers
                         }
                         else
                         {
-                            dbCalculatePumpExport = dbCalculatePumpExport + (Finish[NozzleId] - Start[NozzleId]) * (double)1 * dbKfactorAllPump;
+                            dbCalculatePumpExport = dbCalculatePumpExport + (Finish[NozzleId] - Start[NozzleId]) * 1 * dbKfactorAllPump;
                         }
                     }
                 }
@@ -645,7 +643,6 @@ namespace DorveLia.Controllers
         /// </summary>
         protected string updateCalBarem(string strTankId, int index, double dbvalue, double pumpExport, int calIndex)
         {
-            String strSql = "";
             string SQL1, SQL2, SQL_Where;
             Int32 intHigh = index * 10;
             string strValStrTotal = Convert.ToInt64(dbvalue).ToString();
@@ -661,8 +658,7 @@ namespace DorveLia.Controllers
             SQL_Where = "IF (NOT EXISTS (SELECT * FROM CalBarem WHERE TankId = '" + strTankId + "' AND CalHigh = " + intHigh.ToString() + ")) BEGIN "
                 + SQL1 + "  END Else Begin " + SQL2 + " End";
 
-            strSql = SQL_Where;
-            return strSql;
+            return SQL_Where;
         }
 
         private void ToCSV(DataTable dtDataTable, string strFilePath)
@@ -746,7 +742,7 @@ namespace DorveLia.Controllers
             string Command = strDatabaseName + "|" + strSql_Barem + "|" + strSchemaMD;
 
 
-            string strResults = GaldevioSck.SendMessage(1, strGaldevioIp, intGaldevioPort, "60^^" +
+            string strResults = GaldevioSck.SendMessage((int)EGroupCommand.Excute, strGaldevioIp, intGaldevioPort, "60^^" +
                 Command, strAuthKey, intWaitSecond, intReadSecond, false, ref exMsg);
             return flagFindStart;
         }
@@ -770,7 +766,7 @@ namespace DorveLia.Controllers
             exMsg = "";
             DataTable dt = new DataTable();
 
-            string strResults = GaldevioSck.SendMessage(1, strGaldevioIp, intGaldevioPort, "59^^" + Command,
+            string strResults = GaldevioSck.SendMessage((int)EGroupCommand.Excute, strGaldevioIp, intGaldevioPort, "59^^" + Command,
                 strAuthKey, intWaitSecond, intReadSecond, false, ref exMsg);
             if (exMsg == "")
             {
@@ -823,7 +819,7 @@ namespace DorveLia.Controllers
             exMsg = "";
             DataTable dt = new DataTable();
 
-            string strResults = GaldevioSck.SendMessage(1, strGaldevioIp, intGaldevioPort, "59^^" + Command,
+            string strResults = GaldevioSck.SendMessage((int)EGroupCommand.Excute, strGaldevioIp, intGaldevioPort, "59^^" + Command,
                 strAuthKey, intWaitSecond, intReadSecond, false, ref exMsg);
 
             string exMsgDcRcv = "";
@@ -831,8 +827,7 @@ namespace DorveLia.Controllers
             if (exMsgDcRcv == "-999") ViewData["idError"] = strResultsDcRcv;
             else
             {
-                String strResulfs = strResultsDcRcv;
-                strCalBarem = strResulfs;
+                strCalBarem = strResultsDcRcv;
                 ViewData["idError"] = "";
             }
             return strCalBarem;
