@@ -70,7 +70,7 @@ namespace PriraFen
         ECInfor ecInfor = new ECInfor();
 
         int indexJamCheck = 0;
-        int Index1 = 0;
+        int intCheckWorkShiftBusy = 0;
 
         private IContainer components = null;
 
@@ -130,8 +130,7 @@ namespace PriraFen
                 DefinePosCode();
 
                 // On false, bStartAppStatus stays false and the timer retries Start.
-                bool statusReadStationConfig = MdlUltities.ReadStationConfig();
-                if (statusReadStationConfig == true)
+                if (MdlUltities.ReadStationConfig() == true)
                 {
 
                     // Entries are keyed by id with default params. Each id must be unique:
@@ -720,8 +719,7 @@ namespace PriraFen
                         // bFlagReloadConfig.
                         if (intFlagHaveChangeParameter == 1)
                         {
-                            bool status = MdlUltities.ReadFlagConfig();
-                            if (status == true)
+                            if (MdlUltities.ReadFlagConfig() == true)
                             {
                                 bFlagReloadConfig = true;
                                 MdlUltities.UpdateFlagHaveChangeParameter(2);
@@ -775,8 +773,7 @@ namespace PriraFen
                                         IndexTimerForUpdated = 0;
                                         GloValue.Station.strUpdatedProgress = "9" + GloValue.Station.strUpdatedProgress.Substring(1, GloValue.Station.strUpdatedProgress.Length - 1);
                                         GloFunction.WriteTextFile(GloValue.Station.strPathUpdatedProgress, GloValue.Station.strUpdatedProgress);
-                                        string strFieldName = "UpdatedProgress";
-                                        MdlUltities.UpdateSysParamOld(103, strFieldName, GloValue.Station.strUpdatedProgress, 2);
+                                        MdlUltities.UpdateSysParamOld(103, "UpdatedProgress", GloValue.Station.strUpdatedProgress, 2);
                                     }
 
                                 }
@@ -1077,14 +1074,14 @@ namespace PriraFen
                     PumpView();
                     TankView();
                 }
-                // Index1 is 1 while CheckWorkShift runs; a call that finds it set skips
+                // intCheckWorkShiftBusy is 1 while CheckWorkShift runs; a call that finds it set skips
                 // CheckWorkShift. System.Timers.Timer raises Elapsed on pool threads, so a tick
                 // can begin while a slower one is still running.
-                if (Index1 == 0)
+                if (intCheckWorkShiftBusy == 0)
                 {
-                    Index1 = 1;
+                    intCheckWorkShiftBusy = 1;
                     CheckWorkShift();
-                    Index1 = 0;
+                    intCheckWorkShiftBusy = 0;
                 }
                 
                 // IndexTimer reaches 15001, goes back to 0, and the next tick is 1. Since 15000 is
@@ -1135,8 +1132,7 @@ namespace PriraFen
                     
                 }
                 // This is rebuilt and written on every started tick.
-                string strLogView = Newtonsoft.Json.JsonConvert.SerializeObject(pumpLive);
-                GloValue.Station.strMonitoringPump = strLogView;
+                GloValue.Station.strMonitoringPump = Newtonsoft.Json.JsonConvert.SerializeObject(pumpLive);
                 textLogWriter.WriteTextLog(GloValue.Station.strMonitoringPump, 1, GloValue.Station.strPathView, "Pumplive.dat", false);
                 
             }
@@ -1184,8 +1180,7 @@ namespace PriraFen
 
                     }
                 }
-                string strLogView = Newtonsoft.Json.JsonConvert.SerializeObject(tankLive);
-                GloValue.Station.strMonitoringTank = strLogView;
+                GloValue.Station.strMonitoringTank = Newtonsoft.Json.JsonConvert.SerializeObject(tankLive);
                 textLogWriter.WriteTextLog(GloValue.Station.strMonitoringTank, 1, GloValue.Station.strPathView, "Tanklive.dat", false);
             }
             catch (Exception ex)
