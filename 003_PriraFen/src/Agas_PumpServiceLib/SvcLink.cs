@@ -47,7 +47,7 @@ namespace Agas_PumpServiceLib
             try
             {
                 Connect();
-                byte[] bData = Encoding.UTF8.GetBytes(strMsg + (char)4);
+                byte[] bData = Encoding.UTF8.GetBytes(strMsg + Agas_Common.Peripherals.EotSck.Eot);
                 ns.Write(bData, 0, bData.Length);
                 if (bNoReply) System.Threading.Thread.Sleep(300);
             }
@@ -66,7 +66,7 @@ namespace Agas_PumpServiceLib
                 ns.ReadTimeout = intTimeOut;
                 MemoryStream ms = new MemoryStream();
                 int intByte;
-                while ((intByte = ns.ReadByte()) != 4)
+                while ((intByte = ns.ReadByte()) != Agas_Common.Peripherals.EotSck.Eot)
                 {
                     if (intByte < 0) throw new IOException("Mat ket noi " + Ip + ":" + Port);
                     ms.WriteByte((byte)intByte);

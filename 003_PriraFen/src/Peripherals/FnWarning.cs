@@ -91,7 +91,7 @@ namespace Agas_WarningLib
                 {
                     port.DiscardInBuffer();
                 }
-                port.Write(new JObject(new JProperty("apiname", strName), new JProperty("status", intStatus.ToString())).ToString(Newtonsoft.Json.Formatting.None) + (char)4);
+                port.Write(new JObject(new JProperty("apiname", strName), new JProperty("status", intStatus.ToString())).ToString(Newtonsoft.Json.Formatting.None) + Agas_Common.Peripherals.EotSck.Eot);
                 failed.Remove(strName);
                 return true;
             }
