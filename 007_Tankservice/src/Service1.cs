@@ -60,7 +60,7 @@ namespace Tankservice
         /// Required designer variable.
         /// </summary>
         private System.ComponentModel.IContainer components = null;
-        [ThreadStatic] static string a, collectionResult, result;
+        [ThreadStatic] static string strRequest, collectionResult, result;
         [ThreadStatic] static List<tankdata> tankdatas;
         public Service1()
         {
@@ -319,13 +319,13 @@ namespace Tankservice
                     st = Encoding.ASCII.GetString(Bytes.ToArray());
                     if (st[st.Length - 1] == 4)
                     {
-                        a = st.TrimEnd('\x04');
+                        strRequest = st.TrimEnd('\x04');
 
-                        JObject obj1 = JObject.Parse(a);
-                        string apiname = obj1.GetValue("apiname").ToString().ToLower();
+                        JObject objRequest = JObject.Parse(strRequest);
+                        string apiname = objRequest.GetValue("apiname").ToString().ToLower();
                         if (bLog_data_api)
                         {
-                            textlog.WriteEventlog("Receive", a);
+                            textlog.WriteEventlog("Receive", strRequest);
                         }
                         switch (apiname)
                         {
@@ -370,9 +370,9 @@ namespace Tankservice
         {
             try
             {
-                JObject obj2 = JObject.Parse(a);
-                int iRequesttype = (int)obj2.GetValue("type");
-                int icheckstatus = (int)obj2.GetValue("checkstatus");
+                JObject objRequest = JObject.Parse(strRequest);
+                int iRequesttype = (int)objRequest.GetValue("type");
+                int icheckstatus = (int)objRequest.GetValue("checkstatus");
                 if (bconfig)
                 {
                     bool bopen = (ModeVeederRoot == 1) ? Tank_VeederRootTcp.bopen_tcp : Tank_VeederRoot.bopen_comport;
@@ -510,7 +510,7 @@ namespace Tankservice
                 Boolean bcheck = true;
                 if (!bconfig)
                 {
-                    tankconfig_request obj_tankconfig_request = JsonConvert.DeserializeObject<tankconfig_request>(a);
+                    tankconfig_request obj_tankconfig_request = JsonConvert.DeserializeObject<tankconfig_request>(strRequest);
                     List<tcfg_rq_data> datalist = obj_tankconfig_request.data;
                     totaltank = obj_tankconfig_request.totaltank;
                     string port = obj_tankconfig_request.tankcomport;
@@ -580,7 +580,7 @@ namespace Tankservice
                     bstartapp = false;
                     Boolean bcom;
                     Boolean bvalueok = true;
-                    tankconfig_request obj_tankconfig_request = JsonConvert.DeserializeObject<tankconfig_request>(a);
+                    tankconfig_request obj_tankconfig_request = JsonConvert.DeserializeObject<tankconfig_request>(strRequest);
                     List<tcfg_rq_data> datalist = obj_tankconfig_request.data;
                     int totaltank = obj_tankconfig_request.totaltank;
                     string port = obj_tankconfig_request.tankcomport;
@@ -716,7 +716,7 @@ namespace Tankservice
             {
                 if (bconfig && bstartapp)
                 {
-                    JToken jParent = JToken.Parse(a);
+                    JToken jParent = JToken.Parse(strRequest);
                     JArray array = jParent.Value<JArray>("data");
                     int NoOfJsonObject = array.Count;
                     tankdatas = new List<tankdata>();
