@@ -306,20 +306,20 @@ namespace Tankservice
 			Socket mine = (Socket)obj;
 		    try
 			{
-				byte[] b = new byte[2048];
+				byte[] arrBuffer = new byte[2048];
                 List<byte> Bytes = new List<byte>();
-				String st;
+				String strReceived;
                 while (mine.Connected)
                 {
-                    int k = mine.Receive(b);
-                    byte[] bytes = new byte[k];
+                    int iReceived = mine.Receive(arrBuffer);
+                    byte[] bytes = new byte[iReceived];
 
-                    Array.Copy(b, bytes, k);
+                    Array.Copy(arrBuffer, bytes, iReceived);
                     Bytes.AddRange(bytes);
-                    st = Encoding.ASCII.GetString(Bytes.ToArray());
-                    if (st[st.Length - 1] == 4)
+                    strReceived = Encoding.ASCII.GetString(Bytes.ToArray());
+                    if (strReceived[strReceived.Length - 1] == 4)
                     {
-                        strRequest = st.TrimEnd('\x04');
+                        strRequest = strReceived.TrimEnd('\x04');
 
                         JObject objRequest = JObject.Parse(strRequest);
                         string apiname = objRequest.GetValue("apiname").ToString().ToLower();
@@ -355,8 +355,8 @@ namespace Tankservice
                     }
                     else
                     {
-                        textlog.WriteErrorlog("Thieu eot", "", st, "");
-                        if (k == 0) Bytes.Clear();
+                        textlog.WriteErrorlog("Thieu eot", "", strReceived, "");
+                        if (iReceived == 0) Bytes.Clear();
                     }
                 }
                 Bytes.Clear();

@@ -116,12 +116,12 @@ namespace Tankservice
         }
         void Receive(Socket s)
         {
-            byte[] b = new byte[1024];
+            byte[] arrBuffer = new byte[1024];
             try
             {
-                int k;
-                while ((k = s.Receive(b)) > 0)
-                    DataReceived(Encoding.ASCII.GetString(b, 0, k));
+                int iReceived;
+                while ((iReceived = s.Receive(arrBuffer)) > 0)
+                    DataReceived(Encoding.ASCII.GetString(arrBuffer, 0, iReceived));
             }
             catch
             {
