@@ -317,7 +317,7 @@ namespace Tankservice
                     Array.Copy(arrBuffer, bytes, iReceived);
                     Bytes.AddRange(bytes);
                     strReceived = Encoding.ASCII.GetString(Bytes.ToArray());
-                    if (strReceived[strReceived.Length - 1] == 4)
+                    if (strReceived[strReceived.Length - 1] == eot)
                     {
                         strRequest = strReceived.TrimEnd('\x04');
 
