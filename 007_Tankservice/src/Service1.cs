@@ -514,7 +514,7 @@ namespace Tankservice
                     List<tcfg_rq_data> datalist = obj_tankconfig_request.data;
                     totaltank = obj_tankconfig_request.totaltank;
                     string port = obj_tankconfig_request.tankcomport;
-                    string setputting = "";
+                    string strlisttankadress = "";
                     Boolean bcom = Checktankdata(obj_tankconfig_request.totaltank, datalist) && Checkcomvalue(port);
                     if (bcom)
                     {
@@ -524,12 +524,12 @@ namespace Tankservice
                             tankid[i] = datalist[i - 1].tankid;
                             if (NoOfTankVeederRoot < datalist[i - 1].tankaddress)
                                 NoOfTankVeederRoot = datalist[i - 1].tankaddress;
-                            setputting = setputting + ";" + datalist[i - 1].tankaddress.ToString();
+                            strlisttankadress = strlisttankadress + ";" + datalist[i - 1].tankaddress.ToString();
                         }
                         SetSetting("NoOfTankVeederRoot", Convert.ToString(NoOfTankVeederRoot));
                         SetSetting("totaltank", Convert.ToString(obj_tankconfig_request.totaltank));
                         SetSetting("listtankid", obj_tankconfig_request.listtank);
-                        SetSetting("listtankadress", setputting.TrimStart(';'));
+                        SetSetting("listtankadress", strlisttankadress.TrimStart(';'));
                         if (ModeVeederRoot == 1)
                         {
                             SetSetting("IpOfVeederRoot", port);
@@ -560,7 +560,7 @@ namespace Tankservice
                         bconfig = true;
                         bstartapp = true;
                         SetSetting("First_config", "1");
-                        textlog.WriteEventlog("Cau hinh lan dau thanh cong", obj_tankconfig_request.listtank + setputting);
+                        textlog.WriteEventlog("Cau hinh lan dau thanh cong", obj_tankconfig_request.listtank + strlisttankadress);
                     }
                     else
                     {
@@ -773,7 +773,7 @@ namespace Tankservice
         }
         private bool Checkcomvalue(string comport)
         {
-            bool bo = true;
+            bool bvalueok = true;
             if (comport.Length <= 15)
             {
                 if (comport.Length >= 7 && comport.Length <= 15)
@@ -786,7 +786,7 @@ namespace Tankservice
                     }
                     else
                     {
-                        bo = false;
+                        bvalueok = false;
                     }
                 }
                 else
@@ -799,15 +799,15 @@ namespace Tankservice
                     }
                     else
                     {
-                        bo = false;
+                        bvalueok = false;
                     }
                 }
             }
             else
             {
-                bo = false;
+                bvalueok = false;
             }
-            return bo;
+            return bvalueok;
         }
 		#endregion
 
