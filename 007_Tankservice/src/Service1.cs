@@ -717,8 +717,7 @@ namespace Tankservice
                 if (bconfig && bstartapp)
                 {
                     JToken jParent = JToken.Parse(strRequest);
-                    JArray array = jParent.Value<JArray>("data");
-                    int NoOfJsonObject = array.Count;
+                    int NoOfJsonObject = jParent.Value<JArray>("data").Count;
                     tankdatas = new List<tankdata>();
                     for (int i = 1; i <= NoOfJsonObject && i <= totaltank; i++)
                     {
@@ -738,8 +737,7 @@ namespace Tankservice
                             commstatus = Convert.ToString(comstatus[j])
                         });
                     }
-                    String p = "{\"apiname\":\"tankstatus\",\"statuscode\":\"00\",\"data\":";
-                    collectionResult = p + JsonConvert.SerializeObject(tankdatas) + "}";
+                    collectionResult = "{\"apiname\":\"tankstatus\",\"statuscode\":\"00\",\"data\":" + JsonConvert.SerializeObject(tankdatas) + "}";
                     tankdatas.Clear();
                 }
                 else
