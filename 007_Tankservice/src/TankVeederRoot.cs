@@ -105,12 +105,12 @@ namespace Tankservice
                     MonoHost.StartDataPump(serialPort);
                     bopen_comport = true;
                 }
-                catch (Exception ex7)
+                catch (Exception ex)
                 {
                     bopen_comport = false;
                     // A port failure is logged but construction goes on and still sends the first
                     // request, which SendData drops while the port is closed.
-                    textLog.WriteErrorlog(ex7.Message, "", ex7.Source,"Lỗi cổng COM");
+                    textLog.WriteErrorlog(ex.Message, "", ex.Source,"Lỗi cổng COM");
                 }
                 //request first Tank
                 CurrentTank = 1;
@@ -199,10 +199,10 @@ namespace Tankservice
                 CurrentTank = NoOfTankVeederRoot;
                 TimerScan.Enabled = true;
             }
-            catch (Exception ex7)
+            catch (Exception ex)
             {
                 bopen_comport = false;
-                textLog.WriteErrorlog(ex7.Message, "", ex7.Source, "Lỗi cổng COM");
+                textLog.WriteErrorlog(ex.Message, "", ex.Source, "Lỗi cổng COM");
             }
         }
         /// <summary>
@@ -398,18 +398,18 @@ namespace Tankservice
         //------PRIVATE CONVERT---------------//
         private double ConvertBinaryStringToFloat(ref string hexvalue)
         {
-            string files = "";
+            string strBinary = "";
             string zero = "0";
             // Convert.ToInt32 with base 16 accepts "80000000" and above as negative values. The
             // binary string still comes out as 32 digits, so the sign bit survives.
-            files = Convert.ToString(Convert.ToInt32(hexvalue, 16), 2);
-            while (files.Length != 32)
+            strBinary = Convert.ToString(Convert.ToInt32(hexvalue, 16), 2);
+            while (strBinary.Length != 32)
             {
-                files = zero + files;
+                strBinary = zero + strBinary;
             }
-            string signB = files.Substring(0, 1);
-            string exp2 = files.Substring(1, 8);
-            string IEEE754 = files.Substring(9, 23);
+            string signB = strBinary.Substring(0, 1);
+            string exp2 = strBinary.Substring(1, 8);
+            string IEEE754 = strBinary.Substring(9, 23);
             int sign = Int32.Parse(signB);
             int exponet = Convert.ToInt32(exp2, 2);
             int ieee_754 = Convert.ToInt32(IEEE754, 2);

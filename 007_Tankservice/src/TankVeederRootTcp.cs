@@ -82,10 +82,10 @@ namespace Tankservice
                 t.IsBackground = true;
                 t.Start();
             }
-            catch (Exception ex7)
+            catch (Exception ex)
             {
                 bopen_tcp = false;
-                textLog.WriteErrorlog(ex7.Message, "", ex7.Source, "Loi ket noi TCP " + ip);
+                textLog.WriteErrorlog(ex.Message, "", ex.Source, "Loi ket noi TCP " + ip);
             }
         }
         public void disconnect()
@@ -149,9 +149,9 @@ namespace Tankservice
             {
                 if (bopen_tcp && bsocketsend) socket.Send(Encoding.ASCII.GetBytes(strsendData));
             }
-            catch (Exception ex7)
+            catch (Exception ex)
             {
-                textLog.WriteErrorlog(ex7.Message, "", ex7.Source, "Loi gui TCP");
+                textLog.WriteErrorlog(ex.Message, "", ex.Source, "Loi gui TCP");
             }
         }
         /// <summary>
@@ -232,11 +232,11 @@ namespace Tankservice
         /// </summary>
         private double ConvertBinaryStringToFloat(string hexvalue)
         {
-            string files = Convert.ToString(Convert.ToInt32(hexvalue, 16), 2).PadLeft(32, '0');
-            int exponet = Convert.ToInt32(files.Substring(1, 8), 2);
-            int ieee_754 = Convert.ToInt32(files.Substring(9, 23), 2);
+            string strBinary = Convert.ToString(Convert.ToInt32(hexvalue, 16), 2).PadLeft(32, '0');
+            int exponet = Convert.ToInt32(strBinary.Substring(1, 8), 2);
+            int ieee_754 = Convert.ToInt32(strBinary.Substring(9, 23), 2);
             double result = (exponet == 0 ? 0 : Math.Pow(2, exponet - 127)) * (1d + (ieee_754 / 8388608d));
-            return files[0] == '0' ? result : -result;
+            return strBinary[0] == '0' ? result : -result;
         }
         public void NextTank()
         {
