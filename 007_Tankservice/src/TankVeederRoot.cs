@@ -55,7 +55,7 @@ namespace Tankservice
         public float[] CurrentTemperature7 = new float[13];
         public string[] strNumberAlarm = new string[13];
         public string[] strAlarmType = new string[13];
-        public int[] tempId = new int[13];
+        public int[] NumberAlarm = new int[13];
         public int[] Status = new int[13];
 
 
@@ -346,8 +346,8 @@ namespace Tankservice
                                         TimeOutCount[CurrentTank] = 0;
                                         TimerScan.Enabled = false;
                                         strNumberAlarm[CurrentTank] = DataBuffer.Substring(19, 2);
-                                        tempId[CurrentTank] = Convert.ToInt32(strNumberAlarm[CurrentTank]);
-                                        strAlarmType[CurrentTank] = DataBuffer.Substring(21, tempId[CurrentTank] * 2);
+                                        NumberAlarm[CurrentTank] = Convert.ToInt32(strNumberAlarm[CurrentTank]);
+                                        strAlarmType[CurrentTank] = DataBuffer.Substring(21, NumberAlarm[CurrentTank] * 2);
                                         CurrentCommand[CurrentTank] = 1;
                                         NextTank();
                                         DataBuffer = string.Empty;
