@@ -60,7 +60,7 @@ namespace Tankservice
         /// Required designer variable.
         /// </summary>
         private System.ComponentModel.IContainer components = null;
-        [ThreadStatic] static string a, collectionResult, result;
+        [ThreadStatic] static string strRequest, collectionResult, result;
         [ThreadStatic] static List<tankdata> tankdatas;
         public Service1()
         {
@@ -306,26 +306,26 @@ namespace Tankservice
 			Socket mine = (Socket)obj;
 		    try
 			{
-				byte[] b = new byte[2048];
+				byte[] arrBuffer = new byte[2048];
                 List<byte> Bytes = new List<byte>();
-				String st;
+				String strReceived;
                 while (mine.Connected)
                 {
-                    int k = mine.Receive(b);
-                    byte[] bytes = new byte[k];
+                    int iReceived = mine.Receive(arrBuffer);
+                    byte[] bytes = new byte[iReceived];
 
-                    Array.Copy(b, bytes, k);
+                    Array.Copy(arrBuffer, bytes, iReceived);
                     Bytes.AddRange(bytes);
-                    st = Encoding.ASCII.GetString(Bytes.ToArray());
-                    if (st[st.Length - 1] == 4)
+                    strReceived = Encoding.ASCII.GetString(Bytes.ToArray());
+                    if (strReceived[strReceived.Length - 1] == eot)
                     {
-                        a = st.TrimEnd('\x04');
+                        strRequest = strReceived.TrimEnd('\x04');
 
-                        JObject obj1 = JObject.Parse(a);
-                        string apiname = obj1.GetValue("apiname").ToString().ToLower();
+                        JObject objRequest = JObject.Parse(strRequest);
+                        string apiname = objRequest.GetValue("apiname").ToString().ToLower();
                         if (bLog_data_api)
                         {
-                            textlog.WriteEventlog("Receive", a);
+                            textlog.WriteEventlog("Receive", strRequest);
                         }
                         switch (apiname)
                         {
@@ -355,8 +355,8 @@ namespace Tankservice
                     }
                     else
                     {
-                        textlog.WriteErrorlog("Thieu eot", "", st, "");
-                        if (k == 0) Bytes.Clear();
+                        textlog.WriteErrorlog("Thieu eot", "", strReceived, "");
+                        if (iReceived == 0) Bytes.Clear();
                     }
                 }
                 Bytes.Clear();
@@ -370,9 +370,9 @@ namespace Tankservice
         {
             try
             {
-                JObject obj2 = JObject.Parse(a);
-                int iRequesttype = (int)obj2.GetValue("type");
-                int icheckstatus = (int)obj2.GetValue("checkstatus");
+                JObject objRequest = JObject.Parse(strRequest);
+                int iRequesttype = (int)objRequest.GetValue("type");
+                int icheckstatus = (int)objRequest.GetValue("checkstatus");
                 if (bconfig)
                 {
                     bool bopen = (ModeVeederRoot == 1) ? Tank_VeederRootTcp.bopen_tcp : Tank_VeederRoot.bopen_comport;
@@ -510,11 +510,11 @@ namespace Tankservice
                 Boolean bcheck = true;
                 if (!bconfig)
                 {
-                    tankconfig_request obj_tankconfig_request = JsonConvert.DeserializeObject<tankconfig_request>(a);
+                    tankconfig_request obj_tankconfig_request = JsonConvert.DeserializeObject<tankconfig_request>(strRequest);
                     List<tcfg_rq_data> datalist = obj_tankconfig_request.data;
                     totaltank = obj_tankconfig_request.totaltank;
                     string port = obj_tankconfig_request.tankcomport;
-                    string setputting = "";
+                    string strlisttankadress = "";
                     Boolean bcom = Checktankdata(obj_tankconfig_request.totaltank, datalist) && Checkcomvalue(port);
                     if (bcom)
                     {
@@ -524,12 +524,12 @@ namespace Tankservice
                             tankid[i] = datalist[i - 1].tankid;
                             if (NoOfTankVeederRoot < datalist[i - 1].tankaddress)
                                 NoOfTankVeederRoot = datalist[i - 1].tankaddress;
-                            setputting = setputting + ";" + datalist[i - 1].tankaddress.ToString();
+                            strlisttankadress = strlisttankadress + ";" + datalist[i - 1].tankaddress.ToString();
                         }
                         SetSetting("NoOfTankVeederRoot", Convert.ToString(NoOfTankVeederRoot));
                         SetSetting("totaltank", Convert.ToString(obj_tankconfig_request.totaltank));
                         SetSetting("listtankid", obj_tankconfig_request.listtank);
-                        SetSetting("listtankadress", setputting.TrimStart(';'));
+                        SetSetting("listtankadress", strlisttankadress.TrimStart(';'));
                         if (ModeVeederRoot == 1)
                         {
                             SetSetting("IpOfVeederRoot", port);
@@ -560,7 +560,7 @@ namespace Tankservice
                         bconfig = true;
                         bstartapp = true;
                         SetSetting("First_config", "1");
-                        textlog.WriteEventlog("Cau hinh lan dau thanh cong", obj_tankconfig_request.listtank + setputting);
+                        textlog.WriteEventlog("Cau hinh lan dau thanh cong", obj_tankconfig_request.listtank + strlisttankadress);
                     }
                     else
                     {
@@ -580,7 +580,7 @@ namespace Tankservice
                     bstartapp = false;
                     Boolean bcom;
                     Boolean bvalueok = true;
-                    tankconfig_request obj_tankconfig_request = JsonConvert.DeserializeObject<tankconfig_request>(a);
+                    tankconfig_request obj_tankconfig_request = JsonConvert.DeserializeObject<tankconfig_request>(strRequest);
                     List<tcfg_rq_data> datalist = obj_tankconfig_request.data;
                     int totaltank = obj_tankconfig_request.totaltank;
                     string port = obj_tankconfig_request.tankcomport;
@@ -716,9 +716,8 @@ namespace Tankservice
             {
                 if (bconfig && bstartapp)
                 {
-                    JToken jParent = JToken.Parse(a);
-                    JArray array = jParent.Value<JArray>("data");
-                    int NoOfJsonObject = array.Count;
+                    JToken jParent = JToken.Parse(strRequest);
+                    int NoOfJsonObject = jParent.Value<JArray>("data").Count;
                     tankdatas = new List<tankdata>();
                     for (int i = 1; i <= NoOfJsonObject && i <= totaltank; i++)
                     {
@@ -738,8 +737,7 @@ namespace Tankservice
                             commstatus = Convert.ToString(comstatus[j])
                         });
                     }
-                    String p = "{\"apiname\":\"tankstatus\",\"statuscode\":\"00\",\"data\":";
-                    collectionResult = p + JsonConvert.SerializeObject(tankdatas) + "}";
+                    collectionResult = "{\"apiname\":\"tankstatus\",\"statuscode\":\"00\",\"data\":" + JsonConvert.SerializeObject(tankdatas) + "}";
                     tankdatas.Clear();
                 }
                 else
@@ -773,7 +771,7 @@ namespace Tankservice
         }
         private bool Checkcomvalue(string comport)
         {
-            bool bo = true;
+            bool bvalueok = true;
             if (comport.Length <= 15)
             {
                 if (comport.Length >= 7 && comport.Length <= 15)
@@ -786,7 +784,7 @@ namespace Tankservice
                     }
                     else
                     {
-                        bo = false;
+                        bvalueok = false;
                     }
                 }
                 else
@@ -799,15 +797,15 @@ namespace Tankservice
                     }
                     else
                     {
-                        bo = false;
+                        bvalueok = false;
                     }
                 }
             }
             else
             {
-                bo = false;
+                bvalueok = false;
             }
-            return bo;
+            return bvalueok;
         }
 		#endregion
 
